@@ -1,0 +1,6 @@
+namespace AldaNo.Core.Models.Ontology;
+
+/// <summary>
+/// Which kind of target an ontology describes.
+/// </summary>
+public enum OntologyKind { SemanticModel, FabricIQ }

@@ -1,0 +1,27 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AnalysisServices.Tabular;
+using MudBlazor;
+using AldaNo.Core.Models;
+using AldaNo.UI.Services;
+
+namespace AldaNo.UI.Components;
+
+/// <summary>
+/// Values the new-project dialog returns; tenant fields stay null when the user gives none.
+/// </summary>
+public class NewProjectResult
+{
+	public string Name { get; set; } = "";
+	public string FolderPath { get; set; } = "";
+	public string? TenantDomain { get; set; }
+	public string? TenantId { get; set; }
+}
+
+/// <summary>
+/// Values the save-as dialog returns; Format defaults to a folder layout.
+/// </summary>
+public class SaveAsResult
+{
+	public string Path { get; set; } = "";
+	public ModelFormat Format { get; set; } = ModelFormat.Folder;
+}

@@ -1,0 +1,85 @@
+using MudBlazor;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using SC = AldaNo.Core;
+
+namespace AldaNo.UI.Components;
+
+public partial class ProcessRemoteDialog
+{
+    [Inject] private SC.Services.ModelSessionService SessionService { get; set; } = null!;
+    [Inject] private SC.Services.Interfaces.IEnvironmentService EnvironmentService { get; set; } = null!;
+    [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = null!;
+
+    private List<SC.Models.EnvironmentProfile> _environments = new();
+    private Guid? _selectedEnvironmentId;
+    private Guid? _activeEnvironmentId;
+    private SC.Models.EnvironmentProfile? _selectedEnvironment;
+    private SC.Models.ProcessingMode _selectedMode = SC.Models.ProcessingMode.Full;
+
+    protected override void OnInitialized()
+    {
+        if (SessionService.ActiveModel == null) return;
+
+        var set = EnvironmentService.GetEnvironments(SessionService.ActiveModel);
+        if (set == null) return;
+
+        // The point of processing is to refresh a model already published to the environment.
+        _environments = set.Profiles.Where(e => e.PublishTarget != null).ToList();
+        _activeEnvironmentId = set.ActiveProfileId;
+
+        var defaultEnv =
+            _environments.FirstOrDefault(e => e.Id == _activeEnvironmentId && HasPublishedModel(e))
+            ?? _environments.FirstOrDefault(HasPublishedModel);
+
+        if (defaultEnv != null)
+        {
+            _selectedEnvironmentId = defaultEnv.Id;
+            _selectedEnvironment = defaultEnv;
+        }
+    }
+
+    private void SelectEnvironment(SC.Models.EnvironmentProfile env)
+    {
+        if (!HasPublishedModel(env)) return;
+        _selectedEnvironmentId = env.Id;
+        _selectedEnvironment = env;
+    }
+
+    /// <summary>
+    /// An environment can only be processed once the model has been published to it.
+    /// </summary>
+    private static bool HasPublishedModel(SC.Models.EnvironmentProfile env) =>
+        env.PublishTarget != null && !string.IsNullOrWhiteSpace(env.PublishTarget.TargetDatabaseName);
+
+    /// <summary>
+    /// The model name used when processing on the remote: the name the model was published under.
+    /// </summary>
+    private string RemoteModelName(SC.Models.EnvironmentProfile env) =>
+        env.PublishTarget?.TargetDatabaseName ?? SessionService.ActiveModel?.TomModel?.Model?.Name ?? "";
+
+    private static string GetColorClass(string color) => color switch
+    {
+        "Blue" => "env-blue",
+        "Green" => "env-green",
+        "Orange" => "env-orange",
+        "Red" => "env-red",
+        "Purple" => "env-purple",
+        _ => "env-blue"
+    };
+
+    private void Cancel() => MudDialog.Cancel();
+
+    private void Submit()
+    {
+        if (_selectedEnvironment == null)
+            return;
+
+        MudDialog.Close(DialogResult.Ok(new ProcessRemoteRequest(_selectedEnvironment.Id, _selectedMode)));
+    }
+
+    /// <summary>
+    /// The environment and processing mode to run against.
+    /// </summary>
+    public record ProcessRemoteRequest(Guid EnvironmentId, SC.Models.ProcessingMode Mode);
+}
