@@ -9,11 +9,11 @@ namespace SemanticScript.Core
         /// Unknown is value 0, so default(DaxDataType) and unset fields read as Unknown.
         /// </summary>
         Unknown,
-        WholeNumber,
-        DecimalNumber,
-        Currency,
-        Text,
+        Int64,
+        Double,
+        Decimal,
+        String,
         Boolean,
-        Date
+        DateTime
     }
 }

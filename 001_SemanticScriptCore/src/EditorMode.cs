@@ -10,6 +10,15 @@ namespace SemanticScript.Core
         /// <summary>TMDL model editor.</summary>
         Tmdl,
         /// <summary>Power Query M editor.</summary>
-        M
+        M,
+        /// <summary>TMSL (JSON) viewer; no lexer or formatter, so text is shown and formatted as is.</summary>
+        Tmsl,
+
+        // Other names the hosts use for the same languages.
+        DAX = Dax,
+        PowerQuery = M,
+        TMDL = Tmdl,
+        TabularEditor = Tmdl,
+        TmdlScript = Tmdl
     }
 }
