@@ -20,7 +20,8 @@ public static class WhatIfParameterBuilder
     {
         WholeNumber,
         DecimalNumber,
-        FixedDecimal
+        FixedDecimal,
+        FixedDecimalNumber = FixedDecimal
     }
 
     /// <summary>

@@ -13,5 +13,9 @@ public enum LicenseStatus
     TrialRegistrationFailed,
     LicenseInvalid,
     OfflineGrace,
-    Beta
+    Beta,
+    /// <summary>The licence server refuses this app version until it is updated.</summary>
+    UpgradeNeeded,
+    Checking = Unknown,
+    RegistrationFailed = TrialRegistrationFailed
 }

@@ -3,7 +3,8 @@ namespace AldaNo.Core.Models;
 public enum ModelSecurityPrincipalType
 {
     User,
-    Group
+    Group,
+    Identity = User
 }
 
 /// <summary>
@@ -22,5 +23,6 @@ public enum ModelSecurityPermission
     Build = 1,
 
     /// <summary>"Reshare" — share the semantic model with others.</summary>
-    Reshare = 2
+    Reshare = 2,
+    ReShare = Reshare
 }

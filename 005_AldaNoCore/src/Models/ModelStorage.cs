@@ -9,7 +9,16 @@ public enum ModelFormat
     /// Bim is the first member, so a defaulted ModelFormat reads as Bim.
     /// </summary>
     Bim,
-    Tmdl
+    Tmdl,
+    /// <summary>A Power BI project's semantic model: a TMDL folder under <c>definition/</c>.</summary>
+    PbixProject,
+
+    // Other names the callers use for the same formats.
+    BimSingleFile = Bim,
+    Tmsl = Bim,
+    PowerBiPbix = Bim,
+    TmdlFolder = Tmdl,
+    Folder = Tmdl
 }
 
 /// <summary>

@@ -60,12 +60,6 @@ public class OpenModelState
     public bool IsNewActiveObject { get; set; }
 }
 
-public class ProcessWorkspaceConfig
-{
-    public string ConnectionString { get; set; } = "";
-    public string WorkspaceName { get; set; } = "";
-}
-
 public class DiffViewState
 {
     public required string RepoPath { get; set; }

@@ -87,24 +87,3 @@ public class ProcessWorkspaceConfig
         return $"_{fingerprint[..8]}";
     }
 }
-
-/// <summary>
-/// Authentication modes for the native XMLA processing path.
-/// </summary>
-public enum ProcessWorkspaceAuthType
-{
-    /// <summary>
-    /// Integrated Windows authentication (for on-prem Analysis Services).
-    /// </summary>
-    Integrated,
-
-    /// <summary>
-    /// Service principal (client ID + secret) for Fabric/Power BI.
-    /// </summary>
-    ServicePrincipal,
-
-    /// <summary>
-    /// Interactive MSAL authentication (browser-based sign-in) for Fabric/Power BI.
-    /// </summary>
-    InteractiveMsal
-}

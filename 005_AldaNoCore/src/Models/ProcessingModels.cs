@@ -8,7 +8,9 @@ public enum ProcessingMode
     Default,
     Full,
     Clear,
-    Calculate
+    Calculate,
+    DataOnly,
+    Automatic = Default
 }
 
 /// <summary>
@@ -20,7 +22,10 @@ public enum ProcessingStepStatus
     InProgress,
     Completed,
     Failed,
-    Skipped
+    Skipped,
+    Running = InProgress,
+    Success = Completed,
+    Error = Failed
 }
 
 /// <summary>
@@ -31,5 +36,15 @@ public enum ProcessWorkspaceAuthType
     Windows,
     UsernamePassword,
     ServicePrincipal,
-    EntraIdMfa
+    EntraIdMfa,
+    /// <summary>An access token of the signed-in account, passed with the connection.</summary>
+    Token,
+
+    // Other names the callers use for the same modes.
+    WindowsAuth = Windows,
+    EntraIDServicePrincipal = ServicePrincipal,
+    EntraIDMFA = EntraIdMfa,
+    EntraIDInteractive = EntraIdMfa,
+    AzureADInteractive = EntraIdMfa,
+    Browser = EntraIdMfa
 }

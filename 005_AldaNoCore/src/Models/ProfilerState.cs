@@ -8,5 +8,6 @@ public enum ProfilerState
     Disconnected,
     Connecting,
     Connected,
-    Capturing
+    Capturing,
+    Running = Capturing
 }

@@ -10,5 +10,13 @@ public enum WorkspaceType
     /// </summary>
     SSAS,
     AzureAnalysisServices,
-    Fabric
+    Fabric,
+
+    // Other names the callers use for the same targets.
+    AzureAS = AzureAnalysisServices,
+    PowerBI = Fabric,
+    PowerBIService = Fabric,
+    FabricWorkspace = Fabric,
+    Cloud = Fabric,
+    Template = Fabric
 }

@@ -3,20 +3,8 @@ using Microsoft.AnalysisServices.Tabular;
 using Microsoft.Extensions.Logging;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services.Interfaces;
-using TmdlCalculationGroupDefinition = SemanticScript.Core.TmdlCalculationGroupDefinition;
-using TmdlColumnDefinition = SemanticScript.Core.TmdlColumnDefinition;
-using TmdlDatasetDefinition = SemanticScript.Core.TmdlDatasetDefinition;
-using TmdlHierarchyDefinition = SemanticScript.Core.TmdlHierarchyDefinition;
-using TmdlLevelDefinition = SemanticScript.Core.TmdlLevelDefinition;
-using TmdlMeasureDefinition = SemanticScript.Core.TmdlMeasureDefinition;
-using TmdlParser = SemanticScript.Core.TmdlParser;
-using TmdlPartitionDefinition = SemanticScript.Core.TmdlPartitionDefinition;
-using TmdlRelationshipDefinition = SemanticScript.Core.TmdlRelationshipDefinition;
-using TmdlTableDefinition = SemanticScript.Core.TmdlTableDefinition;
-using TmdlModelDefinition = SemanticScript.Core.TmdlModelDefinition;
-using TmdlRoleDefinition = SemanticScript.Core.TmdlRoleDefinition;
-using TmdlTablePermissionDefinition = SemanticScript.Core.TmdlTablePermissionDefinition;
-using TmdlCultureDefinition = SemanticScript.Core.TmdlCultureDefinition;
+using TmdlLevelDefinition = AldaNo.Core.Services.TmdlLevelDefinition;
+using TmdlParser = AldaNo.Core.Services.TmdlParser;
 
 namespace AldaNo.Core.Services;
 

@@ -30,5 +30,6 @@ public enum ValidationSeverity
 {
     Information,
     Warning,
-    Error
+    Error,
+    Info = Information
 }

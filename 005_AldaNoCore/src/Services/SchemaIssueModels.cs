@@ -10,7 +10,9 @@ public enum SchemaIssueKind
     MissingColumn,
     TypeMismatch,
     ExtraColumn,
-    Infrastructure
+    Infrastructure,
+    TypeChanged = TypeMismatch,
+    RenamedColumn = MissingColumn
 }
 
 /// <summary>

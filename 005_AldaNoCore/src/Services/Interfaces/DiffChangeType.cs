@@ -8,5 +8,6 @@ public enum DiffChangeType
     Unchanged,
     Modified,
     Added,
-    Removed
+    Removed,
+    Deleted = Removed
 }

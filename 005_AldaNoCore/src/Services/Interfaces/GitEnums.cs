@@ -19,7 +19,10 @@ public enum GitConnectionStatus
     AuthenticationFailed,
     NoRemote,
     NetworkUnreachable,
-    Unknown
+    Unknown,
+    Connected = Ok,
+    AuthFailed = AuthenticationFailed,
+    Unreachable = NetworkUnreachable
 }
 
 /// <summary>
@@ -37,7 +40,14 @@ public enum GitFileState
     Staged,
     StagedModified,
     StagedDeleted,
-    StagedRenamed
+    StagedRenamed = Renamed,
+    Copied,
+    Typechanged,
+    Missing,
+    Unreadable,
+    Conflict = Conflicted,
+    UpdatedInIndex = StagedModified,
+    DeletedInIndex = StagedDeleted
 }
 
 /// <summary>

@@ -2,12 +2,6 @@ using AldaNo.Core.Services.Fabric;
 
 namespace AldaNo.Core.Services.Interfaces;
 
-/// <summary>
-/// Modified is declared first, so it has the value 0 and is default(DiffChangeType). Reordering the
-/// members changes any stored or serialised numeric values.
-/// </summary>
-public enum DiffChangeType { Modified, Added, Deleted }
-
 /// <summary>One changed file in the semantic model folder.</summary>
 public sealed record ModelFileDiff(
     string FileName,        // relative to model folder, e.g. "definition/tables/Sales.tmdl"

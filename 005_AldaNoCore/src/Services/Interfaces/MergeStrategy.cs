@@ -7,5 +7,6 @@ public enum MergeStrategy
 {
     FastForward,
     Merge,
-    Rebase
+    Rebase,
+    FastForwardOnly = FastForward
 }
