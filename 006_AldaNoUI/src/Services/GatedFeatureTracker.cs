@@ -6,8 +6,8 @@ namespace AldaNo.UI.Services;
 
 /// <summary>
 /// Telemetry gate consulted on every tracked event rather than at registration time: the
-/// licence and telemetry-opt-out settings are read when the event fires, so an opt-out or
-/// licence change mid-session stops telemetry immediately — nothing queues in between.
+/// telemetry opt-out and consent settings are read when the event fires, so an opt-out
+/// mid-session stops telemetry immediately — nothing queues in between.
 /// </summary>
 public sealed class GatedFeatureTracker : IFeatureTracker
 {
@@ -26,7 +26,7 @@ public sealed class GatedFeatureTracker : IFeatureTracker
     /// The gate is re-read on every call and never cached, so a change to either setting applies
     /// from the very next event.
     /// </summary>
-    private bool Enabled => TelemetryGate.IsEnabled(_settings.Settings.TelemetryEnabled, _licensing.Status);
+    private bool Enabled => TelemetryGate.IsEnabled(_settings.Settings);
 
     public void TrackFeature(string featureName)
     {
