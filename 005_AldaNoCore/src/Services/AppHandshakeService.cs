@@ -32,6 +32,8 @@ public class AppHandshakeService : IAppHandshakeService
         _httpClientFactory = httpClientFactory;
         _settings = settings;
         _debugLog = debugLog;
+        if (BelveFenServer.OverrideIgnored)
+            debugLog.LogWarning("Handshake", $"{BelveFenServer.OverrideVariable} is set but ignored; the licensing server stays {BelveFenServer.BaseAddress}");
     }
 
     public bool IsAppBlocked { get; private set; }

@@ -79,7 +79,7 @@ public class LicensingService : ILicensingService
     /// <summary>Restores the grant the server last gave, if it is still within its grace and expiry.</summary>
     public void InitializeFromCache()
     {
-        _ = Fingerprint;
+        _ = Fingerprint; // computed once here, so FingerprintHash is set for the licence page
         if (CachedGrant() is { } cached) SetStatus(GrantedStatus(cached.LicenseType));
     }
 
