@@ -6,7 +6,6 @@ public class CalculationGroup : MetadataObject
 {
     public CalculationGroup() => CalculationItems = new CalculationItemCollection(this);
 
-    public Table? Table => Parent as Table;
     public int Precedence { get; set; }
     public CalculationItemCollection CalculationItems { get; }
 }
@@ -16,7 +15,6 @@ public class CalculationItem : NamedMetadataObject
 {
     private FormatStringDefinition? formatStringDefinition;
 
-    public CalculationGroup? CalculationGroup => Parent as CalculationGroup;
     public string? Expression { get; set; }
     public int Ordinal { get; set; }
     public FormatStringDefinition? FormatStringDefinition { get => formatStringDefinition; set => formatStringDefinition = Adopt(value); }

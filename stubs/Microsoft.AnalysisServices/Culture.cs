@@ -8,7 +8,6 @@ public class Culture : NamedMetadataObject
 
     public Culture() => ObjectTranslations = new ObjectTranslationCollection(this);
 
-    public Model? Model => Parent as Model;
     public ObjectTranslationCollection ObjectTranslations { get; }
     public LinguisticMetadata? LinguisticMetadata { get => linguisticMetadata; set => linguisticMetadata = Adopt(value); }
 }
@@ -21,7 +20,6 @@ public sealed class CultureCollection : NamedMetadataObjectCollection<Culture>
 /// <summary>The translation of one property of one object.</summary>
 public class ObjectTranslation : MetadataObject
 {
-    public Culture? Culture => Parent as Culture;
     public MetadataObject? Object { get; set; }
     public TranslatedProperty Property { get; set; }
     public string? Value { get; set; }
@@ -50,7 +48,6 @@ public sealed class ObjectTranslationCollection : MetadataObjectCollection<Objec
 /// <summary>The Q&amp;A linguistic schema of a culture, kept as JSON.</summary>
 public class LinguisticMetadata : MetadataObject
 {
-    public Culture? Culture => Parent as Culture;
     public ContentType ContentType { get; set; }
     public string? Content { get; set; }
 }

@@ -2,10 +2,7 @@
 namespace Microsoft.AnalysisServices.Tabular;
 
 /// <summary>A data source of the model.</summary>
-public abstract class DataSource : NamedMetadataObject
-{
-    public Model? Model => Parent as Model;
-}
+public abstract class DataSource : NamedMetadataObject { }
 
 /// <summary>A data source given by a provider connection string.</summary>
 public class ProviderDataSource : DataSource
@@ -70,7 +67,6 @@ public class Credential : IDeepCopy, IEnumerable<KeyValuePair<string, object?>>
 /// <summary>A shared expression of the model (a Power Query query or parameter).</summary>
 public class NamedExpression : NamedMetadataObject
 {
-    public Model? Model => Parent as Model;
     public ExpressionKind Kind { get; set; }
     public string? Expression { get; set; }
 }

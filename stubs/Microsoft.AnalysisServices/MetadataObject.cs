@@ -9,9 +9,6 @@ public abstract class MetadataObject
 {
     internal MetadataObject? Parent { get; set; }
 
-    /// <summary>The model this object belongs to, through its parents.</summary>
-    internal Model? OwningModel => this as Model ?? Parent?.OwningModel;
-
     /// <summary>Sets the parent of a child held in a single-valued property.</summary>
     internal T? Adopt<T>(T? child) where T : MetadataObject
     {
@@ -33,11 +30,6 @@ public abstract class NamedMetadataObject : MetadataObject
     public string? Description { get; set; }
     public AnnotationCollection Annotations { get; }
     public ExtendedPropertyCollection ExtendedProperties { get; }
-
-    /// <summary>Renames the object; references to it are held as objects, so they follow.</summary>
-    public void RequestRename(string newName) => Name = newName;
-
-    public override string ToString() => Name;
 }
 
 /// <summary>Non-generic view of a child collection, used to copy a tree.</summary>
@@ -76,7 +68,6 @@ public abstract class MetadataObjectCollection<T> : IMetadataCollection, IReadOn
     }
 
     public bool Contains(T item) => items.Contains(item);
-    public int IndexOf(T item) => items.IndexOf(item);
     public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     void IMetadataCollection.AddObject(MetadataObject item) => Add((T)item);
@@ -111,11 +102,6 @@ public sealed class AnnotationCollection : NamedMetadataObjectCollection<Annotat
 
 /// <summary>A named value of an object, kept as a string or as JSON text.</summary>
 public abstract class ExtendedProperty : NamedMetadataObject { }
-
-public class StringExtendedProperty : ExtendedProperty
-{
-    public string? Value { get; set; }
-}
 
 public class JsonExtendedProperty : ExtendedProperty
 {

@@ -12,7 +12,7 @@ public class Database : IDisposable
     public int CompatibilityLevel { get; set; }
     public CompatibilityMode CompatibilityMode { get; set; }
     public DateTime LastUpdate { get; set; }
-    public Server? Server { get; internal set; }
+    internal Server? Server { get; set; }
 
     public Model Model
     {
@@ -28,17 +28,9 @@ public class Database : IDisposable
         Server.Save(this);
     }
 
-    /// <summary>Deletes the database from its server.</summary>
-    public void Drop()
-    {
-        if (Server is null) throw new InvalidOperationException($"Database '{Name}' is not on a server.");
-        Server.Drop(this);
-        Server.Databases.Remove(this);
-    }
-
     internal Database Copy()
     {
-        var copy = new Database { Name = Name, ID = ID, Description = Description, CompatibilityLevel = CompatibilityLevel, LastUpdate = LastUpdate, Model = new Model() };
+        var copy = new Database { Name = Name, ID = ID, Description = Description, CompatibilityLevel = CompatibilityLevel, CompatibilityMode = CompatibilityMode, LastUpdate = LastUpdate, Model = new Model() };
         if (model is not null) model.CopyTo(copy.Model);
         return copy;
     }
@@ -60,8 +52,6 @@ public class Model : NamedMetadataObject
         Cultures = new CultureCollection(this);
     }
 
-    private readonly List<(MetadataObject Target, RefreshType Type)> pendingRefreshes = [];
-
     public Database? Database { get; internal set; }
     public string? Culture { get; set; }
     public ModeType DefaultMode { get; set; } = ModeType.Import;
@@ -81,12 +71,11 @@ public class Model : NamedMetadataObject
     {
         if (Database?.Server is null) throw new InvalidOperationException("The model is not connected to a server.");
         Database.Update();
-        pendingRefreshes.Clear();
     }
 
-    /// <summary>Asks for the whole model to be refreshed when its changes are next saved.</summary>
-    public void RequestRefresh(RefreshType type) => QueueRefresh(this, type);
-
-    /// <summary>There is no engine to load data: a refresh is kept until the save that sends it.</summary>
-    internal void QueueRefresh(MetadataObject target, RefreshType type) => pendingRefreshes.Add((target, type));
+    /// <summary>
+    /// Asks for the model to be refreshed with the next <see cref="SaveChanges"/>. The stand-in server holds
+    /// no data, so the refresh has nothing to load and completes with the save.
+    /// </summary>
+    public void RequestRefresh(RefreshType type) { }
 }

@@ -6,7 +6,6 @@ public class Partition : NamedMetadataObject
 {
     private PartitionSource? source;
 
-    public Table? Table => Parent as Table;
     public ModeType Mode { get; set; } = ModeType.Default;
     public PartitionSource? Source { get => source; set => source = Adopt(value); }
 }
@@ -17,10 +16,7 @@ public sealed class PartitionCollection : NamedMetadataObjectCollection<Partitio
 }
 
 /// <summary>Where a partition's rows come from.</summary>
-public abstract class PartitionSource : MetadataObject
-{
-    public Partition? Partition => Parent as Partition;
-}
+public abstract class PartitionSource : MetadataObject { }
 
 /// <summary>A Power Query (M) expression.</summary>
 public class MPartitionSource : PartitionSource
@@ -32,7 +28,6 @@ public class MPartitionSource : PartitionSource
 public class QueryPartitionSource : PartitionSource
 {
     public string? Query { get; set; }
-    public DataSource? DataSource { get; set; }
 }
 
 /// <summary>A DAX table expression.</summary>
@@ -49,9 +44,5 @@ public class EntityPartitionSource : PartitionSource
     public NamedExpression? ExpressionSource { get; set; }
 }
 
-/// <summary>A range partition made by an incremental refresh policy.</summary>
-public class PolicyRangePartitionSource : PartitionSource
-{
-    public DateTime Start { get; set; }
-    public DateTime End { get; set; }
-}
+/// <summary>The source of the single partition of a calculation-group table.</summary>
+public class CalculationGroupSource : PartitionSource { }

@@ -6,7 +6,6 @@ public class Perspective : NamedMetadataObject
 {
     public Perspective() => PerspectiveTables = new PerspectiveTableCollection(this);
 
-    public Model? Model => Parent as Model;
     public PerspectiveTableCollection PerspectiveTables { get; }
 }
 
@@ -25,7 +24,6 @@ public class PerspectiveTable : NamedMetadataObject
         PerspectiveHierarchies = new PerspectiveHierarchyCollection(this);
     }
 
-    public Perspective? Perspective => Parent as Perspective;
     public Table? Table { get; set; }
     public PerspectiveColumnCollection PerspectiveColumns { get; }
     public PerspectiveMeasureCollection PerspectiveMeasures { get; }
@@ -39,7 +37,6 @@ public sealed class PerspectiveTableCollection : NamedMetadataObjectCollection<P
 
 public class PerspectiveColumn : NamedMetadataObject
 {
-    public PerspectiveTable? PerspectiveTable => Parent as PerspectiveTable;
     public Column? Column { get; set; }
 }
 
@@ -50,7 +47,6 @@ public sealed class PerspectiveColumnCollection : NamedMetadataObjectCollection<
 
 public class PerspectiveMeasure : NamedMetadataObject
 {
-    public PerspectiveTable? PerspectiveTable => Parent as PerspectiveTable;
     public Measure? Measure { get; set; }
 }
 
@@ -61,7 +57,6 @@ public sealed class PerspectiveMeasureCollection : NamedMetadataObjectCollection
 
 public class PerspectiveHierarchy : NamedMetadataObject
 {
-    public PerspectiveTable? PerspectiveTable => Parent as PerspectiveTable;
     public Hierarchy? Hierarchy { get; set; }
 }
 

@@ -4,7 +4,6 @@ namespace Microsoft.AnalysisServices.Tabular;
 /// <summary>A relationship between two tables of the model.</summary>
 public abstract class Relationship : NamedMetadataObject
 {
-    public Model? Model => Parent as Model;
     public bool IsActive { get; set; } = true;
     public CrossFilteringBehavior CrossFilteringBehavior { get; set; } = CrossFilteringBehavior.OneDirection;
     public SecurityFilteringBehavior SecurityFilteringBehavior { get; set; } = SecurityFilteringBehavior.OneDirection;

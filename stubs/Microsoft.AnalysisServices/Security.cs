@@ -24,7 +24,6 @@ public sealed class ModelRoleCollection : NamedMetadataObjectCollection<ModelRol
 /// <summary>A member of a role.</summary>
 public abstract class ModelRoleMember : NamedMetadataObject
 {
-    public ModelRole? Role => Parent as ModelRole;
     public string MemberName { get => Name; set => Name = value; }
 }
 
@@ -47,7 +46,6 @@ public class TablePermission : NamedMetadataObject
 {
     public TablePermission() => ColumnPermissions = new ColumnPermissionCollection(this);
 
-    public ModelRole? Role => Parent as ModelRole;
     public Table? Table { get; set; }
     public string? FilterExpression { get; set; }
     public MetadataPermission MetadataPermission { get; set; }
@@ -62,7 +60,6 @@ public sealed class TablePermissionCollection : NamedMetadataObjectCollection<Ta
 /// <summary>A role's permission on one column.</summary>
 public class ColumnPermission : NamedMetadataObject
 {
-    public TablePermission? TablePermission => Parent as TablePermission;
     public Column? Column { get; set; }
     public MetadataPermission MetadataPermission { get; set; }
 }

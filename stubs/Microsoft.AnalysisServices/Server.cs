@@ -10,9 +10,8 @@ namespace Microsoft.AnalysisServices.Core
         public string SupportedCompatibilityLevels => "1200,1400,1500,1600,1700";
 
         /// <summary>The Data Source of the connection string; null while disconnected.</summary>
-        public string? ConnectionString { get; private set; }
         protected string? DataSource { get; private set; }
-        public bool Connected => DataSource is not null;
+        protected bool Connected => DataSource is not null;
 
         public void Connect(string connectionString)
         {
@@ -20,7 +19,6 @@ namespace Microsoft.AnalysisServices.Core
             var dataSource = (builder.TryGetValue("Data Source", out var v) || builder.TryGetValue("DataSource", out v)) ? v as string : null;
             if (string.IsNullOrWhiteSpace(dataSource))
                 throw new ConnectionException("The connection string names no Data Source.");
-            ConnectionString = connectionString;
             DataSource = dataSource.Trim();
             OnConnected();
         }
@@ -75,13 +73,6 @@ namespace Microsoft.AnalysisServices.Tabular
                 list.Add(database.Copy());
             }
         }
-
-        /// <summary>Removes <paramref name="database"/> from the deployed state.</summary>
-        internal void Drop(Database database)
-        {
-            if (!Connected) throw new ConnectionException("The server is not connected.");
-            lock (Deployed) Deployed.GetValueOrDefault(DataSource!)?.RemoveAll(d => d.ID == database.ID);
-        }
     }
 
     /// <summary>The databases of a server, looked up by name or ID.</summary>
@@ -92,8 +83,6 @@ namespace Microsoft.AnalysisServices.Tabular
 
         internal DatabaseCollection(Server server) => this.server = server;
 
-        public int Count => items.Count;
-        public Database this[int index] => items[index];
         public Database this[string name] => FindByName(name) ?? throw new KeyNotFoundException($"No database named '{name}' on the server.");
         public Database? FindByName(string name) => items.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
         public bool ContainsName(string name) => FindByName(name) is not null;
@@ -103,11 +92,6 @@ namespace Microsoft.AnalysisServices.Tabular
             if (string.IsNullOrEmpty(database.ID)) database.ID = database.Name;
             database.Server = server;
             items.Add(database);
-        }
-
-        public void Remove(Database database)
-        {
-            if (items.Remove(database)) database.Server = null;
         }
 
         internal void Clear()

@@ -4,6 +4,9 @@ namespace Microsoft.AnalysisServices.Tabular;
 /// <summary>A table with its columns, measures, hierarchies and partitions.</summary>
 public class Table : NamedMetadataObject
 {
+    private CalculationGroup? calculationGroup;
+    private DetailRowsDefinition? defaultDetailRowsDefinition;
+
     public Table()
     {
         Columns = new ColumnCollection(this);
@@ -11,9 +14,6 @@ public class Table : NamedMetadataObject
         Hierarchies = new HierarchyCollection(this);
         Partitions = new PartitionCollection(this);
     }
-
-    private CalculationGroup? calculationGroup;
-    private DetailRowsDefinition? defaultDetailRowsDefinition;
 
     public Model? Model => Parent as Model;
     public bool IsHidden { get; set; }
@@ -27,8 +27,11 @@ public class Table : NamedMetadataObject
     public HierarchyCollection Hierarchies { get; }
     public PartitionCollection Partitions { get; }
 
-    /// <summary>Asks for the table to be refreshed when the model's changes are next saved.</summary>
-    public void RequestRefresh(RefreshType type) => (Model ?? throw new InvalidOperationException($"Table '{Name}' is not in a model.")).QueueRefresh(this, type);
+    /// <summary>Asks for the table to be refreshed with the model's next save (see <see cref="Model.RequestRefresh"/>).</summary>
+    public void RequestRefresh(RefreshType type)
+    {
+        if (Model is null) throw new InvalidOperationException($"Table '{Name}' is not in a model.");
+    }
 }
 
 public sealed class TableCollection : NamedMetadataObjectCollection<Table>
@@ -120,7 +123,6 @@ public class Measure : NamedMetadataObject
 /// <summary>The key performance indicator of a measure.</summary>
 public class KPI : MetadataObject
 {
-    public Measure? Measure => Parent as Measure;
     public string? TargetExpression { get; set; }
     public string? StatusExpression { get; set; }
     public string? TrendExpression { get; set; }
@@ -163,7 +165,6 @@ public sealed class HierarchyCollection : NamedMetadataObjectCollection<Hierarch
 /// <summary>A level of a hierarchy, over one column.</summary>
 public class Level : NamedMetadataObject
 {
-    public Hierarchy? Hierarchy => Parent as Hierarchy;
     public int Ordinal { get; set; }
     public Column? Column { get; set; }
     public string? LineageTag { get; set; }

@@ -31,23 +31,18 @@ namespace Microsoft.AnalysisServices.Tabular.Serialization
     /// <summary>Options for reading a serialized model.</summary>
     public sealed class MetadataDeserializationOptions
     {
-        internal MetadataDeserializationOptions(MetadataSerializationStyle style, bool errorOnUnresolvedLinks)
-        {
-            Style = style;
-            ErrorOnUnresolvedLinks = errorOnUnresolvedLinks;
-        }
+        internal MetadataDeserializationOptions(bool errorOnUnresolvedLinks) => ErrorOnUnresolvedLinks = errorOnUnresolvedLinks;
 
-        public MetadataSerializationStyle Style { get; }
         /// <summary>When false, a reference to a missing object is left empty instead of failing the read.</summary>
-        public bool ErrorOnUnresolvedLinks { get; }
+        internal bool ErrorOnUnresolvedLinks { get; }
     }
 
     public sealed class MetadataDeserializationOptionsBuilder
     {
-        private readonly MetadataSerializationStyle style;
         private bool errorOnUnresolvedLinks = true;
 
-        public MetadataDeserializationOptionsBuilder(MetadataSerializationStyle style) => this.style = style;
+        /// <summary>Options for the given style; TMDL is the only one.</summary>
+        public MetadataDeserializationOptionsBuilder(MetadataSerializationStyle style) { }
 
         public MetadataDeserializationOptionsBuilder WithoutErrorOnUnresolvedLinks()
         {
@@ -55,7 +50,7 @@ namespace Microsoft.AnalysisServices.Tabular.Serialization
             return this;
         }
 
-        public MetadataDeserializationOptions GetOptions() => new(style, errorOnUnresolvedLinks);
+        public MetadataDeserializationOptions GetOptions() => new(errorOnUnresolvedLinks);
     }
 }
 
