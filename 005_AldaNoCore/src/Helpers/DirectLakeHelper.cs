@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.AnalysisServices.Tabular;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace AldaNo.Core.Helpers;
 

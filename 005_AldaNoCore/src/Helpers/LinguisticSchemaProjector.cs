@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AnalysisServices.Tabular;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace AldaNo.Core.Helpers;
 

@@ -81,7 +81,7 @@ public static class MeasureDataTypeMapper
     /// The type a measure actually has, whether or not the serializer persisted it. The annotation is the
     /// authoritative record of what the user chose; without this the combo snaps back to Automatic.
     /// </summary>
-    public static DataType GetEffectiveDataType(Measure measure)
+    public static DataType GetEffectiveDataType(this Measure measure)
     {
         // The annotation wins only when it parses to a concrete type; an Automatic, Unknown or
         // unparseable value falls through to the measure's own type.

@@ -1,3 +1,4 @@
+using Microsoft.AnalysisServices.Tabular;
 using AldaNo.Core.Models;
 
 namespace AldaNo.Core.Services.Interfaces;
