@@ -15,6 +15,8 @@ public class EnvironmentProfile
     public Dictionary<string, DataSourceConnection> DataSources { get; set; } = new();
 
     public bool IsDefault { get; set; }
+
+    public EnvironmentMode Mode { get; set; }
 }
 
 public class DataSourceConnection

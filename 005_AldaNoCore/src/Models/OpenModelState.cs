@@ -58,6 +58,17 @@ public class OpenModelState
     public string? ImpersonatedUpn { get; set; }
 
     public bool IsNewActiveObject { get; set; }
+
+    /// <summary>
+    /// What bringing the model's environments up to date did when it was opened; null for a model
+    /// created in the session.
+    /// </summary>
+    public EnvironmentUpgradeReport? Environments { get; set; }
+
+    /// <summary>
+    /// The kind of model detected when a TMDL folder was opened.
+    /// </summary>
+    public CompatibilityModeFormat CompatibilityMode { get; set; }
 }
 
 public class DiffViewState

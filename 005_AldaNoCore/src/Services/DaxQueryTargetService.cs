@@ -5,6 +5,7 @@ using Microsoft.AnalysisServices.Tabular;
 using AldaNo.Core.Helpers;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services.Interfaces;
+using ProcessWorkspaceType = AldaNo.Core.Models.WorkspaceType;
 
 namespace AldaNo.Core.Services;
 

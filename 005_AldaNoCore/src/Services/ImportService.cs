@@ -719,8 +719,8 @@ public class ImportService : IImportService
 
     // ── Fabric DTOs ────────────────────────────────────────────────────────
 
-    private record WorkspacesResponseDto(List<WorkspaceDto> Value);
-    private record WorkspaceDto(Guid Id, string? DisplayName, string? Description, string Type);
+    internal record WorkspacesResponseDto(List<WorkspaceDto> Value);
+    internal record WorkspaceDto(Guid Id, string? DisplayName, string? Description, string Type);
     private record ModelsResponseDto(List<ModelDto> Value);
     private record ModelDto(Guid Id, string? DisplayName, string? Description, DateTimeOffset? ModifiedDateTime);
 }

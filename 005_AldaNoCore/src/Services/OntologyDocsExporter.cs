@@ -389,14 +389,14 @@ public static class OntologyDocsExporter
         // At least one row of height is kept, so an entity with no bindings still yields a
         // positive SVG height. The taller of the two columns sets the height.
         var height = (int)(Math.Max(flat.Count, Math.Max(modelBox.Count, 1)) * rowH) + 20;
-        var width = modelColX + (modelBox.Count == 0 ? 0 : modelBox.Values.Max(v => v.W)) + 20;
+        var svgWidth = modelColX + (modelBox.Count == 0 ? 0 : modelBox.Values.Max(v => v.W)) + 20;
 
         // Invariant culture forces '.' as the decimal separator, since SVG coordinates written
         // with a comma-decimal locale would be invalid.
         string F(double v) => v.ToString("F1", CultureInfo.InvariantCulture);
 
         var sb = new StringBuilder();
-        sb.AppendLine($"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{(int)width}\" height=\"{height}\" font-family=\"sans-serif\" font-size=\"12\">");
+        sb.AppendLine($"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{(int)svgWidth}\" height=\"{height}\" font-family=\"sans-serif\" font-size=\"12\">");
 
         // Paths are written before the boxes so the boxes paint over the line ends.
         foreach (var (entity, _) in flat)

@@ -12,6 +12,7 @@ using AldaNo.Core.Models;
 using AldaNo.Core.Services.Interfaces;
 using AdomdCommand = Microsoft.AnalysisServices.AdomdClient.AdomdCommand;
 using JsonSerializer = System.Text.Json.JsonSerializer;
+using WorkspacesResponseDto = AldaNo.Core.Services.ImportService.WorkspacesResponseDto;
 
 namespace AldaNo.Core.Services;
 

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using AldaNo.Core.Helpers;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services.Interfaces;
+using WorkspacesResponseDto = AldaNo.Core.Services.ImportService.WorkspacesResponseDto;
 
 namespace AldaNo.Core.Services;
 

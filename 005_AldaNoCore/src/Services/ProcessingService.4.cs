@@ -13,6 +13,7 @@ using AldaNo.Core.Utilities;
 using SemanticScript.Core;
 using SemanticScript.Core.Services;
 using System.Web;
+using WorkspacesResponseDto = AldaNo.Core.Services.ImportService.WorkspacesResponseDto;
 
 namespace AldaNo.Core.Services;
 

@@ -15,7 +15,7 @@ public sealed record ModelFileDiff(
 public interface IGitSyncService
 {
     /// <summary>Step 1 — load all Fabric workspaces with Git connected.</summary>
-    Task<IReadOnlyList<FabricWorkspace>> GetGitConnectedWorkspacesAsync();
+    Task<IReadOnlyList<Fabric.FabricWorkspace>> GetGitConnectedWorkspacesAsync();
 
     /// <summary>Step 2 — load semantic models in the chosen workspace.</summary>
     Task<IReadOnlyList<FabricSemanticModel>> GetSemanticModelsAsync(string workspaceId);

@@ -1,4 +1,5 @@
 using AldaNo.Core.Models;
+using ProfilerPingResult = AldaNo.Core.Models.ModelPingResult;
 
 namespace AldaNo.Core.Services.Interfaces
 {

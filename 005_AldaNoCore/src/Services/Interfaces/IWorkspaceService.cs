@@ -23,4 +23,11 @@ public record DeploymentWorkspace(
     string Name,
     string Description,
     bool IsReadOnly
-);
+)
+{
+    /// <summary>
+    /// The workspace's XMLA endpoint, powerbi://api.powerbi.com/v1.0/myorg/&lt;workspace name&gt;;
+    /// null when the workspace has no name.
+    /// </summary>
+    public string? XmlaEndpointUrl => string.IsNullOrEmpty(Name) ? null : $"powerbi://api.powerbi.com/v1.0/myorg/{Name}";
+}

@@ -1,0 +1,9 @@
+namespace AldaNo.Core.Models;
+
+/// <summary>
+/// What an environment's data comes from.
+/// </summary>
+public enum EnvironmentMode
+{
+    Database
+}
