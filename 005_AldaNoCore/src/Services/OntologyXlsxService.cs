@@ -179,9 +179,9 @@ public class OntologyXlsxService
         var newModels = data.MemberModels.Count(m => !doc.MemberModels.Contains(m, System.StringComparer.OrdinalIgnoreCase));
 
         return new OntologyImportPreview(
-            EntitiesNew: newEnt, EntitiesUpdated: updEnt,
-            Aliases: aliasOk, Bindings: bindOk, NewMemberModels: newModels,
-            Warnings: warnings, Data: data, Relationships: relOk);
+            EntitiesToCreate: newEnt, EntitiesToUpdate: updEnt,
+            LegacyAliasRows: aliasOk, BindingRows: bindOk, NewMemberModels: newModels,
+            Warnings: warnings, Data: data, PredicateRows: relOk);
     }
 
     /// <summary>
