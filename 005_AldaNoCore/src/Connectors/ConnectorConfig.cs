@@ -8,6 +8,11 @@ public record ConnectorConfig(
     Dictionary<string, string> Properties
 )
 {
+    /// <summary>An empty config: no connector type and no properties.</summary>
+    public ConnectorConfig() : this("", new Dictionary<string, string>())
+    {
+    }
+
     /// <summary>
     /// Gets a property value by key.
     /// </summary>
@@ -28,7 +33,20 @@ public record ConnectorProperty(
     string? Description = null,
     string? DependsOn = null,
     string? DependsOnValue = null
-);
+)
+{
+    /// <summary>
+    /// The form the connectors declare their fields in: the help text (or, without one, the
+    /// placeholder) is shown as <see cref="Description"/>, and the field shows only while
+    /// <paramref name="ShowWhenProperty"/> holds <paramref name="ShowWhenValue"/>.
+    /// </summary>
+    public ConnectorProperty(string Name, string DisplayName, ConnectorPropertyType Type, bool Required,
+        string? DefaultValue = null, IEnumerable<string>? Options = null, string? HelpText = null,
+        string? Placeholder = null, string? ShowWhenProperty = null, string? ShowWhenValue = null)
+        : this(Name, DisplayName, Type, Required, DefaultValue, Options, HelpText ?? Placeholder, ShowWhenProperty, ShowWhenValue)
+    {
+    }
+}
 
 /// <summary>
 /// Types of connector properties for UI rendering.

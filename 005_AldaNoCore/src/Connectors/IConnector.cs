@@ -5,6 +5,21 @@ using SemanticScript.Core;
 
 namespace AldaNo.Core.Connectors;
 
+/// <summary>
+/// A data source the app can connect to: the fields its connection needs, a connection test,
+/// its tables and their columns, and a preview of a table's rows.
+/// </summary>
+public interface IConnector
+{
+    /// <summary>Key stored on connections and matched by <see cref="ConnectorRegistry.Get"/>.</summary>
+    string ConnectorType { get; }
+    string DisplayName { get; }
+    IEnumerable<ConnectorProperty> GetProperties();
+    Task<ConnectorTestResult> TestConnectionAsync(ConnectorConfig config);
+    Task<IEnumerable<TableSchema>> GetTablesAsync(ConnectorConfig config);
+    Task<DataPreviewResult> PreviewTableAsync(ConnectorConfig config, string tableName, int rowLimit);
+}
+
 public record ConnectorTestResult(
     bool Success,
     string? Message = null,

@@ -867,9 +867,9 @@ CRITICAL OUTPUT RULES:
 Example of a valid reply: {"findings":[{"name":"Unclear column name","detail":"'flags' is opaque","severity":"Suggestion","objectType":"Column","objectPath":"Tables/Post/Columns/flags","recommendation":"Rename or describe it"}]}
 """;
             // Only the schema text is sent as the user message, and the system prompt asks for
-            // JSON only. The repair pass below reuses the same limit and cache label.
+            // JSON only. The repair pass below reuses the same limit and feature tag.
             var result = await client.CompleteAsync(
-                system, schema, maxTokens: 4000, cacheLabel: "HealthScan", ct: ct);
+                system, schema, maxTokens: 4000, feature: "HealthScan", cancellationToken: ct);
 
             if (!result.Success)
             {
@@ -890,7 +890,7 @@ Example of a valid reply: {"findings":[{"name":"Unclear column name","detail":"'
             {
                 _debugLog.LogWarning("BPA", "AI checks: reply wasn't findings JSON — attempting one JSON-repair pass");
                 var repair = await client.CompleteAsync(
-                    RepairSystemPrompt, reply, maxTokens: 4000, cacheLabel: "HealthScan", ct: ct);
+                    RepairSystemPrompt, reply, maxTokens: 4000, feature: "HealthScan", cancellationToken: ct);
                 // A failed repair call yields null, which falls through to the failure branch
                 // below; Text is guarded with "" before parsing.
                 var recovered = repair.Success ? ParseAiFindings(repair.Text ?? "") : null;

@@ -63,7 +63,7 @@ public partial class AzureFoundryInferenceCompletionClient : IAiCompletionClient
         var model = AiTaskRouting.ModelFor(feature,
             _settingsService.Settings.AiDaxModel,
             _settingsService.Settings.AzureFoundryInferenceModel?.Trim() ?? "");
-        var apiKey = _credentialService.GetCredential("ai:azure-foundry-inference-key")?.Password;
+        var apiKey = _credentialService.GetCredential("ai:azure-foundry-inference-key")?.Secret;
 
         // This repeats the configuration checks at call time. Settings can change between checking
         // NotConfiguredReason and calling, and an empty password is rejected here as well.

@@ -61,7 +61,7 @@ public partial class AzureOpenAiCompletionClient : IAiCompletionClient
         var model = AiTaskRouting.ModelFor(feature,
             _settingsService.Settings.AiDaxModel,
             _settingsService.Settings.AzureOpenAiDeployment?.Trim() ?? "");
-        var apiKey = _credentialService.GetCredential("ai:azure-openai-key")?.Password;
+        var apiKey = _credentialService.GetCredential("ai:azure-openai-key")?.Secret;
 
         // An empty key password fails here even though NotConfiguredReason only checks that the
         // credential exists.

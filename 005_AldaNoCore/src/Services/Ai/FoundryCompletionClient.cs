@@ -55,7 +55,7 @@ public class FoundryCompletionClient : IAiCompletionClient
     private string? GetApiKey()
     {
         var creds = _credentialService.GetCredential("ai:azure-foundry-key");
-        return creds?.Password;
+        return creds?.Secret;
     }
 
     private string ResolveModel(string? feature)
