@@ -34,11 +34,11 @@ public static class ModelProjectionBuilder
                 Measures = t.Measures.Select(m => new ProjectionMeasure(m.Name, m.Expression ?? "", NullIfBlank(m.Description))),
             }),
             Relationships = model.Relationships.OfType<SingleColumnRelationship>().Select(r => new ProjectionRelationship(
-                $"{r.FromTable.Name}[{r.FromColumn.Name}]",
-                $"{r.ToTable.Name}[{r.ToColumn.Name}]",
+                $"{r.FromTable?.Name}[{r.FromColumn?.Name}]",
+                $"{r.ToTable?.Name}[{r.ToColumn?.Name}]",
                 $"{r.FromCardinality}:{r.ToCardinality}")),
         };
-        return JsonSerializer.Serialize(projection, Json);
+        return System.Text.Json.JsonSerializer.Serialize(projection, Json);
     }
 
     private static string? NullIfBlank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text;
