@@ -97,7 +97,7 @@ public abstract class DbConnectorBase<TConnection> : IConnector where TConnectio
                 .Select(i => new ColumnSchema(reader.GetName(i), reader.GetDataTypeName(i)))
                 .ToList();
             var rows = new List<IEnumerable<object?>>();
-            while (await reader.ReadAsync())
+            while (rows.Count < rowLimit && await reader.ReadAsync())
                 rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? null : reader.GetValue(i)).ToList());
             return new DataPreviewResult(columns, rows);
         }

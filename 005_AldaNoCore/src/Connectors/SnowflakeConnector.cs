@@ -50,13 +50,13 @@ public class SnowflakeConnector : DbConnectorBase<SnowflakeDbConnection>
     protected override string QuoteName(string name) => SqlIdentifier.Quote(name);
 
     /// <summary>
-    /// Snowflake takes no bind variable in LIMIT, only a literal; the count is an integer written
-    /// in invariant digits.
+    /// Snowflake takes no bind variable in LIMIT, so the query has none and the reader stops after
+    /// <paramref name="rowLimit"/> rows.
     /// </summary>
     protected override DbCommand PreviewCommand(SnowflakeDbConnection connection, string source, int rowLimit)
     {
         var command = connection.CreateCommand();
-        command.CommandText = $"SELECT * FROM {source} LIMIT {rowLimit.ToString(CultureInfo.InvariantCulture)}";
+        command.CommandText = $"SELECT * FROM {source}";
         return command;
     }
 }
