@@ -1,4 +1,3 @@
-using BelveFen.BlazorDiagramExporter;
 using BelveFen.TelemetryForge.Desktop;
 using Microsoft.AnalysisServices.Tabular;
 using Microsoft.AspNetCore.Components;
