@@ -35,9 +35,6 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
     [Inject] private ModelHealthService HealthService { get; set; } = default!;
     [Inject] private ModelSessionService SessionService { get; set; } = default!;
 
-    private System.Threading.Timer? _debounce;
-    private CancellationTokenSource? _cts;
-
     // ── Target ("Recent activity" source) ────────────────────────────────────
     private string _source = "Working Model";
     private List<string> _environmentNames = [];
@@ -267,4 +264,11 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
     private string _findingSeverity = "All";
     private string _findingCategory = "All";
     private string _findingSearch = "";
+
+    /// <summary>
+    /// Filter text per finding group and per table column, keyed by group or column; cleared on each
+    /// compute together with the group expansion.
+    /// </summary>
+    private Dictionary<string, string> _findingFilters = new();
+    private Dictionary<string, string> _tableFilters = new();
 }

@@ -2,10 +2,7 @@ using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services;
-using AldaNo.Core.Tmdl;
 using AldaNo.UI.Services;
-using AldaNo.UI.State;
-using AldaNo.UI.Resources;
 using Microsoft.AnalysisServices.Tabular;
 
 namespace AldaNo.UI.Components;

@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using MudBlazor;
 using AldaNo.Core.Models;
+using FieldType = AldaNo.Core.Models.FieldType;
 using AldaNo.Core.Services;
 using AldaNo.UI.Services;
 

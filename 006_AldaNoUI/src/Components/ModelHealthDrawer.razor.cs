@@ -1,11 +1,8 @@
 using Microsoft.AnalysisServices.Tabular;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
-using AldaNo.Core.Constants;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services;
-using AldaNo.Core.State;
-using AldaNo.Services.Diagnostics;
 
 namespace AldaNo.UI.Components;
 
