@@ -32,6 +32,14 @@ public class Table : NamedMetadataObject
     {
         if (Model is null) throw new InvalidOperationException($"Table '{Name}' is not in a model.");
     }
+
+    /// <summary>A copy of the table with its columns, measures, hierarchies and partitions, outside any model.</summary>
+    public Table Clone()
+    {
+        var copy = new Table();
+        TreeCopy.Copy(this, copy);
+        return copy;
+    }
 }
 
 public sealed class TableCollection : NamedMetadataObjectCollection<Table>
