@@ -28,6 +28,7 @@ public class MPartitionSource : PartitionSource
 public class QueryPartitionSource : PartitionSource
 {
     public string? Query { get; set; }
+    public DataSource? DataSource { get; set; }
 }
 
 /// <summary>A DAX table expression.</summary>
