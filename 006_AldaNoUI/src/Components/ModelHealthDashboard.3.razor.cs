@@ -50,7 +50,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
             // over instead of null.
             var result = await PublishSchemaValidator.ValidateAsync(
                 tmModel,
-                conn => EnvironmentService.ResolveConnectorConfigOrNull(model, envId) ?? new AldaNo.Core.Connectors.ConnectorConfig(),
+                conn => EnvironmentService.ResolveConnectorConfigOrNull(model, envId, conn) ?? new AldaNo.Core.Connectors.ConnectorConfig(),
                 ConnectorRegistry.Get,
                 ct);
 

@@ -24,9 +24,9 @@ public interface IEnvironmentService
     /// </summary>
     void SetActiveEnvironment(OpenModelState model, Guid profileId);
     /// <summary>
-    /// When id is null, the new profile is given a fresh id.
+    /// When idOverride is null, the new profile is given a fresh id.
     /// </summary>
-    EnvironmentProfile AddEnvironment(OpenModelState model, string name, Guid? id = null);
+    EnvironmentProfile AddEnvironment(OpenModelState model, string name, Guid? idOverride = null);
     /// <summary>
     /// profile is matched to the stored one by its id.
     /// </summary>
@@ -54,6 +54,17 @@ public interface IEnvironmentService
     /// Like GetEffectiveConnection but for a named environment rather than the active one.
     /// </summary>
     ConnectorConfig? GetConnectionForEnvironment(OpenModelState model, Guid environmentId, string connectionId);
+    /// <summary>
+    /// Like GetConnectionForEnvironment, but null instead of an exception when the environment or
+    /// the connection is not there.
+    /// </summary>
+    ConnectorConfig? ResolveConnectorConfigOrNull(OpenModelState model, Guid environmentId, string connectionId);
+
+    /// <summary>
+    /// The named environment's publish target as a connectable endpoint; null when no environment
+    /// has that name or its target names no server or database.
+    /// </summary>
+    ResolvedEnvironment? TryResolve(OpenModelState model, string environmentName);
 
     /// <summary>
     /// Registers the connection in every environment, starting from defaultProperties.
