@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using AldaNo.Core.Helpers;
 
 namespace AldaNo.Core.Services;
 
