@@ -259,7 +259,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
             : null;
 
     private Task<PublishValidationResult?> RunSourceSchemaValidationAsync(OpenModelState model, CancellationToken ct) =>
-        DatasetSchemaLoader.CompareAsync(model, _source, msg => _error = msg, ct);
+        ValidateModelAgainstSourceObjectsAsync(model, ct);
 
     private void AppendSourceSchemaFindings()
     {
