@@ -74,7 +74,7 @@ public partial class ModelService : IModelService
         return bimFilePath;
     }
 
-    public async Task<OpenModelState> OpenBimFileAsync(string filePath)
+    public async Task<OpenModelState> OpenBimAsync(string filePath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
         _logger.LogInformation("Opening BIM file: {Path}", filePath);
@@ -327,7 +327,7 @@ public partial class ModelService : IModelService
         return openModelState;
     }
 
-    public async Task SaveModelAsync(OpenModelState model)
+    public async Task SaveAsync(OpenModelState model)
     {
         ArgumentNullException.ThrowIfNull(model);
 

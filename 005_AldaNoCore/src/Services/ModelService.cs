@@ -73,93 +73,6 @@ public partial class ModelService : IModelService
         return Task.FromResult(model);
     }
 
-    public async Task<OpenModelState> OpenBimAsync(string filePath)
-    {
-        _logger.LogInformation("Opening BIM file: {Path}", filePath);
-
-        var jsonContent = await File.ReadAllTextAsync(filePath);
-
-        // The ProcessWorkspace annotation rides on the model in a .bim file;
-        // read it before deserialization.
-        var processWorkspace = ProcessWorkspaceAnnotation.Read(jsonContent);
-
-        // Repair a missing or truncated database name.
-        jsonContent = BimDatabaseName.Ensure(jsonContent, ModelPathDisplay.NameFor(filePath));
-
-        var database = Microsoft.AnalysisServices.Tabular.JsonSerializer.DeserializeDatabase(jsonContent);
-
-        var model = new OpenModelState
-        {
-            DisplayName = ModelIdentity.Resolve(database),
-            Format = ModelFormat.Bim,
-            IsDirty = false,
-            IsNewlyCreated = false,
-            TomModel = database,
-            FilePath = filePath,
-            ProcessWorkspace = processWorkspace,
-        };
-
-        model.Environments = await ModelEnvironmentUpgrader.UpgradeAsync(
-            processWorkspace, _environmentService, _logger);
-        // Reconciliation runs after the upgrade, because it works on the upgraded environment
-        // list.
-        var reconciled = ReconcileDevelopmentEnvironment(model.Environments, ModelPathDisplay.NameFor(filePath));
-
-        _logger.LogInformation(
-            "Opened BIM: {Model}, Backfill={Backfill}, Reconciled={Reconciled}",
-            model.DisplayName,
-            new { model.Environments.Created, model.Environments.Skipped, model.Environments.AlreadyPaired, model.Environments.SchemaVersion, model.Environments.Migrated },
-            reconciled);
-
-        return model;
-    }
-
-    public async Task<OpenModelState> OpenTmdlFolderAsync(string folderPath)
-    {
-        _logger.LogInformation("Opening TMDL folder: {Path}", folderPath);
-
-        // Yield to the caller before the synchronous folder deserialization below.
-        await Task.Yield();
-
-        var database = Microsoft.AnalysisServices.Tabular.TmdlSerializer.DeserializeDatabaseFromFolder(folderPath);
-
-        // Identity: .platform displayName when present, else the stored or folder name.
-        var state = new OpenModelState
-        {
-            DisplayName = ModelIdentity.Resolve(database, folderPath, platformName: TryReadPlatformDisplayName(folderPath)),
-            Format = ModelFormat.Tmdl,
-            IsDirty = false,
-            IsNewlyCreated = false,
-            TomModel = database,
-            FilePath = folderPath
-        };
-
-        // Make sure the database carries a name.
-        BimDatabaseName.EnsureOn(database, ModelPathDisplay.NameFor(folderPath));
-
-        // Detect compatibility mode
-        if (DatabaseIsComposite(database))
-        {
-            state.CompatibilityMode = CompatibilityModeFormat.Composite;
-        }
-        else
-        {
-            var detected = DetectModelFormatFromDatabase(database);
-            state.CompatibilityMode = detected == ModelFormat.PbixProject
-                ? CompatibilityModeFormat.PbixProject
-                : CompatibilityModeFormat.Analysis;
-        }
-
-        _logger.LogInformation("Opened TMDL folder: {Model}", state.DisplayName);
-
-        // The folder upgrade reads the model annotations, so it runs after the database is loaded
-        // and named.
-        state.Environments = await ModelEnvironmentUpgrader.UpgradeForFolderAsync(
-            folderPath, state.ProcessWorkspace, database.Model?.Annotations, _environmentService, _logger);
-
-        return state;
-    }
-
     /// <summary>
     /// Best-effort read of <c>.platform</c>'s <c>metadata.displayName</c>,
     /// trimmed, or null if absent/unreadable. Looks in
@@ -218,27 +131,6 @@ public partial class ModelService : IModelService
                 $"Could not read .platform displayName for {folderPath} — falling back to the stored/folder name", ex.Message);
             return null;
         }
-    }
-
-    /// <summary>
-    /// Saves the model to its path, backfilling every environment's ids first;
-    /// see <see cref="ModelEnvironmentUpgrader.BackfillAzureIdsForSaveAsync"/>.
-    /// </summary>
-    public async Task SaveAsync(OpenModelState model)
-    {
-        if (model.TomModel == null)
-        {
-            throw new InvalidOperationException("Model has no TOM database object.");
-        }
-
-        _logger.LogInformation("Saving model: {DisplayName} to {Path}", model.DisplayName, model.FilePath);
-
-        await ModelEnvironmentUpgrader.BackfillAzureIdsForSaveAsync(
-            model.TomModel, model.DisplayName, model.Environments, _environmentService, _logger);
-
-        // FilePath is assumed set; a newly created model with no path reaches the writer with
-        // null.
-        await WriteDatabaseToPathAsync(model.TomModel, model.FilePath!, model.Format);
     }
 
     public async Task SaveAsAsync(OpenModelState model, string path, ModelFormat format)
