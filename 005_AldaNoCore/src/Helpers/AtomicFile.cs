@@ -37,4 +37,26 @@ public static class AtomicFile
             throw;
         }
     }
+
+    /// <summary>
+    /// Moves the file or folder <paramref name="sourcePath"/> to <paramref name="destinationPath"/>
+    /// only when nothing is there yet. False, with the source left in place, when the destination
+    /// exists (also when it appears during the move).
+    /// </summary>
+    public static System.Threading.Tasks.Task<bool> TryPublishNoReplaceAsync(string sourcePath, string destinationPath, System.Threading.CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (System.IO.File.Exists(destinationPath) || System.IO.Directory.Exists(destinationPath))
+            return System.Threading.Tasks.Task.FromResult(false);
+        try
+        {
+            if (System.IO.Directory.Exists(sourcePath)) System.IO.Directory.Move(sourcePath, destinationPath);
+            else System.IO.File.Move(sourcePath, destinationPath, overwrite: false);
+            return System.Threading.Tasks.Task.FromResult(true);
+        }
+        catch (System.IO.IOException) when (System.IO.File.Exists(destinationPath) || System.IO.Directory.Exists(destinationPath))
+        {
+            return System.Threading.Tasks.Task.FromResult(false);
+        }
+    }
 }

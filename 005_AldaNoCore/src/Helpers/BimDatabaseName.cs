@@ -61,4 +61,15 @@ public static class BimDatabaseName
         // so its formatting survives unless a name had to be added.
         return obj.ToJsonString();
     }
+
+    /// <summary>
+    /// The .bim JSON with its database name set to <paramref name="name"/>, whatever it was. Text
+    /// that is not a JSON object is returned unchanged.
+    /// </summary>
+    public static string Set(string bimJson, string name)
+    {
+        if (JsonNode.Parse(bimJson) is not JsonObject obj) return bimJson;
+        obj["name"] = name;
+        return obj.ToJsonString();
+    }
 }

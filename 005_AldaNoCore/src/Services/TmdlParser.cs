@@ -1,12 +1,15 @@
 namespace AldaNo.Core.Services;
 
 /// <summary>
-/// Result of parsing a .tmdl file.
+/// Result of parsing a .tmdl file. <see cref="Expression"/> is the object's expression: the body
+/// under an "=" header (<see cref="DaxBody"/>), else an <c>expression</c> property such as a
+/// partition source's.
 /// </summary>
 public sealed record TmdlParseResult(
     Dictionary<string, string> Properties,
     string? DaxBody,
-    List<TmdlLevelDefinition> Levels);
+    List<TmdlLevelDefinition> Levels,
+    string? Expression);
 
 /// <summary>
 /// Represents a level defined inside a hierarchy .tmdl file.
@@ -196,7 +199,8 @@ public static class TmdlParser
         if (objectName != null)
             properties["__name"] = objectName;
 
-        return new TmdlParseResult(properties, expressionBody, levels);
+        return new TmdlParseResult(properties, expressionBody, levels,
+            expressionBody ?? properties.GetValueOrDefault("expression"));
     }
 
     /// <summary>
