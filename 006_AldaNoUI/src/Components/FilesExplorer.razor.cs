@@ -279,7 +279,7 @@ public class FilesExplorer : ComponentBase, IDisposable
 
     private async Task RefreshGitStatusCoreAsync()
     {
-        var repoPath = GitService.FindRepositoryPath(ProjectService.ActiveProject?.FolderPath);
+        var repoPath = GitService.FindRepoRoot(ProjectService.ActiveProject?.FolderPath);
 
         // The status map is built in a new dictionary and swapped in whole. A render during the
         // scan therefore sees either the old map or the new one, never a partial one. When no

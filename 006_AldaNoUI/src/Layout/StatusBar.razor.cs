@@ -451,19 +451,19 @@ namespace AldaNo.UI.Layout
                 // GetDirectoryName, so a relative file path resolves against the process's current
                 // directory.
                 if (!string.IsNullOrEmpty(manualRepo))
-                    repoPath = GitService.FindRepositoryRoot(manualRepo);
+                    repoPath = GitService.FindRepoRoot(manualRepo);
                 else if (!string.IsNullOrEmpty(modelPath))
-                    repoPath = GitService.FindRepositoryRoot(
+                    repoPath = GitService.FindRepoRoot(
                         System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(modelPath)));
                 else if (!string.IsNullOrEmpty(projectFolder))
-                    repoPath = GitService.FindRepositoryRoot(
+                    repoPath = GitService.FindRepoRoot(
                         System.IO.Path.GetFullPath(projectFolder));
 
                 // No repository gives a null branch with 0/0, which hides the whole git segment.
                 if (repoPath == null) return (null, 0, 0);
 
-                var b = GitService.GetBranchName(repoPath);
-                var status = GitService.GetStatus(repoPath);
+                var b = GitService.GetCurrentBranch(repoPath)?.FriendlyName;
+                (int Ahead, int Behind)? status = GitService.GetAheadBehind(repoPath);
                 // A null status counts as 0 ahead and 0 behind, so no badges are shown.
                 return (b, status?.Ahead ?? 0, status?.Behind ?? 0);
             });

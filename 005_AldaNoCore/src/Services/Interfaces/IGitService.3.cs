@@ -86,7 +86,7 @@ public interface IGitService
     /// </summary>
     void DeleteBranch(string repoPath, string branchName);
 
-    (int ahead, int behind) GetAheadBehind(string repoPath);
+    (int Ahead, int Behind) GetAheadBehind(string repoPath);
 
     /// <summary>
     /// Updates remote-tracking refs without touching the working tree.
@@ -182,7 +182,7 @@ public interface IGitService
 
     /// <summary>Hard reset — discards all local working tree changes.</summary>
     void ResetHard(string repoPath);
-    (int ahead, int behind) GetBranchAheadBehind(string repoPath, string branchName);
+    (int Ahead, int Behind) GetBranchAheadBehind(string repoPath, string branchName);
 
     /// <summary>Every remote-tracking branch name.</summary>
     IEnumerable<string> GetRemoteRefs(string repoPath, string remoteName = "origin");
