@@ -13,7 +13,7 @@ public static class TelemetrySanitizer
     [
         ("url", new Regex(@"\b[a-zA-Z][a-zA-Z0-9+.-]*://[^\s'""<>]+", RegexOptions.Compiled)),
         ("email", new Regex(@"\b[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}\b", RegexOptions.Compiled)),
-        ("path", new Regex(@"(?:\b[A-Za-z]:\\|\\\\)[^\s'""<>|]*|(?<![\w.~-])(?:~|/[^\s/'""<>]+)(?:/[^\s/'""<>]+)+/?", RegexOptions.Compiled)),
+        ("path", new Regex(@"(?:\b[A-Za-z]:\\|\\\\)[^\s'""<>|;,]*|(?<![\w.~-])(?:~|/[^\s/'""<>;,]+)(?:/[^\s/'""<>;,]+)+/?", RegexOptions.Compiled)),
     ];
 
     /// <summary>Text between single or double quotes on one line.</summary>
