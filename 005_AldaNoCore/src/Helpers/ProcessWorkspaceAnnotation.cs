@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Microsoft.AnalysisServices.Tabular;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 using AldaNo.Core.Models;
 
 namespace AldaNo.Core.Helpers;

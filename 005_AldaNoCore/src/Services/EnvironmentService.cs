@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AnalysisServices.Tabular;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 using AldaNo.Core.Connectors;
 using AldaNo.Core.Helpers;
 using AldaNo.Core.Models;

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using AldaNo.Core.Models.Ontology;
 using AldaNo.Core.Services.Interfaces;
 
@@ -84,9 +85,12 @@ public class OntologyRenameService
         return total;
     }
 
-    /// <summary>A key entry may name several columns; each part naming the old column is renamed.</summary>
+    /// <summary>
+    /// A key entry may name several columns joined by '+' or ',' (see <see cref="OntologyKeys"/>);
+    /// each part naming the old column is renamed, separators and spacing kept.
+    /// </summary>
     private static string RenameKeyPart(string key, string oldName, string newName) =>
-        Same(key, oldName) ? newName : key;
+        string.Concat(Regex.Split(key, "([+,])").Select(part => Same(part.Trim(), oldName) ? part.Replace(part.Trim(), newName) : part));
 
     private static bool Same(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 }
