@@ -145,6 +145,10 @@ public static class TmdlParser
             {
                 var keyPart = trimmed.TrimEnd();
                 var key = keyPart[..^1].Trim().ToLowerInvariant(); // remove trailing '=' and normalize
+                // The body sits one level below its key, which is nested deeper inside a block
+                // such as a partition's source.
+                var keyDepth = 0;
+                for (var rest = line; rest.StartsWith('\t') || rest.StartsWith("    "); rest = StripOneIndent(rest)) keyDepth++;
 
                 i++; // Move to the indented body lines
                 var bodyLines = new List<string>();
@@ -159,7 +163,7 @@ public static class TmdlParser
                         || (IsPropertyLine(bodyTrimmed) && !bodyLine.StartsWith("\t\t") && !bodyLine.StartsWith("    ")))
                         break;
 
-                    bodyLines.Add(StripTwoIndents(bodyLine));
+                    bodyLines.Add(StripIndents(bodyLine, keyDepth + 1));
                     i++;
                 }
 
@@ -269,12 +273,12 @@ public static class TmdlParser
     }
 
     /// <summary>
-    /// Strips two levels of indentation from a line.
+    /// Strips <paramref name="levels"/> levels of indentation from a line.
     /// </summary>
-    private static string StripTwoIndents(string line)
+    private static string StripIndents(string line, int levels)
     {
-        line = StripOneIndent(line);
-        return StripOneIndent(line);
+        for (var i = 0; i < levels; i++) line = StripOneIndent(line);
+        return line;
     }
 
     /// <summary>
