@@ -1,12 +1,15 @@
 namespace AldaNo.Core.Services;
 
 /// <summary>
-/// Result of parsing a .tmdl file.
+/// Result of parsing a .tmdl file. <see cref="Expression"/> is the object's expression: the body
+/// under an "=" header (<see cref="DaxBody"/>), else an <c>expression</c> property such as a
+/// partition source's.
 /// </summary>
 public sealed record TmdlParseResult(
     Dictionary<string, string> Properties,
     string? DaxBody,
-    List<TmdlLevelDefinition> Levels);
+    List<TmdlLevelDefinition> Levels,
+    string? Expression);
 
 /// <summary>
 /// Represents a level defined inside a hierarchy .tmdl file.
@@ -142,6 +145,10 @@ public static class TmdlParser
             {
                 var keyPart = trimmed.TrimEnd();
                 var key = keyPart[..^1].Trim().ToLowerInvariant(); // remove trailing '=' and normalize
+                // The body sits one level below its key, which is nested deeper inside a block
+                // such as a partition's source.
+                var keyDepth = 0;
+                for (var rest = line; rest.StartsWith('\t') || rest.StartsWith("    "); rest = StripOneIndent(rest)) keyDepth++;
 
                 i++; // Move to the indented body lines
                 var bodyLines = new List<string>();
@@ -156,7 +163,7 @@ public static class TmdlParser
                         || (IsPropertyLine(bodyTrimmed) && !bodyLine.StartsWith("\t\t") && !bodyLine.StartsWith("    ")))
                         break;
 
-                    bodyLines.Add(StripTwoIndents(bodyLine));
+                    bodyLines.Add(StripIndents(bodyLine, keyDepth + 1));
                     i++;
                 }
 
@@ -196,7 +203,8 @@ public static class TmdlParser
         if (objectName != null)
             properties["__name"] = objectName;
 
-        return new TmdlParseResult(properties, expressionBody, levels);
+        return new TmdlParseResult(properties, expressionBody, levels,
+            expressionBody ?? properties.GetValueOrDefault("expression"));
     }
 
     /// <summary>
@@ -265,12 +273,12 @@ public static class TmdlParser
     }
 
     /// <summary>
-    /// Strips two levels of indentation from a line.
+    /// Strips <paramref name="levels"/> levels of indentation from a line.
     /// </summary>
-    private static string StripTwoIndents(string line)
+    private static string StripIndents(string line, int levels)
     {
-        line = StripOneIndent(line);
-        return StripOneIndent(line);
+        for (var i = 0; i < levels; i++) line = StripOneIndent(line);
+        return line;
     }
 
     /// <summary>
