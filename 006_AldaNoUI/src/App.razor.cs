@@ -358,8 +358,8 @@ public class App : ComponentBase, IDisposable
                 model.TomModel,
                 workspace.ServerUrl,
                 deployedName,
-                overwrite: true,
-                refreshData: true,
+                overwriteExisting: true,
+                workingModelDeploy: true,
                 ct: default,
                 progress: new Progress<DeploymentProgress>(p =>
                 {

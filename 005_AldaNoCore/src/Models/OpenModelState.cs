@@ -91,13 +91,49 @@ public record ProcessingStep(
     string Description,
     ProcessingStepStatus Status,
     string? ErrorMessage = null,
-    long? RowCount = null);
+    long? RowCount = null)
+{
+    public ProcessingStep() : this("", "", ProcessingStepStatus.Pending) { }
+
+    /// <summary>
+    /// Set again as the step runs.
+    /// </summary>
+    public ProcessingStepStatus Status { get; set; } = Status;
+    public string? ErrorMessage { get; set; } = ErrorMessage;
+
+    /// <summary>
+    /// The step's text under another name: <see cref="Description"/>.
+    /// </summary>
+    public string Operation { get => Description; init => Description = value; }
+    public DateTime StartTime { get; set; }
+    public DateTime EndTime { get; set; }
+    public TimeSpan Duration { get; set; }
+
+    /// <summary>
+    /// A failed step seen through <see cref="Status"/>; setting it marks the step failed.
+    /// </summary>
+    public bool IsFailed
+    {
+        get => Status == ProcessingStepStatus.Failed;
+        set { if (value) Status = ProcessingStepStatus.Failed; }
+    }
+}
 
 public record ProcessingProgress(
     string CurrentOperation,
     IReadOnlyList<ProcessingStep> Steps,
-    int PercentComplete,
-    string? ErrorMessage = null);
+    int PercentComplete = 0,
+    string? ErrorMessage = null)
+{
+    public ProcessingProgress() : this("", []) { }
+
+    /// <summary>
+    /// <see cref="CurrentOperation"/> under the names the processing code uses.
+    /// </summary>
+    public string CurrentStep => CurrentOperation;
+    public string? CurrentTable { get => CurrentOperation; init => CurrentOperation = value ?? ""; }
+    public int Percentage { get => PercentComplete; init => PercentComplete = value; }
+}
 
 public record TableProcessingState(
     string TableName,

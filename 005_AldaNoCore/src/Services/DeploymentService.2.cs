@@ -253,7 +253,7 @@ public partial class DeploymentService : IDeploymentService
         }
     }
 
-    public async Task<IReadOnlyList<PulledModelSecurityGrant>> PullModelSecurityAsync(
+    public async Task<IReadOnlyList<PulledModelSecurityGrant>?> GetModelSecurityGrantsAsync(
         string serverUrl,
         string modelName,
         IProgress<string>? progress = null,
@@ -311,17 +311,14 @@ public partial class DeploymentService : IDeploymentService
             {
                 foreach (var user in usersResponse.Value)
                 {
-                    // Extract role names from the roles array
-                    var roleNames = user.Roles?.ToList() ?? new List<string>();
-
-                    // If no roles assigned, this might be a dataset-level permission
-                    // (not role-specific). Still include it with an empty role
-                    // so the user can see and assign it.
+                    // The access right names the permissions, e.g. "ReadReshareExplore": Explore
+                    // is Build and Reshare is Reshare, so plain "Read" grants neither.
+                    var access = user.DatasetUserAccessRight ?? "";
                     grants.Add(new PulledModelSecurityGrant(
-                        UserPrincipalName: user.Identifier ?? "",
-                        RoleNames: roleNames.Count > 0 ? roleNames : new List<string>(),
-                        PrincipalType: user.PrincipalType ?? "User",
-                        DisplayName: user.DisplayName));
+                        Identifier: user.Identifier ?? "",
+                        PrincipalType: user.PrincipalType == "Group" ? ModelSecurityPrincipalType.Group : ModelSecurityPrincipalType.User,
+                        Permission: (access.Contains("Explore") ? ModelSecurityPermission.Build : ModelSecurityPermission.None)
+                            | (access.Contains("Reshare") ? ModelSecurityPermission.Reshare : ModelSecurityPermission.None)));
                 }
             }
 

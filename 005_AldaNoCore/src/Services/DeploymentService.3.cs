@@ -38,7 +38,7 @@ public partial class DeploymentService : IDeploymentService
     /// <summary>
     /// Publishes using the final published display name so the report's byConnection reference matches.
     /// </summary>
-    public async Task<DeploymentResult> PublishModelAsync(
+    public async Task<DeploymentResult> PublishAsync(
         Database localModel,
         PublishTargetConfig publishTarget,
         bool processAfterDeploy,

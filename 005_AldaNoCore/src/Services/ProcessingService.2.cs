@@ -296,7 +296,7 @@ public partial class ProcessingService : IProcessingService
                     connectionString, @"Password=[^;]+", "Password=***");
                 _debugLog.LogInfo("ProcessingService", "Connecting to XMLA endpoint",
                     $"ConnectionString: {maskedConnString}");
-                _debugLog.LogDebug("ProcessingService", "Processing parameters",
+                _debugLog.Log("ProcessingService", "Processing parameters",
                     $"Model: {deployedModelName}, Tables: {string.Join(", ", tableNames)}, Mode: {mode}");
 
                 await Task.Run(() =>

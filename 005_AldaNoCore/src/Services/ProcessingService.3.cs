@@ -51,7 +51,7 @@ public partial class ProcessingService : IProcessingService
             // The publish runs on a thread-pool thread so the caller is not blocked; ct can only
             // stop the task before it starts and does not abort a publish already running.
             var publishError = await System.Threading.Tasks.Task.Run(
-                () => TryPublish(deployModel, deployedName, connectionString, target.WorkspaceType), ct);
+                () => TryPublish(deployModel, deployedName, connectionString, target, contentHash), ct);
             // TryPublish reports failure as a returned message rather than an exception; a null
             // result means success.
             if (publishError != null)
@@ -105,7 +105,7 @@ public partial class ProcessingService : IProcessingService
                 new[] { msg }, sw.Elapsed);
         }
     }
-    public async Task ProcessTablesAsync(
+    public async Task ProcessFabricTablesAsync(
             string deployedModelName,
             List<string> tableNames,
             ProcessWorkspaceConfig config,

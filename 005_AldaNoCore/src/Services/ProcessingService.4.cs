@@ -6,12 +6,9 @@ using Microsoft.AnalysisServices.Tabular;
 using Microsoft.Extensions.Logging;
 using Table = Microsoft.AnalysisServices.Tabular.Table;
 using Microsoft.Identity.Client;
-using AldaNo.Connectors.SQLServer;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services.Interfaces;
-using AldaNo.Core.Utilities;
 using SemanticScript.Core;
-using SemanticScript.Core.Services;
 using System.Web;
 
 namespace AldaNo.Core.Services;
@@ -60,7 +57,7 @@ public partial class ProcessingService : IProcessingService
     /// <summary>
     /// Tests the connection for a workspace configuration
     /// </summary>
-    public async Task<ProcessingTestResult> TestConnectionAsync(
+    private async Task<ProcessingTestResult> TestFabricConnectionAsync(
         ProcessWorkspaceConfig config,
         CancellationToken ct = default)
     {
