@@ -23,10 +23,4 @@ public record DeploymentWorkspace(
     string Name,
     string Description,
     bool IsReadOnly
-)
-{
-    /// <summary>
-    /// The workspace's XMLA endpoint, which is addressed by the workspace name.
-    /// </summary>
-    public string XmlaEndpointUrl => $"powerbi://api.powerbi.com/v1.0/myorg/{Name}";
-}
+);
