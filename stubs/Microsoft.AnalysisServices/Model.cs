@@ -28,6 +28,13 @@ public class Database : IDisposable
         Server.Save(this);
     }
 
+    /// <summary>Deletes the database from its server.</summary>
+    public void Drop()
+    {
+        if (Server is null) throw new InvalidOperationException($"Database '{Name}' is not on a server.");
+        Server.Drop(this);
+    }
+
     internal Database Copy()
     {
         var copy = new Database { Name = Name, ID = ID, Description = Description, CompatibilityLevel = CompatibilityLevel, CompatibilityMode = CompatibilityMode, LastUpdate = LastUpdate, Model = new Model() };

@@ -73,6 +73,14 @@ namespace Microsoft.AnalysisServices.Tabular
                 list.Add(database.Copy());
             }
         }
+
+        /// <summary>Removes <paramref name="database"/> from the deployed state and from this connection.</summary>
+        internal void Drop(Database database)
+        {
+            if (!Connected) throw new ConnectionException("The server is not connected.");
+            lock (Deployed) Deployed.GetValueOrDefault(DataSource!)?.RemoveAll(d => d.ID == database.ID);
+            Databases.Remove(database);
+        }
     }
 
     /// <summary>The databases of a server, looked up by name or ID.</summary>
@@ -92,6 +100,11 @@ namespace Microsoft.AnalysisServices.Tabular
             if (string.IsNullOrEmpty(database.ID)) database.ID = database.Name;
             database.Server = server;
             items.Add(database);
+        }
+
+        internal void Remove(Database database)
+        {
+            if (items.Remove(database)) database.Server = null;
         }
 
         internal void Clear()
