@@ -10,6 +10,7 @@ using AldaNo.Core.Models;
 using AldaNo.Core.Services.Interfaces;
 using SemanticScript.Core;
 using System.Web;
+using WorkspacesResponseDto = AldaNo.Core.Services.ImportService.WorkspacesResponseDto;
 
 namespace AldaNo.Core.Services;
 

@@ -7,6 +7,7 @@ using FabricWorkspaceDto = AldaNo.Core.Services.ImportService.WorkspaceDto;
 using AldaNo.Core.Helpers;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services.Interfaces;
+using WorkspacesResponseDto = AldaNo.Core.Services.ImportService.WorkspacesResponseDto;
 
 namespace AldaNo.Core.Services;
 
