@@ -3,10 +3,10 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.AnalysisServices.Tabular;
 using Microsoft.Extensions.Logging;
-using FabricWorkspaceDto = AldaNo.Core.Services.ImportService.WorkspaceDto;
 using AldaNo.Core.Helpers;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services.Interfaces;
+using FabricWorkspaceDto = AldaNo.Core.Services.ImportService.WorkspaceDto;
 using WorkspacesResponseDto = AldaNo.Core.Services.ImportService.WorkspacesResponseDto;
 
 namespace AldaNo.Core.Services;
