@@ -75,3 +75,14 @@ public sealed class NamedExpressionCollection : NamedMetadataObjectCollection<Na
 {
     internal NamedExpressionCollection(MetadataObject owner) : base(owner) { }
 }
+
+/// <summary>A DAX user-defined function of the model.</summary>
+public class Function : NamedMetadataObject
+{
+    public string? Expression { get; set; }
+}
+
+public sealed class FunctionCollection : NamedMetadataObjectCollection<Function>
+{
+    internal FunctionCollection(MetadataObject owner) : base(owner) { }
+}

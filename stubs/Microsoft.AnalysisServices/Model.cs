@@ -54,6 +54,7 @@ public class Model : NamedMetadataObject
         Relationships = new RelationshipCollection(this);
         DataSources = new DataSourceCollection(this);
         Expressions = new NamedExpressionCollection(this);
+        Functions = new FunctionCollection(this);
         Roles = new ModelRoleCollection(this);
         Perspectives = new PerspectiveCollection(this);
         Cultures = new CultureCollection(this);
@@ -66,6 +67,7 @@ public class Model : NamedMetadataObject
     public RelationshipCollection Relationships { get; }
     public DataSourceCollection DataSources { get; }
     public NamedExpressionCollection Expressions { get; }
+    public FunctionCollection Functions { get; }
     public ModelRoleCollection Roles { get; }
     public PerspectiveCollection Perspectives { get; }
     public CultureCollection Cultures { get; }

@@ -70,6 +70,7 @@ internal sealed class TmdlReader
 
         foreach (var n in Roots("dataSource")) model.DataSources.Add(ReadDataSource(n));
         foreach (var n in Roots("expression")) model.Expressions.Add(Common(new NamedExpression { Kind = ExpressionKind.M, Expression = n.Expr }, n));
+        foreach (var n in Roots("function")) model.Functions.Add(Common(new Function { Expression = n.Expr }, n));
         foreach (var n in Roots("table", "table")) model.Tables.Add(ReadTable(n));
         foreach (var n in Roots("relationship")) model.Relationships.Add(ReadRelationship(n));
         foreach (var n in Roots("role", "role")) model.Roles.Add(ReadRole(n));

@@ -20,6 +20,7 @@ namespace Microsoft.AnalysisServices.Tabular
                 Add("model.tmdl", [model]);
                 Add("relationships.tmdl", model.Relationships);
                 Add("expressions.tmdl", model.Expressions);
+                Add("functions.tmdl", model.Functions);
                 Add("dataSources.tmdl", model.DataSources);
                 foreach (var t in model.Tables) Add($"tables/{FileName(t.Name)}.tmdl", [t]);
                 foreach (var r in model.Roles) Add($"roles/{FileName(r.Name)}.tmdl", [r]);

@@ -73,6 +73,10 @@ internal sealed class TmdlWriter
                 Head(level, "expression", e, name, e.Expression ?? "");
                 Tail(level + 1, e);
                 break;
+            case Function function:
+                Head(level, "function", function, name, function.Expression ?? "");
+                Tail(level + 1, function);
+                break;
             case DataSource d: WriteDataSource(d, level, name); break;
             case ModelRole r: WriteRole(r, level, name); break;
             case Perspective p:

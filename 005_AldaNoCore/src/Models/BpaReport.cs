@@ -30,5 +30,5 @@ public record BpaReport(
     IReadOnlyList<ScoreFactor> QualityFactors,
     IReadOnlyList<BpaFinding> Findings,
     DateTime ComputedAt,
-    bool IncludedAiChecks
+    bool IncludedAiChecks = false
 );

@@ -63,13 +63,13 @@ public class GitCredentialsResolver
     {
         var pat = _credentialService.GetCredential("git:pat:" + scope);
         if (pat.HasValue)
-            return new GitCredentials(GitAuthType.Pat, pat: pat.Value.Secret, userName: pat.Value.Username);
+            return new GitCredentials(GitAuthType.Pat, Pat: pat.Value.Secret, Username: pat.Value.Username);
 
         var ssh = _credentialService.GetCredential("git:ssh:" + scope);
         // The key path sits in the username field and the passphrase in the secret field, matching
         // StoreSsh.
         if (ssh.HasValue)
-            return new GitCredentials(GitAuthType.Ssh, sshKeyPath: ssh.Value.Username, passphrase: ssh.Value.Secret);
+            return new GitCredentials(GitAuthType.Ssh, SshKeyPath: ssh.Value.Username, SshPassphrase: ssh.Value.Secret);
 
         return null;
     }

@@ -385,7 +385,7 @@ public class ImportService : IImportService
             {
                 using var server = XmlaTokenConnection.Connect(
                     connection,
-                    () => _authService.GetXmlaTokenAsync(cancellationToken: ct).GetAwaiter().GetResult(),
+                    () => _authService.GetXmlaTokenAsync(ct: ct).GetAwaiter().GetResult(),
                     _debugLog,
                     "Import");
                 try

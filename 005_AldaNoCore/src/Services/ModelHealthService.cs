@@ -211,8 +211,8 @@ public class ModelHealthService
                     HasFormatString: FormatStringHelper.ToTomFormatString(c.FormatString) != null,
                     DataType: c.DataType.ToString(),
                     DisplayFolder: string.IsNullOrWhiteSpace(c.DisplayFolder) ? null : c.DisplayFolder,
-                    UnusedInactiveHidden: unusedInactiveHidden,
-                    IsGenericNamed: !c.IsHidden && genericHits.Contains(c.Name, StringComparer.OrdinalIgnoreCase)));
+                    IsUsedInFilterCondition: unusedInactiveHidden,
+                    HasAmbiguousName: !c.IsHidden && genericHits.Contains(c.Name, StringComparer.OrdinalIgnoreCase)));
             }
 
             foreach (var me in t.Measures.Cast<Tom.Measure>())
@@ -225,27 +225,27 @@ public class ModelHealthService
                     HasFormatString: FormatStringHelper.ToTomFormatString(me.FormatString) != null,
                     DataType: me.DataType.ToString(),
                     DisplayFolder: string.IsNullOrWhiteSpace(me.DisplayFolder) ? null : me.DisplayFolder,
-                    UnusedInactiveHidden: false,
-                    IsGenericNamed: false));
+                    IsUsedInFilterCondition: false,
+                    HasAmbiguousName: false));
             }
 
-            var visibleFields = fields.Where(f => !f.IsHidden).ToList();
+            var visibleTableFields = fields.Where(f => !f.IsHidden).ToList();
 
             tableStats.Add(new TableStats(
                 TableName: t.Name,
                 StorageMode: DeriveStorageMode(m, t),
                 IsHidden: t.IsHidden,
                 IsDateTable: isDate,
-                HasMeasure: t.Measures.Count > 0,
+                HasMeasures: t.Measures.Count > 0,
                 RowCount: rowCountFor(t.Name),
                 ColumnCount: fields.Count(f => f.FieldType != FieldType.Measure),
-                CalcColCount: fields.Count(f => f.FieldType == FieldType.CalculatedColumn),
+                CalculatedColumnCount: fields.Count(f => f.FieldType == FieldType.CalculatedColumn),
                 MeasureCount: t.Measures.Count,
                 HierarchyCount: t.Hierarchies.Count,
-                IncomingRelationshipCount: relationships.Count(r => r.FromTable == t || r.ToTable == t),
-                VisibleFieldCount: visibleFields.Count,
-                VisibleFieldsWithDescription: visibleFields.Count(f => f.HasDescription),
-                VisibleFieldsMissingDescription: visibleFields.Count(f => !f.HasDescription),
+                RelationshipCount: relationships.Count(r => r.FromTable == t || r.ToTable == t),
+                VisibleFieldCount: visibleTableFields.Count,
+                FieldsWithDescription: visibleTableFields.Count(f => f.HasDescription),
+                FieldsWithoutDescription: visibleTableFields.Count(f => !f.HasDescription),
                 Fields: fields));
         }
 
@@ -265,7 +265,7 @@ public class ModelHealthService
                 IsActive: r.IsActive,
                 FromCardinality: r.FromCardinality,
                 ToCardinality: r.ToCardinality,
-                CrossFiltering: r.CrossFilteringBehavior,
+                CrossFilteringBehavior: r.CrossFilteringBehavior,
                 IsManyToMany: manyToMany,
                 IsBidirectional: bidirectional,
                 IsUnusedInactive: !r.IsActive && useRefs.Count == 0,
@@ -342,9 +342,9 @@ public class ModelHealthService
                 if (reaching.Count > 0 && reaching.Count < factTables.Count)
                 {
                     grainMismatch.Add(new GrainMismatch(
-                        TableName: t.Name,
-                        Reaches: reaching.Select(f => f.Name).ToList(),
-                        MissingReach: factTables.Except(reaching).Select(f => f.Name).ToList()));
+                        DimensionTable: t.Name,
+                        ConnectedFacts: reaching.Select(f => f.Name).ToList(),
+                        UnconnectedFacts: factTables.Except(reaching).Select(f => f.Name).ToList()));
                 }
             }
         }
@@ -353,8 +353,8 @@ public class ModelHealthService
         var dateTables = tables.Where(IsDateTable).ToList();
         var dateDimensionStats = dateTables.Select(dt => new DateDimensionStats(
             TableName: dt.Name,
-            HasOntologyTie: HasOntologyRelationships(ontologies, modelName, dt.Name),
-            RelationshipNames: relStats
+            HasOntologyRelationships: HasOntologyRelationships(ontologies, modelName, dt.Name),
+            UseRelationshipRefs: relStats
                 .Where(r => r.FromTable.Equals(dt.Name, StringComparison.OrdinalIgnoreCase)
                           || r.ToTable.Equals(dt.Name, StringComparison.OrdinalIgnoreCase))
                 .SelectMany(r => r.UseRelationshipRefs)

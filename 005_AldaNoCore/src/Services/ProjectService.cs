@@ -973,7 +973,7 @@ public class ProjectService
                     model.ProcessWorkspace ??= entry.ProcessWorkspace;
 
                     // Not activated here. The active model is chosen once all models are loaded.
-                    _modelSession.AddModel(model, setActive: false);
+                    _modelSession.AddModel(model, userInitiated: false);
                 }
             }
             catch (Exception ex)
