@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
 using BelveFen.TelemetryForge.Desktop;
 using AldaNo.Core.Models;
-using AldaNo.Core.Commands;
 using AldaNo.Core.Helpers;
 using AldaNo.Core.Services;
 using AldaNo.Core.Services.Interfaces;
@@ -459,7 +458,8 @@ public class App : ComponentBase, IDisposable
                                 model.ProcessedTables[tableName] = new TableProcessingState(
                                     TableName: tableName,
                                     IsProcessed: true,
-                                    RowCount: rowCount
+                                    RowCount: rowCount,
+                                    LastProcessed: null
                                 );
                             }
                         }

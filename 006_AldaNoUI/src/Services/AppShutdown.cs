@@ -19,6 +19,23 @@ public static class AppShutdown
         Environment.Exit(0);
     }
 
+    /// <summary>
+    /// Writes the active project's live state and the session, the same snapshot an orderly quit
+    /// takes, so a restart reopens what was open.
+    /// </summary>
+    public static async Task SaveSessionStateAsync(IServiceProvider services)
+    {
+        var projects = services.GetRequiredService<ProjectService>();
+        var models = services.GetRequiredService<ModelSessionService>();
+        if (projects.ActiveProject is not null)
+        {
+            projects.CaptureCurrentState(projects.ActiveProject);
+            await projects.SaveProjectAsync(projects.ActiveProject);
+        }
+        await services.GetRequiredService<SessionService>().SaveSessionAsync(models.OpenModels,
+            models.ActiveModel?.FilePath, services.GetRequiredService<UIStateService>().ManualGitRepoPath);
+    }
+
     /// <summary>Release every background service that was resolved from <paramref name="services"/>.</summary>
     public static void Release(IServiceProvider? services)
     {

@@ -161,7 +161,7 @@ public sealed class AppUpdateService
             var feed = InPlaceUpdate.FeedUrl(Channel);
             var manager = new UpdateManager(new SimpleWebSource(feed));
             var kind = InPlaceUpdate.Classify(isWindows: OperatingSystem.IsWindows(), isLinux: OperatingSystem.IsLinux(),
-                isMacAppStore: false, velopackInstalled: manager.IsInstalled,
+                isMacCatalyst: false, velopackInstalled: manager.IsInstalled,
                 appImagePath: Environment.GetEnvironmentVariable("APPIMAGE"));
             _log.LogInfo("Update", $"Install kind: {kind}; channel feed: {feed}");
             // The manager is kept only for the in-place kinds; for every other kind _manager stays

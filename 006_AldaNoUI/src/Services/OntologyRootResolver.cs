@@ -38,7 +38,7 @@ public static class OntologyRootResolver
         string? repo = projects.ActiveProject?.FolderPath;
         // An active project's folder always wins, even when the open model sits in another git
         // repo.
-        return repo ?? GitRepoPathResolver.Resolve(models.ActiveModel?.FilePath, gitRepoPath: null,
+        return repo ?? GitRepoPathResolver.Resolve(models.ActiveModel?.FilePath, projectFolderPath: null,
             uiState.ManualGitRepoPath, git.FindRepoRoot);
     }
 }
