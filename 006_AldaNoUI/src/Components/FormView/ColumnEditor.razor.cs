@@ -631,7 +631,7 @@ public class ColumnEditor : ComponentBase
                 // This check runs only when both a live model and the Table are present. Otherwise
                 // a clash is caught only by the ArgumentException handler below.
                 var idError = TableObjectNameValidator.Validate(liveModel, Table, _name,
-                    TableObjectNameValidator.ObjectKind.Column, ownTargetObject: Column);
+                    TableObjectNameValidator.ObjectKind.Column, existing: Column);
                 if (idError != null)
                 {
                     Notifications.Add(idError, Severity.Warning);
