@@ -36,9 +36,10 @@ public partial class EnvironmentEditor : ComponentBase
 
     private bool IsActive => Model != null && EnvironmentService.GetEnvironments(Model).ActiveProfileId == Environment.Id;
 
+    /// <summary>The panel hands a fresh copy on every render; the fields reload only for another environment.</summary>
     protected override void OnParametersSet()
     {
-        if (ReferenceEquals(Environment, _loaded)) return;
+        if (_loaded?.Id == Environment.Id) return;
         _loaded = Environment;
         _name = Environment.Name;
         _description = Environment.Description ?? "";
