@@ -122,7 +122,7 @@ public partial class BranchManager : ComponentBase
         var statuses = GitService.GetStatus(RepoPath).ToList();
         // Any entry other than Unaltered counts as a change that needs the user's decision before
         // git switches branches.
-        if (statuses.Any(f => f.State != FileStatus.Unaltered))
+        if (statuses.Any(f => f.State != GitFileState.Unmodified))
         {
             var action = await ShowBranchSwitchSafetyDialog(branchName, statuses.Count);
             if (action == BranchSwitchAction.Cancel)
@@ -208,7 +208,7 @@ public partial class BranchManager : ComponentBase
 
         // Safety check: dirty working directory
         var statuses = GitService.GetStatus(RepoPath).ToList();
-        if (statuses.Any(f => f.State != FileStatus.Unaltered))
+        if (statuses.Any(f => f.State != GitFileState.Unmodified))
         {
             var action = await ShowBranchSwitchSafetyDialog(localName, statuses.Count);
             if (action == BranchSwitchAction.Cancel)

@@ -73,7 +73,7 @@ public partial class CommitGraphView : ComponentBase, IDisposable
         _hasMore = false;
         _error = null;
 
-        if (_repoPath == null || !_repoPath.IsGitRepository())
+        if (_repoPath == null || !GitService.IsGitRepo(_repoPath))
         {
             StateHasChanged();
             return;

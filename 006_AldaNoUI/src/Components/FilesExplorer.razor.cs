@@ -1180,7 +1180,7 @@ public class FilesExplorer : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            DebugLogService.LogError("FilesExplorer", $"Failed to open {file.Name}: {ex.Message}", detail: ex.ToString());
+            DebugLogService.LogError("FilesExplorer", $"Failed to open {file.Name}: {ex.Message}", details: ex.ToString());
             Notifications.Add($"Failed to open: {ex.Message}", Severity.Error);
         }
     }
@@ -1463,7 +1463,7 @@ public class FilesExplorer : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            DebugLogService.LogError("FilesExplorer", $"Convert model failed: {ex.Message}", detail: ex.ToString());
+            DebugLogService.LogError("FilesExplorer", $"Convert model failed: {ex.Message}", details: ex.ToString());
             Notifications.Add($"Convert failed: {ex.Message}", Severity.Error);
         }
 
@@ -1534,7 +1534,7 @@ public class FilesExplorer : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            DebugLogService.LogError("FilesExplorer", $"Delete model failed: {ex.Message}", detail: ex.ToString());
+            DebugLogService.LogError("FilesExplorer", $"Delete model failed: {ex.Message}", details: ex.ToString());
             Notifications.Add($"Delete failed: {ex.Message}", Severity.Error);
         }
 
@@ -1647,7 +1647,7 @@ public class FilesExplorer : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            DebugLogService.LogError("FilesExplorer", $"Failed to delete model '{project.Name}': {ex.Message}", detail: ex.ToString());
+            DebugLogService.LogError("FilesExplorer", $"Failed to delete model '{project.Name}': {ex.Message}", details: ex.ToString());
             Notifications.Add($"Delete failed: {ex.Message}", Severity.Error);
         }
     }
@@ -1770,7 +1770,7 @@ public class FilesExplorer : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            DebugLogService.LogError("FilesExplorer", $"Failed to load solution: {ex.Message}", detail: ex.ToString());
+            DebugLogService.LogError("FilesExplorer", $"Failed to load solution: {ex.Message}", details: ex.ToString());
             Notifications.Add($"Failed to load solution: {ex.Message}", Severity.Error);
         }
     }
@@ -1964,7 +1964,7 @@ public class FilesExplorer : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            DebugLogService.LogError("FilesExplorer", $"Failed to open BIM: {ex.Message}", detail: ex.ToString());
+            DebugLogService.LogError("FilesExplorer", $"Failed to open BIM: {ex.Message}", details: ex.ToString());
             Notifications.Add($"Failed to open: {ex.Message}", Severity.Error);
         }
     }
@@ -1979,7 +1979,7 @@ public class FilesExplorer : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            DebugLogService.LogError("FilesExplorer", $"Failed to open TMDL model: {ex.Message}", detail: ex.ToString());
+            DebugLogService.LogError("FilesExplorer", $"Failed to open TMDL model: {ex.Message}", details: ex.ToString());
             Notifications.Add($"Failed to open: {ex.Message}", Severity.Error);
         }
     }

@@ -826,6 +826,18 @@ namespace AldaNo.UI.Components
             InvokeAsync(StateHasChanged);
         }
 
+        /// <summary>
+        /// Points the panel at the repository the UI state resolves (active model, project folder,
+        /// manual pick); a different repository gets a status refresh.
+        /// </summary>
+        private void UpdateRepoInfo()
+        {
+            var repoPath = UIState.GetGitRepoPath(ProjectService);
+            if (repoPath == _repoPath) return;
+            _repoPath = repoPath;
+            _ = InvokeAsync(() => RefreshStatus());
+        }
+
         private void OnRepositoryChanged()
         {
             // The active repo changed (push/pull/commit/fetch from anywhere)
@@ -1175,7 +1187,7 @@ namespace AldaNo.UI.Components
                     return;
                 }
                 var credentials = CredentialsResolver.Resolve(_remoteUrl ?? "", ProjectService.ActiveProject?.Id);
-                var pullResult = await GitService.PullAsync(_repoPath!, credentials);
+                var pullResult = await GitService.PullAsync(_repoPath!, credentials, MergeStrategy.Merge);
                 // The refresh runs before the conflict check so that the conflicted files are
                 // already listed with '!' when the message appears.
                 await RefreshStatus();
@@ -1619,7 +1631,7 @@ namespace AldaNo.UI.Components
                             Notifications.Add($"Save or discard your unsaved changes first ({pendingModels}) — syncing reloads the models from disk.", Severity.Warning);
                             return;
                         }
-                        var pullResult = await GitService.PullAsync(_repoPath!, credentials);
+                        var pullResult = await GitService.PullAsync(_repoPath!, credentials, MergeStrategy.Merge);
                         if (pullResult.Status == GitPullStatus.Conflicts)
                         {
                             // The panel is refreshed before returning so the conflicted files,

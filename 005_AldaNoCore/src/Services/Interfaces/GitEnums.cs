@@ -40,11 +40,11 @@ public enum GitFileState
     Staged,
     StagedModified,
     StagedDeleted,
-    StagedRenamed = Renamed,
     Copied,
     Typechanged,
     Missing,
     Unreadable,
+    StagedRenamed = Renamed,
     Conflict = Conflicted,
     UpdatedInIndex = StagedModified,
     DeletedInIndex = StagedDeleted
