@@ -114,7 +114,6 @@ public partial class ModelExplorer : ComponentBase, IDisposable
         var open = Open;
         if (open == null) return;
         open.ActiveObjectPath = path;
-        open.IsNewActiveObject = false;
         if (!SettingsService.Settings.PropertiesPanelVisible)
         {
             SettingsService.Settings.PropertiesPanelVisible = true;
