@@ -74,7 +74,11 @@ public partial class ModelService : IModelService
         return bimFilePath;
     }
 
-    public async Task<OpenModelState> OpenBimAsync(string filePath)
+    // IModelService opens and saves through the fuller of each pair; the older OpenBimAsync/SaveAsync stay.
+    Task<OpenModelState> IModelService.OpenBimAsync(string filePath) => OpenBimFileAsync(filePath);
+    Task IModelService.SaveAsync(OpenModelState model) => SaveModelAsync(model);
+
+    public async Task<OpenModelState> OpenBimFileAsync(string filePath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
         _logger.LogInformation("Opening BIM file: {Path}", filePath);
@@ -327,7 +331,7 @@ public partial class ModelService : IModelService
         return openModelState;
     }
 
-    public async Task SaveAsync(OpenModelState model)
+    public async Task SaveModelAsync(OpenModelState model)
     {
         ArgumentNullException.ThrowIfNull(model);
 

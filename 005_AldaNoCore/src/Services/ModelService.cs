@@ -73,6 +73,59 @@ public partial class ModelService : IModelService
         return Task.FromResult(model);
     }
 
+    public async Task<OpenModelState> OpenBimAsync(string filePath)
+    {
+        _logger.LogInformation("Opening BIM file: {Path}", filePath);
+
+        var jsonContent = await File.ReadAllTextAsync(filePath);
+
+        // The ProcessWorkspace annotation rides on the model in a .bim file;
+        // read it before deserialization.
+        var processWorkspace = ProcessWorkspaceAnnotation.Read(jsonContent);
+
+        // Repair a missing or truncated database name.
+        jsonContent = BimDatabaseName.Ensure(jsonContent, ModelPathDisplay.NameFor(filePath), out _);
+
+        var database = Microsoft.AnalysisServices.Tabular.JsonSerializer.DeserializeDatabase(jsonContent);
+
+        var model = new OpenModelState
+        {
+            DisplayName = ModelIdentity.Resolve(database),
+            Format = ModelFormat.Bim,
+            IsDirty = false,
+            IsNewlyCreated = false,
+            TomModel = database,
+            FilePath = filePath,
+            ProcessWorkspace = processWorkspace,
+        };
+
+        model.Environments = await ModelEnvironmentUpgrader.UpgradeAsync(
+            processWorkspace, _environmentService, _logger);
+        // Reconciliation runs after the upgrade, because it works on the upgraded environment
+        // list.
+        var reconciled = ReconcileDevelopmentEnvironment(model.Environments, ModelPathDisplay.NameFor(filePath));
+
+        _logger.LogInformation(
+            "Opened BIM: {Model}, Backfill={Backfill}, Reconciled={Reconciled}",
+            model.DisplayName,
+            new { model.Environments.Created, model.Environments.Skipped, model.Environments.AlreadyPaired, model.Environments.SchemaVersion, model.Environments.Migrated },
+            reconciled);
+
+        return model;
+    }
+
+    /// <summary>
+    /// Whether the model's Development environment is in step with its working workspace after the
+    /// open's upgrade; when it is not, the save fills it.
+    /// </summary>
+    private bool ReconcileDevelopmentEnvironment(EnvironmentUpgradeReport environments, string modelName)
+    {
+        var reconciled = environments.AlreadyPaired > 0 || environments.Created > 0;
+        if (!reconciled)
+            _logger.LogInformation("Development environment of {Model} is filled at the next save", modelName);
+        return reconciled;
+    }
+
     /// <summary>
     /// Best-effort read of <c>.platform</c>'s <c>metadata.displayName</c>,
     /// trimmed, or null if absent/unreadable. Looks in
@@ -133,6 +186,27 @@ public partial class ModelService : IModelService
         }
     }
 
+    /// <summary>
+    /// Saves the model to its path, backfilling every environment's ids first;
+    /// see <see cref="ModelEnvironmentUpgrader.BackfillAzureIdsForSaveAsync"/>.
+    /// </summary>
+    public async Task SaveAsync(OpenModelState model)
+    {
+        if (model.TomModel == null)
+        {
+            throw new InvalidOperationException("Model has no TOM database object.");
+        }
+
+        _logger.LogInformation("Saving model: {DisplayName} to {Path}", model.DisplayName, model.FilePath);
+
+        await ModelEnvironmentUpgrader.BackfillAzureIdsForSaveAsync(
+            model.TomModel, model.DisplayName, model.Environments, _environmentService, _logger);
+
+        // FilePath is assumed set; a newly created model with no path reaches the writer with
+        // null.
+        await WriteDatabaseToPathAsync(model.TomModel, model.FilePath!, model.Format);
+    }
+
     public async Task SaveAsAsync(OpenModelState model, string path, ModelFormat format)
     {
         ArgumentNullException.ThrowIfNull(model);
@@ -172,7 +246,7 @@ public partial class ModelService : IModelService
 
         try
         {
-            await SaveAsync(model);
+            await SaveModelAsync(model);
         }
         catch
         {
@@ -217,7 +291,7 @@ public partial class ModelService : IModelService
         // The copy is re-opened from disk instead of reusing the source object, so it gets its own
         // database and environment upgrade.
         var copy = format == ModelFormat.Bim
-            ? await OpenBimAsync(path)
+            ? await OpenBimFileAsync(path)
             : await OpenTmdlFolderAsync(path);
 
         // With no newName the copy is named from the path: D:\m\Copy.bim gives "Copy",
@@ -238,7 +312,7 @@ public partial class ModelService : IModelService
                     copy.TomModel.Model.Name = renamed;
                 }
                 // The rename is saved back to disk so the copy's file matches its in-memory name.
-                await SaveAsync(copy);
+                await SaveModelAsync(copy);
             }
         }
 
