@@ -50,7 +50,7 @@ public class DaxResultExportService
 
         // BOM so Excel picks the correct encoding.
         var encoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true);
-        return encoding.GetBytes(sb.ToString());
+        return [.. encoding.GetPreamble(), .. encoding.GetBytes(sb.ToString())];
     }
 
     /// <summary>
