@@ -30,6 +30,9 @@ public class ColumnPortModel : PortModel
 {
     public string ColumnName { get; }
 
+    public ColumnPortModel(TableNodeModel parent, string columnName, PortAlignment alignment)
+        : base(parent, alignment) => ColumnName = columnName;
+
     /// <summary>
     /// Empty string rather than null when the port has no parent or its parent is not a
     /// TableNodeModel.
