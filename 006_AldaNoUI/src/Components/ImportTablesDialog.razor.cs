@@ -258,7 +258,7 @@ public partial class ImportTablesDialog
                 importedCount++;
             }
 
-            SessionService.MarkDirty(SessionService.ActiveModel.Id, structureChanged: true);
+            SessionService.MarkDirty(SessionService.ActiveModel.Id, isDirty: true);
             SessionService.NotifySessionChanged();
 
             // Lists every selected name found in the model after the loop, which includes tables

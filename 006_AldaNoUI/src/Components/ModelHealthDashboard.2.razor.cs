@@ -142,7 +142,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
             _sourceValidation = await RunSourceSchemaValidationAsync(state, ct);
 
             var options = new BpaOptions(
-                IncludeAiRules: runAi,
+                IncludeAiChecks: runAi,
                 SkipInfo: _settings.SkipInfo,
                 SkipSuggestions: _settings.SkipSuggestions,
                 DisabledRuleIds: _settings.DisabledRuleIds);
@@ -156,7 +156,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
             {
                 // Runs against the same model that was just scored, so AI findings refer to the
                 // remote copy when an environment is selected.
-                var aiOutcome = await BpaService.RunAiChecksAsync(_stats, model, ct: ct);
+                var aiOutcome = await BpaService.RunAiChecksAsync(_stats, model, progress: null!, ct: ct);
                 if (!aiOutcome.Success)
                 {
                     Notifications.Add($"AI checks failed: {aiOutcome.ErrorMessage}", Severity.Error);

@@ -154,7 +154,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
             }
 
             var opts = new BpaOptions(
-                IncludeDaxClassifications: false,
+                IncludeAiChecks: false,
                 SkipInfo: _settings.SkipInfo,
                 SkipSuggestions: _settings.SkipSuggestions,
                 DisabledRuleIds: _settings.DisabledRuleIds);
@@ -167,7 +167,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
                 _settings.Weights,
                 _settings.GrainMismatchThresholdPercent,
                 _settings.QualityWeights,
-                SourceSchemaHealth: SourceSchemaHealthOrNull());
+                sourceSchemaHealth: SourceSchemaHealthOrNull());
             // Must run after the report is rebuilt, because Analyze returns a fresh report and any
             // schema findings appended earlier would be lost.
             AppendSourceSchemaFindings();
@@ -206,13 +206,13 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
         // Only the working model is passed to BPA on re-analyze; for an environment source the
         // connected model is not kept, so model-dependent rules get null here.
         var model = _source == WorkingModelSource ? SessionService.ActiveModel?.TomModel?.Model : null;
-        var opts = new BpaOptions(IncludeDaxClassifications: false,
+        var opts = new BpaOptions(IncludeAiChecks: false,
             SkipInfo: _settings.SkipInfo,
             SkipSuggestions: _settings.SkipSuggestions,
             DisabledRuleIds: _settings.DisabledRuleIds);
         _report = BpaService.Analyze(_stats, model, opts, _settings.Weights,
             _settings.GrainMismatchThresholdPercent, _settings.QualityWeights,
-            SourceSchemaHealth: SourceSchemaHealthOrNull());
+            sourceSchemaHealth: SourceSchemaHealthOrNull());
         AppendSourceSchemaFindings();
         var active = SessionService.ActiveModel;
         if (active != null)
