@@ -84,13 +84,14 @@ public partial class OntologyEditorView : ComponentBase, IDisposable
 
     private void ShowList()
     {
-        if (_dirty) Notifications.Add("Unsaved ontology edits are kept until you open another ontology.", Severity.Info);
         _picking = true;
         LoadList();
     }
 
     private async Task OpenAsync(string filePath)
     {
+        if (_dirty && await DialogService.ShowMessageBoxAsync("Unsaved Changes", "Discard the unsaved edits of the ontology you had open?",
+                yesText: "Discard", cancelText: "Cancel") != true) return;
         try
         {
             _selected = null;
