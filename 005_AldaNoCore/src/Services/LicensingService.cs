@@ -13,10 +13,9 @@ namespace AldaNo.Core.Services;
 /// <c>/api/licenses/validate</c>, <c>/api/trials/register</c>, <c>/api/licenses/activate</c> and
 /// <c>/api/licenses/deactivate</c>, answered as <c>{ code: 5000, ... }</c>.
 ///
-/// <para>Only a server answer grants use. The settings keep the last granted validation; it restores that
-/// grant at startup and while the server can't be reached, for <see cref="OfflineGracePeriod"/> after the
-/// check and never past its expiry. Nothing is granted offline: with no server answer and no such grant
-/// the status is <see cref="LicenseStatus.RegistrationFailed"/>.</para>
+/// <para>Only a server answer grants use. The settings keep the last granted validation for display
+/// (trial days left); it grants nothing by itself. Nothing is granted offline: with no server answer the
+/// status is <see cref="LicenseStatus.RegistrationFailed"/>.</para>
 /// </summary>
 public class LicensingService : ILicensingService
 {
@@ -25,9 +24,6 @@ public class LicensingService : ILicensingService
     /// base address is <see cref="BelveFenServer.BaseAddress"/>.
     /// </summary>
     public const string HttpClientName = "Licensing";
-
-    /// <summary>How long after the server's last check a granted licence keeps working offline.</summary>
-    public static readonly TimeSpan OfflineGracePeriod = TimeSpan.FromDays(7);
 
     private const int Ok = 5000;
 
@@ -58,13 +54,12 @@ public class LicensingService : ILicensingService
         LicenseStatus.TrialExpired => "Trial expired",
         LicenseStatus.RegistrationFailed => "Unable to connect",
         LicenseStatus.LicenseInvalid => "No valid license",
-        LicenseStatus.OfflineGrace => "Licensed (offline)",
         LicenseStatus.Beta => "Beta",
         LicenseStatus.UpgradeNeeded => "Update required",
         _ => Status.ToString(),
     };
 
-    public bool IsAppUsable => Status is LicenseStatus.Trial or LicenseStatus.Licensed or LicenseStatus.OfflineGrace or LicenseStatus.Beta;
+    public bool IsAppUsable => Status is LicenseStatus.Trial or LicenseStatus.Licensed or LicenseStatus.Beta;
 
     public bool IsFirstLaunch => !_settings.Settings.HasCompletedFirstLaunch;
 
@@ -76,11 +71,13 @@ public class LicensingService : ILicensingService
 
     public event Action? StatusChanged;
 
-    /// <summary>Restores the grant the server last gave, if it is still within its grace and expiry.</summary>
+    /// <summary>
+    /// Prepares the state the licence page shows before any network call; the status stays Checking,
+    /// because only the server's answer decides it.
+    /// </summary>
     public void InitializeFromCache()
     {
         _ = Fingerprint; // computed once here, so FingerprintHash is set for the licence page
-        if (CachedGrant() is { } cached) SetStatus(GrantedStatus(cached.LicenseType));
     }
 
     public async Task InitializeAsync()
@@ -215,7 +212,7 @@ public class LicensingService : ILicensingService
     {
         if (outcome == HandshakeOutcome.VersionRevoked) SetStatus(LicenseStatus.UpgradeNeeded);
         else if (outcome == HandshakeOutcome.Blocked) SetStatus(LicenseStatus.LicenseInvalid);
-        else SetStatus(CachedGrant() != null ? LicenseStatus.OfflineGrace : LicenseStatus.RegistrationFailed);
+        else SetStatus(LicenseStatus.RegistrationFailed);
     }
 
     /// <summary>The one place a grant is recorded: a server answer of code 5000 that says valid.</summary>
@@ -231,20 +228,6 @@ public class LicensingService : ILicensingService
         };
         _settings.QueueSave();
         SetStatus(GrantedStatus(reply.LicenseType));
-    }
-
-    /// <summary>
-    /// The cached validation, when it is a grant checked within the grace period (a check time in the
-    /// future doesn't count) and not expired.
-    /// </summary>
-    private CachedLicenseValidation? CachedGrant()
-    {
-        var cached = _settings.Settings.CachedLicenseValidation;
-        var now = DateTime.UtcNow;
-        return cached is { Valid: true } && cached.LastChecked <= now && now - cached.LastChecked <= OfflineGracePeriod
-            && (cached.ExpiryDate == null || cached.ExpiryDate > now)
-            ? cached
-            : null;
     }
 
     private static LicenseStatus GrantedStatus(string? licenseType)

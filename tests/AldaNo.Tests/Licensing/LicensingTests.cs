@@ -107,21 +107,16 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task OnlyAServerGrantIsRestoredOffline()
+    public async Task AGrantTheServerGaveDoesNotOpenTheGateOffline()
     {
         var (granted, _) = await StartAsync(request => request.RequestUri!.AbsolutePath == "/api/app/handshake"
             ? Reply(HttpStatusCode.OK, """{"code":5000,"token":"app-token"}""")
             : Reply(HttpStatusCode.OK, """{"code":5000,"valid":true,"licenseType":"standard"}"""));
         Assert.Equal(LicenseStatus.Licensed, granted.Status);
+        Assert.True(granted.IsAppUsable);
 
         var (offline, _) = await StartAsync(Unreachable);
-        Assert.Equal(LicenseStatus.OfflineGrace, offline.Status);
-
-        // A check time moved into the future (or past the grace period) grants nothing.
-        var json = File.ReadAllText(_settingsPath);
-        File.WriteAllText(_settingsPath, System.Text.RegularExpressions.Regex.Replace(json,
-            "\"LastChecked\": \"[^\"]+\"", "\"LastChecked\": \"" + DateTime.UtcNow.AddDays(30).ToString("O") + "\""));
-        var (moved, _) = await StartAsync(Unreachable);
-        Assert.Equal(LicenseStatus.RegistrationFailed, moved.Status);
+        Assert.Equal(LicenseStatus.RegistrationFailed, offline.Status);
+        Assert.False(offline.IsAppUsable);
     }
 }
