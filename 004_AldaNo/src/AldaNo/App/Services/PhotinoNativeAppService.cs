@@ -32,7 +32,7 @@ public sealed class PhotinoNativeAppService : INativeAppService
             {
                 File.Delete(appImage!);
                 _log.Log("Uninstall", "Deleted AppImage", appImage);
-                return Task.FromResult(new UninstallResult(true));
+                return Task.FromResult(new UninstallResult(true, ""));
             }
 
             _log.Log("Uninstall", "Not running from an AppImage (or $APPIMAGE doesn't point at it); cannot self-remove",
