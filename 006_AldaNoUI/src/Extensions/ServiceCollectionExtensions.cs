@@ -43,6 +43,10 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<NotificationService>();
         services.AddSingleton<IAppHandshakeService, AppHandshakeService>();
         services.AddSingleton<ILicensingService, LicensingService>();
+        services.AddSingleton<IClerkAuthService, ClerkSignInService>();
+        services.AddSingleton<IDebugLogUploadService, DebugLogUploadService>();
+        services.AddSingleton<DebugLogUploadPreparer>();
+        services.AddSingleton<FileSaveService>();
         services.AddSingleton<UpdateNotificationService>();
 
         // Telemetry: the gate decides, on every event, whether the tracker hears of it.
@@ -75,6 +79,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICredentialService, FileCredentialService>();
         services.AddSingleton<IEnvironmentService, EnvironmentService>();
         services.AddSingleton<ConnectorRegistry>();
+        services.AddSingleton<ISourceSchemaService, SourceSchemaService>();
 
         // The model, its session and its editors.
         services.AddSingleton<IModelService, ModelService>();
@@ -83,6 +88,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IModelDiffService, ModelDiffService>();
         services.AddSingleton<IModelSecurityService, ModelSecurityService>();
         services.AddSingleton<ModelRenameService>();
+        services.AddSingleton<ModelEditPersistence>();
+        services.AddScoped<DiagramObjectActions>();
         services.AddSingleton<IEditorContext, SemanticModelEditorContext>();
         services.AddSingleton<FieldSelectionService>();
         services.AddSingleton<DaxQuerySessionState>();
@@ -118,6 +125,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IAiCompletionClient, AzureFoundryInferenceCompletionClient>();
         services.AddSingleton<IAiCompletionClient, FoundryCompletionClient>();
         services.AddSingleton<AiCompletionClientResolver>();
+        services.AddSingleton<OpenAiModelDiscoveryService>();
         services.AddSingleton<IAiDocumentationService, AiDocumentationService>();
         services.AddSingleton<DaxAssistantService>();
         services.AddSingleton<BestPracticeAnalyzerService>();
