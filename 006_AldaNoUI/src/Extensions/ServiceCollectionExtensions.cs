@@ -80,6 +80,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IEnvironmentService, EnvironmentService>();
         services.AddSingleton<ConnectorRegistry>();
         services.AddSingleton<ISourceSchemaService, SourceSchemaService>();
+        services.AddSingleton<PreviewService>();
+        services.AddSingleton<ProjectSchemaCache>();
 
         // The model, its session and its editors.
         services.AddSingleton<IModelService, ModelService>();
@@ -111,6 +113,8 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ProjectLauncher>();
         services.AddSingleton<IOntologyService, OntologyService>();
         services.AddSingleton<FabricOntologyFileService>();
+        services.AddSingleton<FabricOntologyPublisher>();
+        services.AddSingleton<OntologyXlsxService>();
         services.AddSingleton<OntologySessionService>();
         services.AddSingleton<OntologyRenameService>();
         services.AddSingleton<IGitService, GitService>();
