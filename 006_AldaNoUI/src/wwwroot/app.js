@@ -50,10 +50,14 @@ window.clampContextMenu = function (menu) {
         menu.style.top = Math.max(margin, window.innerHeight - rect.height - margin) + 'px';
 };
 
+// Where the last press happened: a drag starts from there, since the calls that start one don't say.
+let pressedAt = { x: null, y: null };
+document.addEventListener('pointerdown', e => pressedAt = { x: e.clientX, y: e.clientY }, true);
+
 // Follows the pointer over the document until it is released. onMove gets the event and the
 // movement since the previous event; onEnd runs once on release.
 function followPointer(cursor, onMove, onEnd) {
-    let lastX = null, lastY = null;
+    let lastX = pressedAt.x, lastY = pressedAt.y;
     const previousSelect = document.body.style.userSelect;
     const previousCursor = document.body.style.cursor;
     document.body.style.userSelect = 'none';
