@@ -77,6 +77,11 @@ public partial class ModelService : IModelService
     // IModelService opens and saves through the fuller of each pair; the older OpenBimAsync/SaveAsync stay.
     Task<OpenModelState> IModelService.OpenBimAsync(string filePath) => OpenBimFileAsync(filePath);
     Task IModelService.SaveAsync(OpenModelState model) => SaveModelAsync(model);
+    // Converting on disk is the same job under two names; ConvertFormatAsync does what the convert prompt
+    // describes in the project's model-folder layout, while ConvertModelOnDiskAsync (which stays) loses its
+    // output before moving it.
+    Task<string> IModelService.ConvertModelOnDiskAsync(string sourcePath, ModelFormat sourceFormat, string? displayName) =>
+        ConvertFormatAsync(sourcePath, sourceFormat, displayName);
 
     public async Task<OpenModelState> OpenBimFileAsync(string filePath)
     {

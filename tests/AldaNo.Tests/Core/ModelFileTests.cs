@@ -65,6 +65,24 @@ public sealed class ModelFileTests : IDisposable
     }
 
     [Fact]
+    public async Task ConvertOnDiskTurnsAModelFolderIntoModelBimAndBack()
+    {
+        var (bim, _) = _host.CopySample();
+        var modelBim = ModelLayout.PathFor(Path.Combine(_host.Root, "project"), "Sales", ModelFormat.Tmsl);
+        Directory.CreateDirectory(Path.GetDirectoryName(modelBim)!);
+        File.Move(bim, modelBim);
+
+        var folder = await _host.Models.ConvertModelOnDiskAsync(modelBim, ModelFormat.Bim, "Sales");
+        Assert.Equal(Path.GetDirectoryName(modelBim), folder);
+        Assert.False(File.Exists(modelBim));
+        Assert.Equal(2, (await _host.Models.OpenTmdlFolderAsync(folder)).TomModel!.Model.Tables.Count);
+
+        Assert.Equal(modelBim, await _host.Models.ConvertModelOnDiskAsync(folder, ModelFormat.Tmdl, "Sales"));
+        Assert.Empty(Directory.GetFiles(folder, "*.tmdl", SearchOption.AllDirectories));
+        Assert.Equal(["Sales", "Product"], (await _host.Models.OpenBimAsync(modelBim)).TomModel!.Model.Tables.Select(t => t.Name));
+    }
+
+    [Fact]
     public async Task NewModelIsCreatedSavedAndReopened()
     {
         var model = await _host.Models.CreateNewModelAsync("Finance", ModelFormat.Tmdl, culture: "de-DE");
