@@ -30,6 +30,9 @@ public partial class ModelExplorer : ComponentBase, IDisposable
     [Inject] private ISourceSchemaService SourceSchema { get; set; } = null!;
     [Inject] private IEnvironmentService EnvironmentService { get; set; } = null!;
     [Inject] private IModelSecurityService Security { get; set; } = null!;
+    [Inject] private IModelService ModelService { get; set; } = null!;
+    [Inject] private IProcessingService Processing { get; set; } = null!;
+    [Inject] private ModelEditPersistence Persistence { get; set; } = null!;
     [Inject] private NotificationService Notifications { get; set; } = null!;
     [Inject] private DebugLogService DebugLog { get; set; } = null!;
 
@@ -212,6 +215,71 @@ public partial class ModelExplorer : ComponentBase, IDisposable
         Security.RemoveAssignment(open, identifier, type);
         if (open.ActiveObjectPath == $"ModelSecurity/{principalType}/{identifier}") open.ActiveObjectPath = "ModelSecurity";
         SessionService.MarkDirty(open.Id);
+        SessionService.NotifySessionChanged();
+    }
+
+    /// <summary>"stem", else "stem 2", "stem 3"… — the first name <paramref name="taken"/> refuses.</summary>
+    private static string FreeName(string stem, Func<string, bool> taken)
+    {
+        var name = stem;
+        for (var i = 2; taken(name); i++) name = $"{stem} {i}";
+        return name;
+    }
+
+    /// <summary>The Roles folder's "New Role" (the roles summary points here): adds a role and opens it.</summary>
+    private async Task AddRole()
+    {
+        if (Open?.TomModel is not { Model: { } model } db) return;
+        var role = ModelService.AddRole(db, FreeName("New Role", n => model.Roles.Find(n) != null));
+        await Persistence.PersistAsync("ModelExplorer");
+        await Select("Roles/" + role.Name);
+    }
+
+    /// <summary>The Environments folder's "New Environment" (the environments summary points here).</summary>
+    private async Task AddEnvironment()
+    {
+        var open = Open;
+        if (open == null) return;
+        var taken = EnvironmentService.GetEnvironments(open)?.Profiles.Select(p => p.Name).ToHashSet() ?? [];
+        var added = EnvironmentService.AddEnvironment(open, FreeName("New Environment", taken.Contains));
+        await Persistence.PersistAsync("ModelExplorer");
+        await Select("Environments/" + added.Name);
+    }
+
+    /// <summary>
+    /// Processes the table on the model's working server in the mode the user picks (the grid's
+    /// "Not processed" hint sends the user here), and records it as processed when that succeeds.
+    /// </summary>
+    private async Task ProcessTable(string tableName)
+    {
+        var open = Open;
+        if (open == null) return;
+        if (open.ProcessWorkspace is not { } workspace)
+        {
+            Notifications.Add("Set a working server in the model's Processing Settings before processing.", Severity.Warning);
+            return;
+        }
+        var pick = await DialogService.ShowAsync<ProcessingModeDialog>("Process Table",
+            new DialogParameters<ProcessingModeDialog> { { x => x.Description, $"Select the processing mode for '{tableName}'." } });
+        if (await pick.Result is not { Canceled: false, Data: ProcessingMode mode }) return;
+
+        var processed = false;
+        var parameters = new DialogParameters
+        {
+            { "Title", $"Processing table: {tableName}" },
+            { "ProcessingTask", new Func<IProgress<ProcessingProgress>, CancellationToken, Task>(async (progress, ct) =>
+            {
+                if (!await Processing.EnsureDeployedAsync(open, workspace, progress, ct))
+                    throw new InvalidOperationException("Failed to deploy model to workspace.");
+                await Processing.ProcessTablesAsync(open.DeployedModelName!, new[] { tableName }, workspace, mode, progress, ct);
+                processed = true;
+            }) }
+        };
+        var dialog = await DialogService.ShowAsync<ProcessingProgressModal>("Processing", parameters,
+            new DialogOptions { MaxWidth = MaxWidth.Medium, FullWidth = true, CloseOnEscapeKey = false, BackdropClick = false });
+        await dialog.Result;
+        if (!processed) return;
+        open.ProcessedTables[tableName] = new TableProcessingState(tableName, true, null, DateTimeOffset.Now);
         SessionService.NotifySessionChanged();
     }
 

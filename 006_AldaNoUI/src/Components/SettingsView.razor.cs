@@ -31,11 +31,11 @@ public partial class SettingsView : ComponentBase, IDisposable
     [Inject] private IDialogService DialogService { get; set; } = null!;
     [Inject] private NotificationService Notifications { get; set; } = null!;
 
-    /// <summary>The tab to open first, by its title ("License", "Appearance", "Editing", "AI",
-    /// "Security", "Logging"); License when null or unknown.</summary>
+    /// <summary>The tab to open first, by its title ("License", "Appearance", "Editing", "Processing",
+    /// "AI", "Security", "Logging"); License when null or unknown.</summary>
     [Parameter] public string? InitialTab { get; set; }
 
-    private static readonly string[] Tabs = ["License", "Appearance", "Editing", "AI", "Security", "Logging"];
+    private static readonly string[] Tabs = ["License", "Appearance", "Editing", "Processing", "AI", "Security", "Logging"];
 
     /// <summary>The labels SummarizeByMapper reads back.</summary>
     private static readonly string[] SummarizeByLabels = ["Do not summarize", "Sum", "Min", "Max", "Count", "Average", "DistinctCount"];
@@ -147,6 +147,28 @@ public partial class SettingsView : ComponentBase, IDisposable
             yesText: "Deactivate", cancelText: "Cancel");
         if (confirmed != true) return;
         await LicenseCallAsync(LicensingService.DeactivateLicenseAsync);
+    }
+
+    // ── Processing ───────────────────────────────────────────────────
+
+    /// <summary>
+    /// Adds (<paramref name="preset"/> null) or edits a preset working server, which any model's
+    /// Processing Settings can pick; the dialog's Remove closes with no config and deletes the preset.
+    /// </summary>
+    private async Task EditWorkspaceAsync(ProcessWorkspaceConfig? preset)
+    {
+        var dialog = await DialogService.ShowAsync<WorkspaceConfigDialog>(preset == null ? "Add Workspace" : "Edit Workspace",
+            new DialogParameters<WorkspaceConfigDialog> { { x => x.Config, preset } },
+            new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
+        var result = await dialog.Result;
+        if (result == null || result.Canceled) return;
+        var presets = S.ProcessWorkspaces;
+        var index = preset == null ? presets.Count : presets.IndexOf(preset);
+        await SaveAsync(() =>
+        {
+            if (preset != null) presets.Remove(preset);
+            if (result.Data is ProcessWorkspaceConfig saved) presets.Insert(index, saved);
+        });
     }
 
     // ── AI ───────────────────────────────────────────────────────────

@@ -6,7 +6,8 @@ namespace AldaNo.UI.Components;
 
 /// <summary>
 /// The side pane of the active activity: in the Editor the project's model files above the
-/// active model's object tree, in Git the Source Control panel, in DAX Query the model pane.
+/// active model's object tree, in Git the Source Control panel, in DAX Query the model pane, in
+/// Profiler the Activity Monitor pane.
 /// </summary>
 public partial class Sidebar : ComponentBase
 {
