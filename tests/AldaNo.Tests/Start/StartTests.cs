@@ -26,8 +26,12 @@ public sealed class StartTests : BunitContext, IAsyncLifetime
             => throw new HttpRequestException("Connection refused (" + request.RequestUri?.Host + ")");
     }
 
-    public StartTests()
+    public StartTests() => Compose(this);
+
+    /// <summary>Registers on <paramref name="context"/> the services Program.Main registers, kept on this machine.</summary>
+    internal static void Compose(BunitContext context)
     {
+        var (Services, JSInterop) = (context.Services, context.JSInterop);
         Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("aldano-start-").FullName);
         // The update check makes its own HttpClient; the default proxy takes it to a closed port.
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9");
