@@ -284,6 +284,25 @@ public partial class ModelExplorer : ComponentBase, IDisposable
     }
 
     /// <summary>
+    /// Switches a Direct Lake on OneLake table back to Import from the source table the user picks
+    /// in one of the active environment's connections.
+    /// </summary>
+    private async Task SwitchToImport(Table table)
+    {
+        var (schema, entity) = OneLakeImportSwitch.Entity(table)!.Value;
+        var parameters = new DialogParameters<ImportSourcePickerDialog>
+        {
+            { x => x.TableName, table.Name }, { x => x.EntityName, entity }, { x => x.EntitySchema, schema }
+        };
+        var dialog = await DialogService.ShowAsync<ImportSourcePickerDialog>("Switch to Import", parameters,
+            new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
+        if (await dialog.Result is not { Canceled: false, Data: ImportSourcePickerDialog.Choice choice }) return;
+        OneLakeImportSwitch.Apply(table, choice.ConnectionName, choice.Connection.ConnectorType, choice.Connection.Properties, choice.Schema, choice.Table);
+        await Persistence.PersistAsync("ModelExplorer");
+        SessionService.NotifySessionChanged();
+    }
+
+    /// <summary>
     /// Reads the table's source, shows the column differences and applies the ones the user keeps:
     /// new source columns are added, dropped ones removed and changed types taken over.
     /// </summary>
