@@ -1,8 +1,2 @@
-namespace AldaNo.UI.Components.Diagram;
-
-/// <summary>The direction a relationship link filters in: one arrow towards the target, or both ways.</summary>
-public enum CrossFilterDirection
-{
-    Single,
-    Both
-}
+// The diagram link reads the cross-filter direction of the diagram contracts (part 007).
+global using CrossFilterDirection = BelveFen.ModelDiagram.Blazor.CrossFilter;

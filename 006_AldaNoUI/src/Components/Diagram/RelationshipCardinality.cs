@@ -1,8 +1,2 @@
-namespace AldaNo.UI.Components.Diagram;
-
-/// <summary>The cardinality of one end of a relationship link, drawn as "1" or "*".</summary>
-public enum RelationshipCardinality
-{
-    One,
-    Many
-}
+// The diagram link reads the cardinality of the diagram contracts (part 007).
+global using RelationshipCardinality = BelveFen.ModelDiagram.Blazor.Cardinality;

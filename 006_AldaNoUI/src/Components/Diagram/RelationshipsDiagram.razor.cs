@@ -280,9 +280,9 @@ public class RelationshipsDiagram : ComponentBase, IDisposable
                 FromColumn = rel.FromColumn,
                 ToTable = rel.ToTable,
                 ToColumn = rel.ToColumn,
-                FromCardinality = rel.FromCardinality == Cardinality.One ? RelationshipCardinality.One : RelationshipCardinality.Many,
-                ToCardinality = rel.ToCardinality == Cardinality.One ? RelationshipCardinality.One : RelationshipCardinality.Many,
-                CrossFilterDirection = rel.CrossFilter == CrossFilter.Both ? CrossFilterDirection.Both : CrossFilterDirection.Single,
+                FromCardinality = rel.FromCardinality,
+                ToCardinality = rel.ToCardinality,
+                CrossFilterDirection = rel.CrossFilter,
                 IsActive = rel.IsActive
             });
         }
