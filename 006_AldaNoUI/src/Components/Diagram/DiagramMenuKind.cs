@@ -1,12 +1,2 @@
-namespace AldaNo.UI.Components.Diagram;
-
-/// <summary>The kind of diagram element a context menu was opened on.</summary>
-public enum DiagramMenuKind
-{
-    Table,
-    Column,
-    Measure,
-    Hierarchy,
-    Level,
-    Relationship
-}
+// A context menu opens on a diagram item; its kind is the diagram contracts' item kind (part 007).
+global using DiagramMenuKind = BelveFen.ModelDiagram.Blazor.ItemKind;
