@@ -19,5 +19,7 @@ namespace OslSpreadsheet.Models
 
         /// <summary>Border along the bottom edge of the cell.</summary>
         public CellBorder? BorderBottom { get; set; }
+
+        internal CellStyle Copy() => (CellStyle)MemberwiseClone();
     }
 }

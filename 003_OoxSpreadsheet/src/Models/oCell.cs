@@ -28,7 +28,12 @@ namespace OslSpreadsheet.Models
         /// <summary>Whether the value is written as text or as a number.</summary>
         public CellValueType Type { get; set; }
 
-        /// <summary>Formatting; null for the default look.</summary>
-        public CellStyle? Style { get; set; }
+        private CellStyle? _style;
+
+        /// <summary>
+        ///     Formatting; null for the default look. The cell keeps its own copy of a style it is
+        ///     given, so changing one cell's style leaves the other cells that were given it alone.
+        /// </summary>
+        public CellStyle? Style { get => _style; set => _style = value?.Copy(); }
     }
 }
