@@ -88,6 +88,25 @@ public class App : ComponentBase, IDisposable
         }
     };
 
+    // The accent colour is the primary colour of both palettes (light, dark).
+    private static readonly Dictionary<string, (string Light, string Dark)> AccentColors = new()
+    {
+        ["Blue"] = ("#1976D2", "#64B5F6"), ["Purple"] = ("#7B1FA2", "#BA68C8"), ["Green"] = ("#2E7D32", "#66BB6A"),
+        ["Orange"] = ("#EF6C00", "#FFA726"), ["Red"] = ("#D32F2F", "#EF5350"), ["Teal"] = ("#00796B", "#4DB6AC"),
+        ["Pink"] = ("#C2185B", "#F06292"), ["Amber"] = ("#FF8F00", "#FFCA28")
+    };
+
+    private MudTheme AccentedTheme()
+    {
+        var theme = ThemeService.IsTouchDensity ? TouchTheme : StandardTheme;
+        if (AccentColors.TryGetValue(ThemeService.AccentColor, out var accent))
+        {
+            theme.PaletteLight.Primary = accent.Light;
+            theme.PaletteDark.Primary = accent.Dark;
+        }
+        return theme;
+    }
+
     private bool _isRestoringSession;
     /// <summary>
     /// This component creates and owns the token source, and Dispose releases it.
@@ -100,11 +119,12 @@ public class App : ComponentBase, IDisposable
     __builder.OpenElement(0, "div");
     // In touch density the class string starts with a space, for example " theme-dark".
     __builder.AddAttribute(1, "class", (ThemeService.IsTouchDensity ? null : "density-standard") + " " + (ThemeService.IsDarkTheme ? "theme-dark" : "theme-light"));
-    __builder.AddAttribute(2, "style", "display: contents");
+    // The editors read the chosen font size and, unless "Default", the monospace font family from these variables.
+    __builder.AddAttribute(2, "style", $"display: contents; --sse-font-size: {ThemeService.FontSize}px" + (ThemeService.FontFamily == "Default" ? null : $"; --sse-font-family: \"{ThemeService.FontFamily}\", monospace"));
     __builder.OpenComponent<MudBlazor.MudThemeProvider>(3);
-    // Both themes are static and shared by every render. Only which one is passed changes with
-    // density.
-    __builder.AddComponentParameter(4, "Theme", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.MudTheme>(ThemeService.IsTouchDensity ? TouchTheme : StandardTheme));
+    // Both themes are static and shared by every render. Which one is passed changes with density;
+    // AccentedTheme gives it the accent colour.
+    __builder.AddComponentParameter(4, "Theme", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.MudTheme>(AccentedTheme()));
     __builder.AddComponentParameter(5, "IsDarkMode", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(ThemeService.IsDarkTheme));
     __builder.CloseComponent();
     __builder.AddMarkupContent(6, "\r\n    ");

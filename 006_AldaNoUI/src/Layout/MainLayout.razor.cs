@@ -591,7 +591,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
         builder.OpenComponent<MudDivider>(77);
         builder.AddComponentParameter(78, "Class", "my-4");
-        builder.AddComponentParameter(79, "Style", "width: 300px;");
+        // flex-grow: 0 keeps MudDivider's full-width class from stretching it down the column.
+        builder.AddComponentParameter(79, "Style", "width: 300px; flex-grow: 0;");
         builder.CloseComponent();
 
         builder.OpenComponent<MudText>(80);
