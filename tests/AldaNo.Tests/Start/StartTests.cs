@@ -33,8 +33,9 @@ public sealed class StartTests : BunitContext, IAsyncLifetime
     {
         var (Services, JSInterop) = (context.Services, context.JSInterop);
         Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("aldano-start-").FullName);
-        // The update check makes its own HttpClient; the default proxy takes it to a closed port.
-        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9");
+        // The update check makes its own HttpClient; the default proxy takes it to a closed port. Loopback
+        // addresses (the AI provider stand-in) bypass it.
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9", BypassOnLocal: true);
         JSInterop.Mode = JSRuntimeMode.Loose;
 
         Services.AddAldaNoServices();
