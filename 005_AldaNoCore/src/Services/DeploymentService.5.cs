@@ -132,7 +132,7 @@ public partial class DeploymentService : IDeploymentService
 
     /// <summary>
     /// Deploys to the workspace the XMLA address names, over the model of the same name when
-    /// overwriting is allowed, then binds its connections. A working-model deploy is refreshed
+    /// overwriting is allowed, then binds its connections and posts the environment's Build grants. A working-model deploy is refreshed
     /// at once and raises no Deployed. With progressHandled the caller reports failures itself;
     /// reportComplete sends the final Complete.
     /// </summary>
@@ -170,6 +170,14 @@ public partial class DeploymentService : IDeploymentService
                 if (!binding.AllBound)
                     _debugLog.LogWarning("Deployment", $"Connections left unbound on '{modelName}': {string.Join(", ", binding.UnboundDataSources)} {binding.Error}");
             }
+            if (result.Success && environmentId is { } environment)
+                foreach (var grant in ModelSecurityService.AssignmentsWithPermission(ModelSecurityService.Read(model.Model), environment, ModelSecurityPermission.Build))
+                    await SendAuthenticatedAsync(HttpMethod.Post, $"{PowerBiApiBase}/groups/{workspace.Id}/datasets/{result.DeployedModelId}/users", ct, new
+                    {
+                        identifier = grant.Identifier,
+                        principalType = grant.PrincipalType == ModelSecurityPrincipalType.Group ? "Group" : "User",
+                        datasetUserAccessRight = ModelSecurityService.ToDatasetUserAccessRight(grant.Environments[environment])
+                    }, PbiScopes);
             if (result.Success && workingModelDeploy)
             {
                 progress?.Report(new DeploymentProgress(DeploymentPhase.Refreshing, 70, "Refreshing model data..."));
