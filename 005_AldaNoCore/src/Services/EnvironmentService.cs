@@ -209,6 +209,8 @@ public class EnvironmentService : IEnvironmentService
                 ConnectorType = connectorType,
                 Properties = new Dictionary<string, string>(defaultProperties),
             };
+            // Secrets go to the credential store under the connection's key, never into the model.
+            ConnectionSecretVault.Scrub(profile.DataSources[connectionId], _credentials);
         }
         Save(model, set);
     }

@@ -126,11 +126,12 @@ public partial class EnvironmentEditor : ComponentBase
         await PersistAsync();
     }
 
-    /// <summary>Tables whose partitions read the connection: by #"name" in M, by data source, or by shared expression.</summary>
+    /// <summary>Tables whose partitions read the connection: by #"name" or a web source's #"name Base URL" in M, by data source, or by shared expression.</summary>
     private int CountTablesUsing(string connectionId) =>
         Model?.TomModel?.Model?.Tables.Count(t => t.Partitions.Any(p => p.Source switch
         {
-            MPartitionSource m => (m.Expression ?? "").Contains($"#\"{connectionId}\"", StringComparison.Ordinal),
+            MPartitionSource m => new[] { connectionId, AldaNo.Core.Helpers.WebSourceParameters.BaseUrlParameterName(connectionId) }
+                .Any(name => (m.Expression ?? "").Contains($"#\"{name}\"", StringComparison.Ordinal)),
             QueryPartitionSource q => q.DataSource?.Name == connectionId,
             EntityPartitionSource e => e.ExpressionSource?.Name == connectionId,
             _ => false

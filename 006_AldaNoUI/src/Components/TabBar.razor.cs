@@ -152,7 +152,8 @@ public partial class TabBar : ComponentBase, IDisposable
         await ShowAsync("Import Tables", new DialogParameters<ImportTablesDialog>
         {
             { x => x.ConnectionId, id }, { x => x.ConnectionName, id }, { x => x.ConnectorType, config.ConnectorType },
-            { x => x.ConnectionProperties, config.Properties }
+            { x => x.ConnectionProperties, config.Properties },
+            { x => x.CredentialKey, EnvironmentService.GetActiveEnvironment(model).DataSources.GetValueOrDefault(id)?.CredentialKey }
         });
     }
 
