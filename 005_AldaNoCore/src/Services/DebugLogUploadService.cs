@@ -1,3 +1,4 @@
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using AldaNo.Core.Services.Interfaces;
@@ -6,7 +7,7 @@ namespace AldaNo.Core.Services;
 
 // Uploads the captured debug log to the service and returns a reference code.
 //
-// Uses the "DebugLogUpload" named HttpClient.
+// Uses the "DebugLogUpload" named HttpClient with the handshake's app token, as the licence calls do.
 public class DebugLogUploadService : IDebugLogUploadService
 {
     // Response codes from the debug-log service API (code in the response body).
@@ -16,11 +17,13 @@ public class DebugLogUploadService : IDebugLogUploadService
 
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly DebugLogService _debugLog;
+    private readonly IAppHandshakeService _handshake;
 
-    public DebugLogUploadService(IHttpClientFactory httpClientFactory, DebugLogService debugLog)
+    public DebugLogUploadService(IHttpClientFactory httpClientFactory, DebugLogService debugLog, IAppHandshakeService handshake)
     {
         _httpClientFactory = httpClientFactory;
         _debugLog = debugLog;
+        _handshake = handshake;
     }
 
     public async Task<DebugLogUploadResult> UploadAsync(string logContent, CancellationToken ct = default)
@@ -40,9 +43,9 @@ public class DebugLogUploadService : IDebugLogUploadService
                 buildInfo = OsInfo.Get(),
             };
 
-            using var response = await _httpClientFactory
-                .CreateClient("DebugLogUpload")
-                .PostAsJsonAsync("/api/debug-logs/upload", payload, ct);
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/debug-logs/upload") { Content = JsonContent.Create(payload) };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _handshake.GetTokenAsync());
+            using var response = await _httpClientFactory.CreateClient("DebugLogUpload").SendAsync(request, ct);
 
             // Read before the status check so the raw body can be logged on failure and parsed on
             // success.
