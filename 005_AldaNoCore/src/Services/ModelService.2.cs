@@ -37,6 +37,12 @@ public partial class ModelService : IModelService
                 tomObject.GetType().Name, ex.Message);
             return new TmdlApplyResult(false, $"Failed to snapshot current state: {ex.Message}");
         }
+        // The snapshot's TMDL leaves out empty properties and some the program does not show, so the
+        // object's plain values are kept too, to put back what the appliers cannot.
+        var values = tomObject.GetType().GetProperties()
+            .Where(p => p.GetSetMethod() != null && p.GetIndexParameters().Length == 0
+                && (p.PropertyType.IsValueType || p.PropertyType == typeof(string)))
+            .Select(p => (Property: p, Value: p.GetValue(tomObject))).ToList();
 
         try
         {
@@ -97,7 +103,7 @@ public partial class ModelService : IModelService
             {
                 _logger.LogWarning("TMDL Apply: verification failed for {Type}, rolling back: {Error}",
                     tomObject.GetType().Name, ex.Message);
-                Rollback(tomObject, snapshot);
+                Rollback(tomObject, snapshot, values);
                 return new TmdlApplyResult(false, $"TMDL produced an invalid object state: {ex.Message}");
             }
 
@@ -114,7 +120,7 @@ public partial class ModelService : IModelService
                     tomObject.GetType().Name,
                     normalizedInput,
                     normalizedVerified);
-                Rollback(tomObject, snapshot);
+                Rollback(tomObject, snapshot, values);
                 return new TmdlApplyResult(false,
                     "The TMDL could not be fully applied. Some properties may be unrecognized or invalid. " +
                     "Please check that the TMDL is valid.");
@@ -130,17 +136,17 @@ public partial class ModelService : IModelService
                 tomObject.GetType().Name, ex.Message);
             // Exceptions from parsing or applying also roll back, since an applier may have set
             // some properties before throwing.
-            Rollback(tomObject, snapshot);
+            Rollback(tomObject, snapshot, values);
             return new TmdlApplyResult(false, ex.Message);
         }
     }
 
-    private void Rollback(object tomObject, string snapshot)
+    private void Rollback(object tomObject, string snapshot, List<(System.Reflection.PropertyInfo Property, object? Value)> values)
     {
         try
         {
-            // Rollback reapplies the snapshot through the same appliers, so it can only restore
-            // properties those appliers handle.
+            // Rollback reapplies the snapshot through the same appliers, which restores what the
+            // TMDL shows (levels, expressions), and then puts back the plain values kept before.
             var parsed = TmdlParser.Parse(snapshot);
             switch (tomObject)
             {
@@ -151,6 +157,7 @@ public partial class ModelService : IModelService
                 case Partition partition: ApplyToPartition(partition, parsed); break;
                 case Table table: ApplyToTable(table, parsed); break;
             }
+            foreach (var (property, value) in values) property.SetValue(tomObject, value);
         }
         catch (Exception ex)
         {

@@ -28,6 +28,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private IEnvironmentService EnvironmentService { get; set; } = default!;
     [Inject] private WorkingModelAutoDeployService AutoDeploy { get; set; } = default!;
     [Inject] private GitAutoFetchService GitAutoFetch { get; set; } = default!;
+    [Inject] private ModelEditPersistence EditPersistence { get; set; } = default!;
     [Inject] private IDialogService DialogService { get; set; } = default!;
     [Inject] private NotificationService Notifications { get; set; } = default!;
     [Inject] private DebugLogService DebugLogService { get; set; } = default!;
@@ -1095,6 +1096,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
         // Background fetch for the Source Control activity.
         GitAutoFetch.Start();
+        // Saves the changed open models while the autosave setting is on.
+        EditPersistence.StartAutoSave();
 
         // Working-server auto-deploy: shell needs the start/finish toasts, since the deploy
         // runs in a service with no Blazor UI of its own.

@@ -5,7 +5,7 @@ using AldaNo.Core.Services.Interfaces;
 namespace AldaNo.UI.Services;
 
 /// <summary>
-/// Releases long-lived background services (git auto-fetch, profiler session, working-model
+/// Releases long-lived background services (git auto-fetch, autosave, profiler session, working-model
 /// auto-deploy) before the process exits. Each release is isolated so one failure can't block the rest.
 /// </summary>
 public static class AppShutdown
@@ -46,6 +46,7 @@ public static class AppShutdown
         // of skipping every release.
         var log = Try(() => services.GetService<DebugLogService>());
         Release(log, "git auto-fetch", () => services.GetService<GitAutoFetchService>()?.Stop());
+        Release(log, "autosave", () => services.GetService<ModelEditPersistence>()?.StopAutoSave());
         Release(log, "profiler", () => services.GetService<IProfilerService>()?.Disconnect());
         Release(log, "working-model auto-deploy", () => services.GetService<WorkingModelAutoDeployService>()?.Dispose());
     }

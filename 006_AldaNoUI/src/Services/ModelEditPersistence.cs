@@ -9,7 +9,8 @@ namespace AldaNo.UI.Services;
 /// <summary>
 /// Persists the active model after an edit: marks it dirty and, when it is file-backed, saves it through
 /// IModelService. Models without a file path stay session-only. Save failures log and notify -- the edit
-/// already succeeded in memory, so the user shouldn't be blocked by a flaky save.
+/// already succeeded in memory, so the user shouldn't be blocked by a flaky save. While autosave runs, every
+/// changed, file-backed open model is saved the same way each AutoSaveIntervalSeconds.
 /// </summary>
 public class ModelEditPersistence
 {
@@ -17,17 +18,23 @@ public class ModelEditPersistence
     private readonly IModelService _modelService;
     private readonly NotificationService _notifications;
     private readonly DebugLogService _debugLog;
+    private readonly ISettingsService _settings;
+
+    /// <summary>Null exactly when the autosave loop is not running.</summary>
+    private CancellationTokenSource? _autoSave;
 
     public ModelEditPersistence(
         ModelSessionService session,
         IModelService modelService,
         NotificationService notifications,
-        DebugLogService debugLog)
+        DebugLogService debugLog,
+        ISettingsService settings)
     {
         _session = session;
         _modelService = modelService;
         _notifications = notifications;
         _debugLog = debugLog;
+        _settings = settings;
     }
 
     public async Task PersistAsync(string source)
@@ -40,7 +47,41 @@ public class ModelEditPersistence
         _session.MarkDirty(model.Id, true);
 
         if (string.IsNullOrEmpty(model.FilePath)) return;  // session-only sources don't save
+        await SaveAsync(model, source);
+    }
 
+    /// <summary>Starts the autosave loop; a second call while it runs does nothing.</summary>
+    public void StartAutoSave()
+    {
+        if (_autoSave != null) return;
+        _autoSave = new CancellationTokenSource();
+        _ = AutoSaveAsync(_autoSave.Token);
+    }
+
+    public void StopAutoSave()
+    {
+        _autoSave?.Cancel();
+        _autoSave = null;
+    }
+
+    /// <summary>
+    /// The settings are read on every pass, so a changed interval or switch applies from the next wait. A
+    /// setting below one second waits one second.
+    /// </summary>
+    private async Task AutoSaveAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            try { await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, _settings.Settings.AutoSaveIntervalSeconds)), ct); }
+            catch (OperationCanceledException) { break; }
+            if (!_settings.Settings.AutoSaveEnabled) continue;
+            foreach (var model in _session.OpenModels.Where(m => m.IsDirty && !string.IsNullOrEmpty(m.FilePath)).ToList())
+                await SaveAsync(model, "AutoSave");
+        }
+    }
+
+    private async Task SaveAsync(OpenModelState model, string source)
+    {
         try
         {
             await _modelService.SaveAsync(model);
