@@ -48,7 +48,7 @@ public partial class BranchManager : ComponentBase
             : _remoteBranches.Where(b => b.FriendlyName.Contains(_searchText, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
-    /// Runs on every parameter set, so a new RepoPath or a parent re-render reloads both lists.
+    /// Runs on every parameter set, so a new RepoPath reloads both lists.
     /// </summary>
     protected override void OnParametersSet() => LoadBranches();
 
@@ -156,6 +156,7 @@ public partial class BranchManager : ComponentBase
         {
             GitService.SwitchBranch(RepoPath, branchName);
             Notifications.Add($"Switched to branch '{branchName}'", Severity.Success);
+            LoadBranches();
             await OnBranchChanged.InvokeAsync();
         }
         catch (Exception ex)
@@ -238,6 +239,7 @@ public partial class BranchManager : ComponentBase
         {
             GitService.CheckoutRemoteBranch(RepoPath, remoteBranchName);
             Notifications.Add($"Checked out '{localName}' from remote", Severity.Success);
+            LoadBranches();
             await OnBranchChanged.InvokeAsync();
         }
         catch (Exception ex)
@@ -296,6 +298,7 @@ public partial class BranchManager : ComponentBase
             Notifications.Add($"Created and switched to branch '{_newBranchName}'", Severity.Success);
             _isCreating = false;
             _newBranchName = "";
+            LoadBranches();
             await OnBranchChanged.InvokeAsync();
         }
         catch (Exception ex)

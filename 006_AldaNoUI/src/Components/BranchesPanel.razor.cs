@@ -27,7 +27,7 @@ public partial class BranchesPanel : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Re-rendering hands BranchManager its parameters again, which reloads its branch lists.
+    /// Re-reads the repository path; BranchManager reloads its own lists after a branch change.
     /// </summary>
     private void Refresh() => _repoPath = UIState.GetGitRepoPath(ProjectService);
 

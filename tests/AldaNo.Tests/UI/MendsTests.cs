@@ -1,0 +1,76 @@
+using AldaNo.Core.Helpers;
+using AldaNo.Core.Models;
+using AldaNo.Core.Services;
+using AldaNo.Core.Services.Interfaces;
+using AldaNo.Tests.Core;
+using AldaNo.Tests.Start;
+using AldaNo.UI.Components;
+using AldaNo.UI.Services;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+
+namespace AldaNo.Tests.UI;
+
+/// <summary>
+/// Branches pane, DAX query target, publish and processing on the program's composition, with the
+/// sample model open and the in-process server as the working server (G7, E1, H5, H6).
+/// </summary>
+public sealed class MendsTests : BunitContext, IAsyncLifetime
+{
+    private readonly CoreHost _files = new();
+
+    public MendsTests() => StartTests.Compose(this);
+
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+
+    Task IAsyncLifetime.DisposeAsync()
+    {
+        _files.Dispose();
+        return DisposeAsync().AsTask();
+    }
+
+    private T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    private static ProcessWorkspaceConfig Local() =>
+        new() { WorkspaceType = WorkspaceType.SSAS, ServerUrl = "localhost", AuthType = ProcessWorkspaceAuthType.Windows };
+
+    /// <summary>The sample model opened as the Files explorer opens a TMDL folder, named <paramref name="name"/>.</summary>
+    private async Task<OpenModelState> OpenAsync(string name)
+    {
+        var model = await Get<IModelService>().OpenTmdlFolderAsync(_files.CopySample().Tmdl);
+        model.DisplayName = name;
+        Get<ModelSessionService>().AddModel(model);
+        return model;
+    }
+
+    /// <summary>Opens <typeparamref name="T"/> as the program's dialogs open.</summary>
+    private IRenderedComponent<MudDialogProvider> Show<T>(DialogParameters? parameters = null) where T : IComponent
+    {
+        var cut = Render<MudDialogProvider>();
+        cut.InvokeAsync(() => Get<IDialogService>().ShowAsync<T>(typeof(T).Name, parameters ?? [])).Wait();
+        return cut;
+    }
+
+    [Fact]
+    public async Task The_branches_pane_shows_a_created_or_switched_to_branch_as_current()
+    {
+        await OpenAsync("Sample");
+        var (git, repo) = (Get<IGitService>(), Path.Combine(_files.Root, "models"));
+        git.InitRepo(repo);
+        foreach (var change in git.GetStatus(repo).ToList()) git.StageFile(repo, change.RelativePath);
+        git.CreateCommit(repo, "Add the sample model");
+        var first = Assert.Single(git.GetLocalBranches(repo)).FriendlyName;
+        var cut = Render<BranchesPanel>();
+        string Current() => cut.Find(".branch-row.current .branch-name").TextContent;
+
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "New Branch").Click();
+        cut.Find(".create-branch-form input").Change("feature");
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Create").Click();
+        Assert.Equal("feature", Current());
+
+        cut.FindAll(".branch-row").Single(r => r.TextContent.Contains(first)).Click();
+        Assert.Equal(first, Current());
+    }
+}
