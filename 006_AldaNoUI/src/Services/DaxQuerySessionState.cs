@@ -106,7 +106,8 @@ public class DaxQuerySessionState
             ?? await Task.Run(() => TryDeserialize(openPath, isTmdl)); // disk/JSON work off the UI thread
 
         SelectedModel = tomModel?.Model;
-        Targets = tomModel is not null ? _targets.GetTargets(tomModel, displayName) : Array.Empty<DaxQueryTarget>();
+        // An open model is deployed under its own display name, so the working target is named from it too.
+        Targets = tomModel is not null ? _targets.GetTargets(tomModel, openModel?.DisplayName ?? displayName) : Array.Empty<DaxQueryTarget>();
         // A remembered label wins over the kind. A label this model no longer has falls back to
         // the prioritised default.
         SelectedTarget = DaxQueryTargetService.PickPreferred(Targets, preferTargetLabel, preferTargetKind);

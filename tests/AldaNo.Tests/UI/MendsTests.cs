@@ -73,4 +73,18 @@ public sealed class MendsTests : BunitContext, IAsyncLifetime
         cut.FindAll(".branch-row").Single(r => r.TextContent.Contains(first)).Click();
         Assert.Equal(first, Current());
     }
+
+    [Fact]
+    public async Task The_dax_query_names_the_database_the_working_deploy_made()
+    {
+        var model = await OpenAsync("Shop");
+        model.ProcessWorkspace = Local();
+        ProcessWorkspaceAnnotation.Write(model.TomModel!.Model, Local());
+        Assert.True(await Get<IProcessingService>().EnsureDeployedAsync(model, Local()));
+
+        // The DAX query pane names a project model after its folder.
+        await Get<DaxQuerySessionState>().SelectModelAsync(model.FilePath!, "ShopModel", isTmdl: true);
+
+        Assert.Equal(model.DeployedModelName, Get<DaxQuerySessionState>().SelectedTarget?.DeployedModelName);
+    }
 }
