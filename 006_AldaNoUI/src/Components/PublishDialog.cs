@@ -497,6 +497,8 @@ public class PublishDialog : ComponentBase
         try
         {
             var publishTarget = _selectedEnvironment.PublishTarget;
+            // The dialog's copy of the environment carries the dialog's choice to both publish routes.
+            publishTarget.OverwriteExisting = _overwriteExisting;
             var localCulture = SessionService.ActiveModel.TomModel.Model?.Culture;
 
             // --- Pre-publish schema validation (advisory, never blocks) ------------

@@ -87,4 +87,26 @@ public sealed class MendsTests : BunitContext, IAsyncLifetime
 
         Assert.Equal(model.DeployedModelName, Get<DaxQuerySessionState>().SelectedTarget?.DeployedModelName);
     }
+
+    [Fact]
+    public async Task Publish_with_overwrite_unticked_refuses_an_existing_database()
+    {
+        var (model, environments) = (await OpenAsync("Sample"), Get<IEnvironmentService>());
+        var env = environments.AddEnvironment(model, "Test");
+        env.PublishTarget = new PublishTargetConfig
+        {
+            WorkspaceType = WorkspaceType.SSAS, ServerUrl = "localhost", AuthType = ProcessWorkspaceAuthType.Windows,
+            TargetDatabaseName = "Sample Kept"
+        };
+        environments.UpdateEnvironment(model, env);
+        environments.SetActiveEnvironment(model, env.Id);
+        Assert.True((await Get<IProcessingService>().PublishXmlaAsync(model.TomModel!, env.PublishTarget, false)).Success);
+        var cut = Show<PublishDialog>();
+
+        await cut.InvokeAsync(() => cut.FindComponents<MudCheckBox<bool>>()
+            .Single(c => c.Instance.Label == "Overwrite if database exists").Instance.ValueChanged.InvokeAsync(false));
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Publish").Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("already exists", Get<NotificationService>().Latest?.Text));
+    }
 }
