@@ -41,8 +41,9 @@ public partial class ProcessingProgressModal
         if (firstRender && ProcessingTask is not null)
         {
             // Progress<T> posts each report to the context captured here, so a report can still
-            // arrive after the awaited task has returned. The _taskEnded check drops those late
-            // reports.
+            // arrive after the awaited task has returned. A successful run yields once so the
+            // reports posted before it returned (its last one among them) are shown; the _taskEnded
+            // check drops any later ones.
             var progress = new Progress<ProcessingProgress>(p =>
             {
                 if (_taskEnded)
@@ -71,6 +72,7 @@ public partial class ProcessingProgressModal
             try
             {
                 await ProcessingTask(progress, _cts.Token);
+                await Task.Yield();
             }
             catch (OperationCanceledException) when (_cts.IsCancellationRequested)
             {

@@ -109,4 +109,19 @@ public sealed class MendsTests : BunitContext, IAsyncLifetime
 
         cut.WaitForAssertion(() => Assert.Contains("already exists", Get<NotificationService>().Latest?.Text));
     }
+
+    [Fact]
+    public async Task A_successful_processing_run_ends_at_100_percent()
+    {
+        var (model, processing) = (await OpenAsync("Processed"), Get<IProcessingService>());
+        Assert.True(await processing.EnsureDeployedAsync(model, Local()));
+        var cut = Show<ProcessingProgressModal>(new DialogParameters
+        {
+            { "ProcessingTask", new Func<IProgress<ProcessingProgress>, CancellationToken, Task>((progress, ct) =>
+                processing.ProcessTablesAsync(model.DeployedModelName!, ["Sales", "Product"], Local(), ProcessingMode.Full, progress, ct)) }
+        });
+
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent.Trim() == "Close"));
+        Assert.Equal(100, cut.FindComponent<ProcessingProgressIndicator>().Instance.Progress.PercentComplete);
+    }
 }
