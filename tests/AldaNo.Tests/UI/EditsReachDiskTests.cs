@@ -20,33 +20,8 @@ namespace AldaNo.Tests.UI;
 /// refused TMDL edit that leaves the measure as it was. The sample TMDL folder is open on the
 /// program's composition.
 /// </summary>
-public sealed class EditsReachDiskTests : BunitContext, IAsyncLifetime
+public sealed class EditsReachDiskTests : WorkspaceContext
 {
-    private readonly CoreHost _files = new();
-    private OpenModelState _model = null!;
-
-    public EditsReachDiskTests() => StartTests.Compose(this);
-
-    public async Task InitializeAsync()
-    {
-        _model = await Services.GetRequiredService<IModelService>().OpenTmdlFolderAsync(_files.CopySample().Tmdl);
-        Services.GetRequiredService<ModelSessionService>().AddModel(_model);
-    }
-
-    Task IAsyncLifetime.DisposeAsync()
-    {
-        Services.GetRequiredService<ModelEditPersistence>().StopAutoSave();
-        _files.Dispose();
-        return DisposeAsync().AsTask();
-    }
-
-    private IRenderedComponent<ContainerFragment> RenderInApp(RenderFragment content) => Render(b =>
-    {
-        b.OpenComponent<MudPopoverProvider>(0);
-        b.CloseComponent();
-        b.AddContent(1, content);
-    });
-
     private static void Click(IRenderedComponent<ContainerFragment> cut, string text) =>
         cut.FindAll("button").Single(x => x.TextContent.Trim() == text).Click();
 

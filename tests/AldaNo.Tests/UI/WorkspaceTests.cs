@@ -20,35 +20,8 @@ namespace AldaNo.Tests.UI;
 /// The workspace's panels on the program's composition, with the sample model opened as the
 /// Files explorer opens a TMDL folder (C1, C15, D1, G3, G4).
 /// </summary>
-public sealed class WorkspaceTests : BunitContext, IAsyncLifetime
+public sealed class WorkspaceTests : WorkspaceContext
 {
-    private readonly CoreHost _files = new();
-    private OpenModelState _model = null!;
-
-    public WorkspaceTests() => StartTests.Compose(this);
-
-    public async Task InitializeAsync()
-    {
-        _model = await Services.GetRequiredService<IModelService>().OpenTmdlFolderAsync(_files.CopySample().Tmdl);
-        Services.GetRequiredService<ModelSessionService>().AddModel(_model);
-    }
-
-    Task IAsyncLifetime.DisposeAsync()
-    {
-        _files.Dispose();
-        return DisposeAsync().AsTask();
-    }
-
-    /// <summary>The component inside the providers the App puts around the layout.</summary>
-    private IRenderedComponent<ContainerFragment> RenderInApp(RenderFragment content) => Render(b =>
-    {
-        b.OpenComponent<MudPopoverProvider>(0);
-        b.CloseComponent();
-        b.OpenComponent<MudDialogProvider>(1);
-        b.CloseComponent();
-        b.AddContent(2, content);
-    });
-
     private static void ClickRow(IRenderedComponent<ContainerFragment> cut, string name, bool chevron = false)
     {
         var row = cut.FindAll(".model-tree-row").Single(r => r.QuerySelector(".node-name")?.TextContent == name);
