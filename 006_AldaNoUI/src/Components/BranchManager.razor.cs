@@ -52,6 +52,13 @@ public partial class BranchManager : ComponentBase
     /// </summary>
     protected override void OnParametersSet() => LoadBranches();
 
+    /// <summary>Reloads both lists after the repository changed, from this pane or elsewhere.</summary>
+    internal void Reload()
+    {
+        LoadBranches();
+        StateHasChanged();
+    }
+
     private void LoadBranches()
     {
         if (string.IsNullOrEmpty(RepoPath)) return;
@@ -156,7 +163,6 @@ public partial class BranchManager : ComponentBase
         {
             GitService.SwitchBranch(RepoPath, branchName);
             Notifications.Add($"Switched to branch '{branchName}'", Severity.Success);
-            LoadBranches();
             await OnBranchChanged.InvokeAsync();
         }
         catch (Exception ex)
@@ -239,7 +245,6 @@ public partial class BranchManager : ComponentBase
         {
             GitService.CheckoutRemoteBranch(RepoPath, remoteBranchName);
             Notifications.Add($"Checked out '{localName}' from remote", Severity.Success);
-            LoadBranches();
             await OnBranchChanged.InvokeAsync();
         }
         catch (Exception ex)
@@ -298,7 +303,6 @@ public partial class BranchManager : ComponentBase
             Notifications.Add($"Created and switched to branch '{_newBranchName}'", Severity.Success);
             _isCreating = false;
             _newBranchName = "";
-            LoadBranches();
             await OnBranchChanged.InvokeAsync();
         }
         catch (Exception ex)

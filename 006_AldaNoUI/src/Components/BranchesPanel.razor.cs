@@ -17,17 +17,19 @@ public partial class BranchesPanel : ComponentBase, IDisposable
     [Inject] private IGitService GitService { get; set; } = null!;
 
     private string? _repoPath;
+    private BranchManager? _manager;
 
     protected override void OnInitialized()
     {
         UIState.StateChanged += OnExternalChange;
         SessionService.SessionChanged += OnExternalChange;
-        GitService.RepositoryChanged += OnExternalChange;
+        GitService.RepositoryChanged += OnRepositoryChanged;
         Refresh();
     }
 
     /// <summary>
-    /// Re-reads the repository path; BranchManager reloads its own lists after a branch change.
+    /// Re-reads the repository path. A path that did not change hands BranchManager nothing new,
+    /// so a change to the repository reloads its lists through <see cref="BranchManager.Reload"/>.
     /// </summary>
     private void Refresh() => _repoPath = UIState.GetGitRepoPath(ProjectService);
 
@@ -37,10 +39,12 @@ public partial class BranchesPanel : ComponentBase, IDisposable
         StateHasChanged();
     });
 
+    private void OnRepositoryChanged() => InvokeAsync(() => _manager?.Reload());
+
     public void Dispose()
     {
         UIState.StateChanged -= OnExternalChange;
         SessionService.SessionChanged -= OnExternalChange;
-        GitService.RepositoryChanged -= OnExternalChange;
+        GitService.RepositoryChanged -= OnRepositoryChanged;
     }
 }

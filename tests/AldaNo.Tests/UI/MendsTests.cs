@@ -54,7 +54,7 @@ public sealed class MendsTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_branches_pane_shows_a_created_or_switched_to_branch_as_current()
+    public async Task The_branches_pane_shows_the_current_branch_after_a_create_or_a_switch_here_or_elsewhere()
     {
         await OpenAsync("Sample");
         var (git, repo) = (Get<IGitService>(), Path.Combine(_files.Root, "models"));
@@ -72,6 +72,10 @@ public sealed class MendsTests : BunitContext, IAsyncLifetime
 
         cut.FindAll(".branch-row").Single(r => r.TextContent.Contains(first)).Click();
         Assert.Equal(first, Current());
+
+        // A switch made elsewhere (the Git panel) reaches the pane too.
+        git.SwitchBranch(repo, "feature");
+        cut.WaitForAssertion(() => Assert.Equal("feature", Current()));
     }
 
     [Fact]
