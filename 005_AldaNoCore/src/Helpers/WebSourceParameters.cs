@@ -231,7 +231,7 @@ public static class WebSourceParameters
     public static bool IsImportableAuth(string? authType) => IsAnonymous(authType) || authType == "Basic";
 
     /// <summary>Parameters annotated as belonging to the connection.</summary>
-    private static IEnumerable<NamedExpression> OwnedBy(Model model, string connection) =>
+    public static IEnumerable<NamedExpression> OwnedBy(Model model, string connection) =>
         model.Expressions.Where(e => ConnectionOf(e) == connection);
 
     private static string? ConnectionOf(NamedExpression e) => e.Annotations.Find(ConnectionAnnotation)?.Value;

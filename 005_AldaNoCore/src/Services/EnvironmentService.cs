@@ -240,6 +240,9 @@ public class EnvironmentService : IEnvironmentService
             if (profile.DataSources.Remove(oldName, out var connection))
                 profile.DataSources[newName] = connection;
         }
+        // A web connection's parameters keep their names and follow it by their annotation.
+        if (model.TomModel?.Model is { } tom)
+            WebSourceParameters.RenameConnection(tom, oldName, newName);
         Save(model, set);
     }
 

@@ -126,16 +126,16 @@ public partial class EnvironmentEditor : ComponentBase
         await PersistAsync();
     }
 
-    /// <summary>Tables whose partitions read the connection: by #"name" or a web source's #"name Base URL" in M, by data source, or by shared expression.</summary>
+    /// <summary>Tables whose partitions read the connection: by #"name" or one of its web parameters in M, by data source, or by shared expression.</summary>
     private int CountTablesUsing(string connectionId) =>
-        Model?.TomModel?.Model?.Tables.Count(t => t.Partitions.Any(p => p.Source switch
+        Model?.TomModel?.Model is not { } tom ? 0 : tom.Tables.Count(t => t.Partitions.Any(p => p.Source switch
         {
-            MPartitionSource m => new[] { connectionId, AldaNo.Core.Helpers.WebSourceParameters.BaseUrlParameterName(connectionId) }
+            MPartitionSource m => AldaNo.Core.Helpers.WebSourceParameters.OwnedBy(tom, connectionId).Select(e => e.Name).Prepend(connectionId)
                 .Any(name => (m.Expression ?? "").Contains($"#\"{name}\"", StringComparison.Ordinal)),
             QueryPartitionSource q => q.DataSource?.Name == connectionId,
             EntityPartitionSource e => e.ExpressionSource?.Name == connectionId,
             _ => false
-        })) ?? 0;
+        }));
 
     private async Task AddEnvironment()
     {

@@ -1,4 +1,5 @@
 using AldaNo.Core.Connectors;
+using AldaNo.Core.Helpers;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services;
 using AldaNo.Core.Services.Interfaces;
@@ -61,10 +62,14 @@ public sealed class ConnectionSecretTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public void A_web_connection_read_by_a_table_through_its_base_url_counts_as_in_use()
+    public void A_web_connection_read_by_a_table_through_its_base_url_counts_as_in_use_after_a_rename()
     {
-        Environments.AddDataSource(_model, "Api", "RestApi", new() { ["BaseUrl"] = "http://127.0.0.1:9" });
-        ((MPartitionSource)_model.TomModel!.Model.Tables["Product"].Partitions[0].Source).Expression = "Json.Document(Web.Contents(#\"Api Base URL\"))";
+        var properties = new Dictionary<string, string> { ["BaseUrl"] = "http://127.0.0.1:9" };
+        Environments.AddDataSource(_model, "Api", "RestApi", properties);
+        // The import makes the connection's parameters as ImportTablesDialog does, and a table reads them.
+        var (baseUrl, _) = WebSourceParameters.Ensure(_model.TomModel!.Model, "Api", properties);
+        ((MPartitionSource)_model.TomModel!.Model.Tables["Product"].Partitions[0].Source).Expression = $"Json.Document(Web.Contents(#\"{baseUrl}\"))";
+        Environments.RenameConnection(_model, "Api", "Shop API");
         Render<EnvironmentEditor>(p => p.Add(e => e.Environment, Environments.GetActiveEnvironment(_model))).Find(".env-connection button").Click();
 
         _dialogs.WaitForAssertion(() => Assert.Equal(1, _dialogs.FindComponent<DataSourceConnectionDialog>().Instance.TablesUsingCount));
