@@ -34,7 +34,7 @@ public interface IDeploymentService
     Task<DeploymentResult> DeployAsync(DeploymentRequest request, IProgress<DeploymentProgress>? progress = null, CancellationToken ct = default);
     /// <summary>
     /// allowDataLossClear defaults to false, so the deploy refuses to clear data unless the caller
-    /// opts in; environmentId picks the environment overlay.
+    /// opts in; environmentId picks the environment overlay and whose Build grants are posted after a successful deploy.
     /// </summary>
     Task<DeploymentResult> PublishAsync(Database localModel, PublishTargetConfig publishTarget, bool processAfterDeploy, IProgress<DeploymentProgress>? progress = null, CancellationToken ct = default, bool allowDataLossClear = false, Guid? environmentId = null);
 
