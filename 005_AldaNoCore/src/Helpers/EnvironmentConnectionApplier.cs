@@ -8,7 +8,8 @@ namespace AldaNo.Core.Helpers;
 /// Points a model's sources at an environment's connections: each named data source, each shared
 /// OneLake expression and each shared expression holding an inline <c>Sql.Database</c> call is
 /// matched by name to the environment's connection of that name and re-pointed at its server and
-/// database, or workspace and item. Run it on a copy; the model is changed in place.
+/// database, or workspace and item; each Web API parameter takes its value from the environment's
+/// connection that owns it. Run it on a copy; the model is changed in place.
 /// </summary>
 public static class EnvironmentConnectionApplier
 {
@@ -84,6 +85,7 @@ public static class EnvironmentConnectionApplier
             }
         }
 
+        WebSourceParameters.ApplyEnvironment(model, connections, swapped, unmatched);
         return new EnvironmentConnectionApplyResult(swapped, unmatched);
     }
 

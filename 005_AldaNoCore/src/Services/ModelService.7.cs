@@ -168,12 +168,7 @@ public partial class ModelService : IModelService
         if (lineageFixups > 0)
             _debugLog?.Log("ModelService", $"Filled a lineage tag on {lineageFixups} object(s) in {filePath}");
 
-        // the project name comes first; fall back to the model name, the database
-        // name, then the file name
-        var displayName = TryGetProjectName(filePath)
-                          ?? (ModelPathDisplay.IsGenericModelName(tomDatabase.Model?.Name) ? null : tomDatabase.Model?.Name)
-                          ?? (ModelPathDisplay.IsGenericModelName(tomDatabase.Name) ? null : tomDatabase.Name)
-                          ?? ModelPathDisplay.NameFor(filePath);
+        var displayName = ResolveDisplayName(tomDatabase, filePath, isTmdl: false);
 
         var openModelState = new OpenModelState
         {
@@ -221,6 +216,18 @@ public partial class ModelService : IModelService
         _logger.LogInformation("Successfully opened BIM file: {Path}, Tables: {TableCount}", filePath, tomDatabase.Model?.Tables.Count ?? 0);
         return openModelState;
     }
+
+    public string ResolveDisplayName(Database database, string path, bool isTmdl) =>
+        isTmdl
+            ? TryReadPlatformDisplayName(path)
+              ?? (ModelPathDisplay.IsGenericModelName(database.Name) ? null : database.Name)
+              ?? ModelPathDisplay.TmdlFolderDisplayName(path)
+            // the project name comes first; fall back to the model name, the database
+            // name, then the file name
+            : TryGetProjectName(path)
+              ?? (ModelPathDisplay.IsGenericModelName(database.Model?.Name) ? null : database.Model?.Name)
+              ?? (ModelPathDisplay.IsGenericModelName(database.Name) ? null : database.Name)
+              ?? ModelPathDisplay.NameFor(path);
 
     public async Task<OpenModelState> OpenTmdlFolderAsync(string folderPath)
     {
@@ -288,9 +295,7 @@ public partial class ModelService : IModelService
         if (lineageFixups > 0)
             _debugLog?.Log("ModelService", $"Filled a lineage tag on {lineageFixups} object(s) in {folderPath}");
 
-        var displayName = TryReadPlatformDisplayName(folderPath)
-                          ?? (ModelPathDisplay.IsGenericModelName(tomDatabase.Name) ? null : tomDatabase.Name)
-                          ?? ModelPathDisplay.TmdlFolderDisplayName(folderPath);
+        var displayName = ResolveDisplayName(tomDatabase, folderPath, isTmdl: true);
 
         var openModelState = new OpenModelState
         {

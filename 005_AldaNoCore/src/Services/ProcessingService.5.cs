@@ -44,6 +44,7 @@ public partial class ProcessingService : IProcessingService
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger<ProcessingService> _logger;
     private readonly DebugLogService _debugLog;
+    private readonly IEnvironmentService _environments;
 
     /// <summary>
     /// Power BI token for XMLA connections and the Power BI REST calls; set by
@@ -56,12 +57,14 @@ public partial class ProcessingService : IProcessingService
         IAuthService authService,
         IHttpClientFactory httpClientFactory,
         ILogger<ProcessingService> logger,
-        DebugLogService debugLog)
+        DebugLogService debugLog,
+        IEnvironmentService environments)
     {
         _authService = authService;
         _httpClientFactory = httpClientFactory;
         _logger = logger;
         _debugLog = debugLog;
+        _environments = environments;
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Microsoft.AnalysisServices.Tabular;
 using Microsoft.Extensions.Logging;
 using AldaNo.Core.Connectors;
+using AldaNo.Core.Helpers;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services.Interfaces;
 
@@ -45,8 +46,9 @@ public partial class ProcessingService : IProcessingService
     }
 
     /// <summary>
-    /// Deploys the open model under its deployed name unless that name already holds this very
-    /// content, and records name and hash on the model. Failures are reported through progress.
+    /// Deploys the open model, re-pointed through its active environment, under its deployed name
+    /// unless that name already holds this very content, and records name and hash on the model.
+    /// Failures are reported through progress.
     /// </summary>
     public async Task<bool> EnsureDeployedAsync(
         OpenModelState model,
@@ -60,7 +62,15 @@ public partial class ProcessingService : IProcessingService
             return false;
         }
 
-        var deployModel = model.TomModel;
+        // A copy re-pointed through the active environment is deployed; a source the environment
+        // cannot apply to stops the deploy.
+        var working = WorkingCopyConnections.Prepare(model.TomModel, _environments.GetActiveEnvironment(model));
+        if (working.BlockingError != null)
+        {
+            progress?.Report(new ProcessingProgress("Deploy failed", [], 100, working.BlockingError));
+            return false;
+        }
+        var deployModel = working.Database;
         var deployedName = string.IsNullOrEmpty(model.DeployedModelName)
             ? GetDeployedModelName(model.DisplayName, config)
             : model.DeployedModelName;

@@ -17,17 +17,19 @@ public class DaxQuerySessionState
     private readonly ModelSessionService _session;
     private readonly WorkingModelAutoDeployService _autoDeploy;
     private readonly IProcessingService _processing;
+    private readonly IModelService _models;
 
     // Cancels the in-flight reachability check when the selection changes or the model is cleared.
     private CancellationTokenSource? _probeCts;
 
     public DaxQuerySessionState(DaxQueryTargetService targets, ModelSessionService session,
-        WorkingModelAutoDeployService autoDeploy, IProcessingService processing)
+        WorkingModelAutoDeployService autoDeploy, IProcessingService processing, IModelService models)
     {
         _targets = targets;
         _session = session;
         _autoDeploy = autoDeploy;
         _processing = processing;
+        _models = models;
     }
 
     /// <summary>The active model key — the saved file path, or the open-model id for an unsaved model.</summary>
@@ -106,8 +108,11 @@ public class DaxQuerySessionState
             ?? await Task.Run(() => TryDeserialize(openPath, isTmdl)); // disk/JSON work off the UI thread
 
         SelectedModel = tomModel?.Model;
-        // An open model is deployed under its own display name, so the working target is named from it too.
-        Targets = tomModel is not null ? _targets.GetTargets(tomModel, openModel?.DisplayName ?? displayName) : Array.Empty<DaxQueryTarget>();
+        // A model is deployed under the display name its open gives it, so the working target is
+        // named from that name too, whether or not the model is open.
+        Targets = tomModel is not null
+            ? _targets.GetTargets(tomModel, openModel?.DisplayName ?? _models.ResolveDisplayName(tomModel, openPath, isTmdl))
+            : Array.Empty<DaxQueryTarget>();
         // A remembered label wins over the kind. A label this model no longer has falls back to
         // the prioritised default.
         SelectedTarget = DaxQueryTargetService.PickPreferred(Targets, preferTargetLabel, preferTargetKind);

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using AldaNo.Core.Models;
 using AldaNo.Core.Services;
 using AldaNo.Core.Services.Interfaces;
+using AldaNo.Tests.Core;
 using Microsoft.AnalysisServices.Tabular;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -11,16 +12,22 @@ namespace AldaNo.Tests.Processing;
 /// Working server, XMLA publish and processing against a local data source, where the TOM server
 /// keeps what was deployed in this process. No call leaves this machine.
 /// </summary>
-public sealed class ProcessingTests
+public sealed class ProcessingTests : IDisposable
 {
-    private readonly IProcessingService _processing = new ServiceCollection()
+    private readonly CoreHost _core = new();
+    private readonly IProcessingService _processing;
+
+    public ProcessingTests() => _processing = new ServiceCollection()
         .AddLogging()
         .AddHttpClient()
         .AddSingleton<DebugLogService>()
         .AddSingleton<IAuthService, AuthService>()
+        .AddSingleton(_core.Get<IEnvironmentService>())
         .AddSingleton<IProcessingService, ProcessingService>()
         .BuildServiceProvider()
         .GetRequiredService<IProcessingService>();
+
+    public void Dispose() => _core.Dispose();
 
     private static ProcessWorkspaceConfig Local() =>
         new() { WorkspaceType = WorkspaceType.SSAS, ServerUrl = "localhost", AuthType = ProcessWorkspaceAuthType.Windows };

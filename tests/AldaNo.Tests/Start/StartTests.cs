@@ -37,6 +37,8 @@ public sealed class StartTests : BunitContext, IAsyncLifetime
         // addresses (the AI provider stand-in) bypass it.
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9", BypassOnLocal: true);
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // The test classes render in parallel, so a wait for a render allows for a loaded machine.
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
 
         Services.AddAldaNoServices();
         Services.AddLogging();

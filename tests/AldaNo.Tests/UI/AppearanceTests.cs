@@ -28,9 +28,11 @@ public sealed class AppearanceTests : BunitContext, IAsyncLifetime
         });
 
         cut.WaitForAssertion(() =>
-            Assert.Equal("#2e7d32", cut.FindComponent<MudThemeProvider>().Instance.Theme!.PaletteLight.Primary.ToString(MudBlazor.Utilities.MudColorOutputFormats.Hex), ignoreCase: true));
-        var style = cut.Find("div").GetAttribute("style");
-        Assert.Contains("--sse-font-size: 18px", style);
-        Assert.Contains("--sse-font-family: \"Fira Code\", monospace", style);
+        {
+            Assert.Equal("#2e7d32", cut.FindComponent<MudThemeProvider>().Instance.Theme!.PaletteLight.Primary.ToString(MudBlazor.Utilities.MudColorOutputFormats.Hex), ignoreCase: true);
+            var style = cut.Find("div").GetAttribute("style");
+            Assert.Contains("--sse-font-size: 18px", style);
+            Assert.Contains("--sse-font-family: \"Fira Code\", monospace", style);
+        });
     }
 }

@@ -79,17 +79,52 @@ public sealed class MendsTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_dax_query_names_the_database_the_working_deploy_made()
+    public async Task The_dax_query_names_the_database_the_working_deploy_made_whether_or_not_the_model_is_open()
     {
-        var model = await OpenAsync("Shop");
+        var tmdl = _files.CopySample().Tmdl;
+        File.WriteAllText(Path.Combine(tmdl, "..", ".platform"), """{ "metadata": { "displayName": "Shop" } }""");
+        var model = await Get<IModelService>().OpenTmdlFolderAsync(tmdl);
+        Get<ModelSessionService>().AddModel(model);
         model.ProcessWorkspace = Local();
         ProcessWorkspaceAnnotation.Write(model.TomModel!.Model, Local());
+        await Get<IModelService>().SaveAsync(model);
         Assert.True(await Get<IProcessingService>().EnsureDeployedAsync(model, Local()));
+        var query = Get<DaxQuerySessionState>();
 
-        // The DAX query pane names a project model after its folder.
-        await Get<DaxQuerySessionState>().SelectModelAsync(model.FilePath!, "ShopModel", isTmdl: true);
+        // The DAX query pane names a project model after its folder, open or not.
+        await query.SelectModelAsync(tmdl, "Sample", isTmdl: true);
+        Assert.Equal(model.DeployedModelName, query.SelectedTarget?.DeployedModelName);
+        Get<ModelSessionService>().CloseModel(model.Id);
+        await query.SelectModelAsync(tmdl, "Sample", isTmdl: true);
+        Assert.Equal(model.DeployedModelName, query.SelectedTarget?.DeployedModelName);
+    }
 
-        Assert.Equal(model.DeployedModelName, Get<DaxQuerySessionState>().SelectedTarget?.DeployedModelName);
+    [Fact]
+    public async Task Processing_and_publishing_take_the_web_api_address_of_the_environment()
+    {
+        var (model, environments, processing) = (await OpenAsync("Api"), Get<IEnvironmentService>(), Get<IProcessingService>());
+        var basic = new Dictionary<string, string> { [WebSourceParameters.BaseUrlRole] = "http://127.0.0.1:18138/basic" };
+        environments.AddDataSource(model, "Api", WebSourceParameters.ConnectorType, basic);
+        var (baseUrl, _) = WebSourceParameters.Ensure(model.TomModel!.Model, "Api", basic);
+        var prod = environments.AddEnvironment(model, "Prod");
+        prod.DataSources["Api"].Properties[WebSourceParameters.BaseUrlRole] = "http://127.0.0.1:18138/basic-prod";
+        environments.UpdateEnvironment(model, prod);
+        environments.SetActiveEnvironment(model, prod.Id);
+
+        Assert.True(await processing.EnsureDeployedAsync(model, Local()));
+        var deployed = await processing.GetRemoteModelStructureAsync(model.DeployedModelName!, Local());
+        Assert.Equal("http://127.0.0.1:18138/basic-prod", WebSourceParameters.ReadParameterValue(deployed.Model.Expressions[baseUrl].Expression));
+
+        // A new environment holds the connection without an address, which stops the publish.
+        var test = environments.AddEnvironment(model, "Test");
+        test.PublishTarget = new PublishTargetConfig
+            { WorkspaceType = WorkspaceType.SSAS, ServerUrl = "localhost", AuthType = ProcessWorkspaceAuthType.Windows, TargetDatabaseName = "Api Test" };
+        environments.UpdateEnvironment(model, test);
+        environments.SetActiveEnvironment(model, test.Id);
+        var cut = Show<PublishDialog>();
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Publish").Click();
+
+        cut.WaitForAssertion(() => Assert.Contains($"{baseUrl} (parameter)", cut.Markup));
     }
 
     [Fact]

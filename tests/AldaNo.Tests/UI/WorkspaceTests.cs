@@ -24,7 +24,9 @@ public sealed class WorkspaceTests : WorkspaceContext
 {
     private static void ClickRow(IRenderedComponent<ContainerFragment> cut, string name, bool chevron = false)
     {
-        var row = cut.FindAll(".model-tree-row").Single(r => r.QuerySelector(".node-name")?.TextContent == name);
+        // A row under the node the previous click expanded shows once that click has rendered.
+        AngleSharp.Dom.IElement row = null!;
+        cut.WaitForAssertion(() => row = Assert.Single(cut.FindAll(".model-tree-row"), r => r.QuerySelector(".node-name")?.TextContent == name));
         (chevron ? row.QuerySelector(".model-tree-chevron")! : row).Click();
     }
 
@@ -40,10 +42,8 @@ public sealed class WorkspaceTests : WorkspaceContext
         });
 
         ClickRow(cut, "Tables (2)");
-        var rows = cut.FindAll(".model-tree-row .node-name").Select(n => n.TextContent).ToList();
-        Assert.Contains("Product", rows);
-        Assert.Contains("Sales", rows);
         ClickRow(cut, "Sales", chevron: true);
+        Assert.Contains("Product", cut.FindAll(".model-tree-row .node-name").Select(n => n.TextContent));
         ClickRow(cut, "Measures (1)", chevron: true);
         ClickRow(cut, "Total Sales");
 

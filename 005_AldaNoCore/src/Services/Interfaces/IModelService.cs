@@ -25,6 +25,11 @@ public interface IModelService
     /// </summary>
     Task<OpenModelState> OpenTmdlFolderAsync(string folderPath);
     /// <summary>
+    /// The display name the open gives a model read from <paramref name="path"/>, a TMDL folder
+    /// or a .bim file.
+    /// </summary>
+    string ResolveDisplayName(Database database, string path, bool isTmdl);
+    /// <summary>
     /// Writes the model back to its current path.
     /// </summary>
     Task SaveAsync(OpenModelState model);
