@@ -229,6 +229,10 @@ public class EnvironmentService : IEnvironmentService
         var set = GetEnvironments(model);
         foreach (var profile in set.Profiles)
             profile.DataSources.Remove(connectionId);
+        // A web connection's parameters go with it, as they follow it on a rename.
+        if (model.TomModel?.Model is { } tom)
+            foreach (var parameter in WebSourceParameters.OwnedBy(tom, connectionId).ToList())
+                tom.Expressions.Remove(parameter);
         Save(model, set);
     }
 

@@ -190,9 +190,12 @@ public partial class ModelService : IModelService
             await CreateDefaultEnvironmentAsync(openModelState, filePath);
         }
 
+        // The model's lakehouse expressions that no environment knows yet are registered as they read now.
+        var oneLakeAdded = _environmentService.AddMissingOneLakeConnections(openModelState).Count > 0;
+
         // Any repair made during load sets the dirty flag, so the user is prompted to save it.
         // IsDirty starts false and is only ever raised here.
-        if (formatStringScrubbed > 0 || environments == null || environments.Profiles.Count == 0 || brokenRelationships.Count > 0 || lineageFixups > 0 || databaseNameAssigned)
+        if (formatStringScrubbed > 0 || environments == null || environments.Profiles.Count == 0 || brokenRelationships.Count > 0 || lineageFixups > 0 || databaseNameAssigned || oneLakeAdded)
         {
             openModelState.IsDirty = true;
         }
@@ -316,9 +319,12 @@ public partial class ModelService : IModelService
             await CreateDefaultEnvironmentAsync(openModelState, folderPath);
         }
 
+        // The model's lakehouse expressions that no environment knows yet are registered as they read now.
+        var oneLakeAdded = _environmentService.AddMissingOneLakeConnections(openModelState).Count > 0;
+
         // Unlike the BIM path, a newly assigned database name plays no part here, since the TMDL
         // load never runs the name check.
-        if (formatStringScrubbed > 0 || environments == null || environments.Profiles.Count == 0 || brokenRelationships.Count > 0 || lineageFixups > 0)
+        if (formatStringScrubbed > 0 || environments == null || environments.Profiles.Count == 0 || brokenRelationships.Count > 0 || lineageFixups > 0 || oneLakeAdded)
         {
             openModelState.IsDirty = true;
         }

@@ -62,8 +62,8 @@ public partial class ProcessingService : IProcessingService
             return false;
         }
 
-        // A copy re-pointed through the active environment is deployed; a source the environment
-        // cannot apply to stops the deploy.
+        // A copy re-pointed through the active environment is deployed; a lakehouse source the
+        // environment has no workspace and item for stops the deploy.
         var working = WorkingCopyConnections.Prepare(model.TomModel, _environments.GetActiveEnvironment(model));
         if (working.BlockingError != null)
         {

@@ -125,6 +125,15 @@ public sealed class MendsTests : BunitContext, IAsyncLifetime
         cut.FindAll("button").Single(b => b.TextContent.Trim() == "Publish").Click();
 
         cut.WaitForAssertion(() => Assert.Contains($"{baseUrl} (parameter)", cut.Markup));
+
+        // Removing the connection takes its parameters with it, so the publish, opened again, goes through.
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "OK").Click();
+        cut.WaitForAssertion(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == "Cancel").Click());
+        environments.RemoveDataSource(model, "Api");
+        Assert.Empty(WebSourceParameters.OwnedBy(model.TomModel.Model, "Api"));
+        await cut.InvokeAsync(() => Get<IDialogService>().ShowAsync<PublishDialog>("Publish"));
+        cut.WaitForAssertion(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == "Publish").Click());
+        cut.WaitForAssertion(() => Assert.Contains("published successfully", Get<NotificationService>().Latest?.Text));
     }
 
     [Fact]
@@ -150,14 +159,26 @@ public sealed class MendsTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_successful_processing_run_ends_at_100_percent()
+    public async Task A_model_reading_a_lakehouse_opened_from_disk_processes_to_100_percent()
     {
-        var (model, processing) = (await OpenAsync("Processed"), Get<IProcessingService>());
+        var (tmdl, processing) = (_files.CopySample().Tmdl, Get<IProcessingService>());
+        // Saved once, so the folder holds its environments before the lakehouse is added.
+        await Get<IModelService>().SaveAsync(await Get<IModelService>().OpenTmdlFolderAsync(tmdl));
+        File.WriteAllText(Path.Combine(tmdl, "expressions.tmdl"),
+            "expression 'DL Lake' = AzureStorage.DataLake(\"https://onelake.dfs.fabric.microsoft.com/ws-1/lake-1\")\n");
+        File.WriteAllText(Path.Combine(tmdl, "tables", "Lake.tmdl"), "table Lake\n\tlineageTag: lake\n\n\tpartition Lake = m\n\t\tmode: import\n\t\tsource = #\"DL Lake\"\n");
+        var model = await Get<IModelService>().OpenTmdlFolderAsync(tmdl);
+        Get<ModelSessionService>().AddModel(model);
+
+        // The open registers the lakehouse where the expression reads it, and marks the model changed.
+        var lake = Get<IEnvironmentService>().GetActiveEnvironment(model).DataSources["DL Lake"].Properties;
+        Assert.Equal(("ws-1", "lake-1"), (lake[OneLakeSource.WorkspaceIdProperty], lake[OneLakeSource.ItemIdProperty]));
+        Assert.True(model.IsDirty);
         Assert.True(await processing.EnsureDeployedAsync(model, Local()));
         var cut = Show<ProcessingProgressModal>(new DialogParameters
         {
             { "ProcessingTask", new Func<IProgress<ProcessingProgress>, CancellationToken, Task>((progress, ct) =>
-                processing.ProcessTablesAsync(model.DeployedModelName!, ["Sales", "Product"], Local(), ProcessingMode.Full, progress, ct)) }
+                processing.ProcessTablesAsync(model.DeployedModelName!, ["Sales", "Product", "Lake"], Local(), ProcessingMode.Full, progress, ct)) }
         });
 
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent.Trim() == "Close"));
