@@ -312,7 +312,7 @@ public static class CompletionEngine
         if (textBefore[end - 1] == '\'')
         {
             int closeQuote = end - 1;
-            int openQuote = textBefore.LastIndexOf('\'', closeQuote - 1);
+            int openQuote = closeQuote > 0 ? textBefore.LastIndexOf('\'', closeQuote - 1) : -1;
             return openQuote >= 0 ? textBefore[(openQuote + 1)..closeQuote] : null;
         }
 
