@@ -76,14 +76,10 @@ namespace SemanticScript.Core.Lexer
         // Other names the lexers and their readers use for the same kinds.
         DaxWhitespace = Whitespace,
         DaxNewline = Newline,
-        LineComment = DaxComment,
-        BlockComment = DaxBlockComment,
         /// <summary>Any comment a reader may skip between a table name and its [reference]: on one line only a block comment fits.</summary>
         Comment = DaxBlockComment,
-        DaxBracketedColumn = DaxColumnRef,
         ObjectReference = DaxColumnRef,
         TableNameSingle = DaxTableRef,
-        DaxModelRef = DaxDateLiteral,
         MLineComment = MComment,
         MVerbatimId = MQuotedIdentifier
     }

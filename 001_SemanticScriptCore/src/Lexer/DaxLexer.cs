@@ -74,7 +74,7 @@ public static class DaxLexer
                     if (source[pos] == '*' && pos + 1 < source.Length && source[pos + 1] == '/') { pos += 2; col += 2; break; }
                     pos++; col++;
                 }
-                tokens.Add(new Token(TokenType.BlockComment, source[start..pos], startPos, startLine, startCol));
+                tokens.Add(new Token(TokenType.DaxBlockComment, source[start..pos], startPos, startLine, startCol));
                 continue;
             }
 
@@ -83,7 +83,7 @@ public static class DaxLexer
             {
                 int start = pos;
                 while (pos < source.Length && source[pos] != '\n' && source[pos] != '\r') { pos++; col++; }
-                tokens.Add(new Token(TokenType.LineComment, source[start..pos], startPos, startLine, startCol));
+                tokens.Add(new Token(TokenType.DaxComment, source[start..pos], startPos, startLine, startCol));
                 continue;
             }
 
@@ -98,7 +98,7 @@ public static class DaxLexer
                 // doubled-quote escape is recognised here.
                 while (pos < source.Length && source[pos] != '"' && source[pos] != '\n' && source[pos] != '\r') { pos++; col++; }
                 if (pos < source.Length && source[pos] == '"') { pos++; col++; } // closing "
-                tokens.Add(new Token(TokenType.DaxModelRef, source[start..pos], startPos, startLine, startCol));
+                tokens.Add(new Token(TokenType.DaxDateLiteral, source[start..pos], startPos, startLine, startCol));
                 continue;
             }
 
@@ -137,7 +137,7 @@ public static class DaxLexer
                 pos++; col++;
                 while (pos < source.Length && source[pos] != ']' && source[pos] != '\n' && source[pos] != '\r') { pos++; col++; }
                 if (pos < source.Length && source[pos] == ']') { pos++; col++; }
-                tokens.Add(new Token(TokenType.DaxBracketedColumn, source[start..pos], startPos, startLine, startCol));
+                tokens.Add(new Token(TokenType.DaxColumnRef, source[start..pos], startPos, startLine, startCol));
                 continue;
             }
 
