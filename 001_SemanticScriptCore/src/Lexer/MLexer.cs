@@ -149,9 +149,9 @@ public static class MLexer
             if (char.IsDigit(ch) || (ch == '.' && pos + 1 < source.Length && char.IsDigit(source[pos + 1])))
             {
                 int start = pos;
-                // Several dots are accepted without validation, but "1..5" becomes one number
-                // token, not a range.
-                while (pos < source.Length && (char.IsDigit(source[pos]) || source[pos] == '.')) { pos++; col++; }
+                // Several dots are accepted without validation, but a dot followed by another dot
+                // ends the number, so "1..5" becomes a range.
+                while (pos < source.Length && (char.IsDigit(source[pos]) || (source[pos] == '.' && !(pos + 1 < source.Length && source[pos + 1] == '.')))) { pos++; col++; }
                 if (pos < source.Length && (source[pos] == 'e' || source[pos] == 'E'))
                 {
                     pos++; col++;
