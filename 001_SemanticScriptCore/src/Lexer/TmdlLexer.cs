@@ -116,7 +116,7 @@ public static class TmdlLexer
                 tokens.Add(new Token(TokenType.TmdlComment, trimmed, charPos, lineNum, col));
                 charPos += trimmed.Length;
             }
-            else if (indentLen == 0 && ObjectTypes.Contains(trimmed.Split(' ', 2)[0]))
+            else if (indentLen == 0 && !trimmed.Contains('=') && ObjectTypes.Contains(trimmed.Split(' ', 2)[0]))
             {
                 var parts = trimmed.Split(' ', 2);
                 var objType = parts[0];
@@ -150,7 +150,8 @@ public static class TmdlLexer
                 bool hasEquals = trimmed.Contains('=');
                 // The colon counts only when it comes before any '='. For example "displayFolder:
                 // A=B" is a property, while "measure 'a' = x:y" goes to the '=' branch.
-                bool colonBeforeEquals = hasColon && (!hasEquals || trimmed.IndexOf(':') < trimmed.IndexOf('='));
+                bool colonBeforeEquals = hasColon && (!hasEquals || trimmed.IndexOf(':') < trimmed.IndexOf('='))
+                    && !(hasEquals && ObjectTypes.Contains(trimmed.Split(' ', 2)[0]));
 
                 if (colonBeforeEquals)
                 {
