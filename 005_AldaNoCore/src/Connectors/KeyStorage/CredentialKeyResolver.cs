@@ -87,6 +87,12 @@ namespace AldaNo.Core.Connectors.KeyStorage
                     {
                         _file.Delete();
                     }
+                    else if (staleFileKey != null && !markerExists)
+                    {
+                        // Without the marker, a different file key was created after the keyring
+                        // key, so it is the one that protects the credentials.
+                        return Use(staleFileKey, _file);
+                    }
                     // Written even on reads so an install whose marker write failed earlier gets
                     // another chance each start.
                     MarkInKeyring();
