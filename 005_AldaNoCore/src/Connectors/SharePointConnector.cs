@@ -132,7 +132,6 @@ public class SharePointConnector : IConnector
         foreach (var col in cols.EnumerateArray())
         {
             var name = col.GetProperty("name").GetString() ?? "";
-            var displayName = col.GetProperty("displayName").GetString() ?? name;
 
             // Skip system columns
             if (name.StartsWith("_") || name == "ContentType" || name == "Attachments")
@@ -153,9 +152,8 @@ public class SharePointConnector : IConnector
             else if (col.TryGetProperty("personOrGroup", out _))
                 dataType = "Person";
 
-            // The column is named by its display name, but items are keyed by internal name, so
-            // preview finds a value only where the two agree.
-            columns.Add(new ColumnSchema(displayName, dataType, true));
+            // The column is named by its internal name, the key that items use for their fields.
+            columns.Add(new ColumnSchema(name, dataType, true));
         }
 
         return columns;
