@@ -15,7 +15,7 @@ public static partial class ConnectionStringRedactor
     /// "Server=s;Password=abc;" becomes "Server=s;Password=[REDACTED];".
     /// </summary>
     [GeneratedRegex(
-        @"\b(password|pwd|user\s*id|uid|secret|client\s*secret|application\s*secret|accountkey|account\s*key|sharedaccesskey|sas|token|accesstoken|access\s*token|apikey|api\s*key)\s*=\s*[^;]*",
+        @"\b(password|pwd|user\s*id|uid|secret|client\s*secret|application\s*secret|accountkey|account\s*key|sharedaccesskey|shared\s*access\s*signature|sas|token|accesstoken|access\s*token|apikey|api\s*key)\s*=\s*[^;]*",
         RegexOptions.IgnoreCase)]
     private static partial Regex SecretPairs();
 
