@@ -116,6 +116,8 @@ public static class FormatStringHelper
         {
             "Short Date" => dt.ToString("d"),
             "Long Date"  => dt.ToString("D"),
+            "Short Time" => dt.ToString("t"),
+            "Long Time"  => dt.ToString("T"),
             var custom  => SafeFormat(dt, custom)
         };
     }
