@@ -18,10 +18,10 @@ public static class ImportPartitionMBuilder
     /// </summary>
     public static string NamedSource(string connectionName, string schemaName, string tableName)
     {
-        // Names are inserted unescaped, so a quote or space in a schema or table name reaches the
-        // M text as written.
-        var binding = $"{schemaName}_{tableName}";
-        return $"let\r\n    Source = #\"{connectionName}\",\r\n    {binding} = Source{{[Schema=\"{schemaName}\", Item=\"{tableName}\"]}}[Data]\r\nin\r\n    {binding}";
+        // Schema and table names are escaped in the M text, and the step name is written as a
+        // quoted identifier when it is not a plain one.
+        var binding = MName($"{schemaName}_{tableName}");
+        return $"let\r\n    Source = #\"{connectionName}\",\r\n    {binding} = Source{{[Schema=\"{Escape(schemaName)}\", Item=\"{Escape(tableName)}\"]}}[Data]\r\nin\r\n    {binding}";
     }
 
     /// <summary>
@@ -137,7 +137,8 @@ public static class ImportPartitionMBuilder
 
     public static string ODataFeed(string baseUrl, string tableName)
     {
-        return $"let\r\n    Source = OData.Feed(\"{baseUrl}\"),\r\n    {tableName}_table = Source{{[Name=\"{tableName}\"]}}[Data]\r\nin\r\n    {tableName}_table";
+        var binding = MName($"{tableName}_table");
+        return $"let\r\n    Source = OData.Feed(\"{baseUrl}\"),\r\n    {binding} = Source{{[Name=\"{Escape(tableName)}\"]}}[Data]\r\nin\r\n    {binding}";
     }
 
     /// <summary>
