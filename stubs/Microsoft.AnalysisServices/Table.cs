@@ -115,6 +115,7 @@ public class Measure : NamedMetadataObject
     public string? DataCategory { get; set; }
     public bool IsHidden { get; set; }
     public string? LineageTag { get; set; }
+    public string? SourceLineageTag { get; set; }
     public KPI? KPI { get => kpi; set => kpi = Adopt(value); }
     public FormatStringDefinition? FormatStringDefinition { get => formatStringDefinition; set => formatStringDefinition = Adopt(value); }
     public DetailRowsDefinition? DetailRowsDefinition { get => detailRowsDefinition; set => detailRowsDefinition = Adopt(value); }
@@ -162,6 +163,7 @@ public class Hierarchy : NamedMetadataObject
     public bool IsHidden { get; set; }
     public string? DisplayFolder { get; set; }
     public string? LineageTag { get; set; }
+    public string? SourceLineageTag { get; set; }
     public LevelCollection Levels { get; }
 }
 
@@ -176,6 +178,7 @@ public class Level : NamedMetadataObject
     public int Ordinal { get; set; }
     public Column? Column { get; set; }
     public string? LineageTag { get; set; }
+    public string? SourceLineageTag { get; set; }
 }
 
 public sealed class LevelCollection : NamedMetadataObjectCollection<Level>

@@ -115,10 +115,10 @@ internal sealed class TmdlReader
         foreach (var c in n.All("column")) t.Columns.Add(ReadColumn(c, t, calculatedTable));
         foreach (var h in n.All("hierarchy"))
         {
-            var hierarchy = Common(new Hierarchy { IsHidden = h.Flag("isHidden"), DisplayFolder = h.Text("displayFolder"), LineageTag = h.Text("lineageTag") }, h);
+            var hierarchy = Common(new Hierarchy { IsHidden = h.Flag("isHidden"), DisplayFolder = h.Text("displayFolder"), LineageTag = h.Text("lineageTag"), SourceLineageTag = h.Text("sourceLineageTag") }, h);
             foreach (var l in h.All("level"))
             {
-                var level = Common(new Level { Ordinal = l.Int("ordinal", hierarchy.Levels.Count), LineageTag = l.Text("lineageTag") }, l);
+                var level = Common(new Level { Ordinal = l.Int("ordinal", hierarchy.Levels.Count), LineageTag = l.Text("lineageTag"), SourceLineageTag = l.Text("sourceLineageTag") }, l);
                 hierarchy.Levels.Add(level);
                 if (l.Text("column") is { } column)
                     links.Add(() => level.Column = Resolve($"Level: {t.Name}.{hierarchy.Name}.{level.Name}", column, t.Columns.Find(NamePath(column)[^1])));
@@ -161,6 +161,7 @@ internal sealed class TmdlReader
         m.DisplayFolder = n.Text("displayFolder");
         m.DataCategory = n.Text("dataCategory");
         m.LineageTag = n.Text("lineageTag");
+        m.SourceLineageTag = n.Text("sourceLineageTag");
         if (n.Child("formatStringDefinition") is { } f) m.FormatStringDefinition = new FormatStringDefinition { Expression = f.Expr ?? f.Value };
         if (n.Child("detailRowsDefinition") is { } d) m.DetailRowsDefinition = new DetailRowsDefinition { Expression = d.Expr ?? d.Value };
         if (n.Child("kpi") is { } k)

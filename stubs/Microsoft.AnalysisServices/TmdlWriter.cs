@@ -41,6 +41,7 @@ internal sealed class TmdlWriter
                 Flag(level + 1, "isHidden", h.IsHidden);
                 Prop(level + 1, "displayFolder", h.DisplayFolder);
                 Prop(level + 1, "lineageTag", h.LineageTag);
+                Prop(level + 1, "sourceLineageTag", h.SourceLineageTag);
                 foreach (var l in h.Levels) Child(l, level + 1);
                 Tail(level + 1, h);
                 break;
@@ -48,6 +49,7 @@ internal sealed class TmdlWriter
                 Head(level, "level", l, name, null);
                 if (l.Ordinal != (l.Parent as Hierarchy)?.Levels.ToList().IndexOf(l)) Prop(level + 1, "ordinal", l.Ordinal.ToString());
                 Prop(level + 1, "lineageTag", l.LineageTag);
+                Prop(level + 1, "sourceLineageTag", l.SourceLineageTag);
                 Prop(level + 1, "column", l.Column is null ? null : Quote(l.Column.Name));
                 Tail(level + 1, l);
                 break;
@@ -177,6 +179,7 @@ internal sealed class TmdlWriter
         Prop(level + 1, "displayFolder", m.DisplayFolder);
         Prop(level + 1, "dataCategory", m.DataCategory);
         Prop(level + 1, "lineageTag", m.LineageTag);
+        Prop(level + 1, "sourceLineageTag", m.SourceLineageTag);
         if (m.FormatStringDefinition is { } f) Expr(level + 1, "formatStringDefinition", f.Expression ?? "");
         if (m.DetailRowsDefinition is { } d) Expr(level + 1, "detailRowsDefinition", d.Expression ?? "");
         if (m.KPI is { } k)

@@ -166,21 +166,43 @@ public static class LineageTagFiller
                 }
             }
 
-            // Measures, hierarchies and levels are visited for LineageTag only; their
-            // SourceLineageTag is never counted or cleared here.
-            if (lineageUnsupported)
+            // Measures, hierarchies and levels are visited for both LineageTag and
+            // SourceLineageTag.
+            foreach (var measure in table.Measures)
             {
-                foreach (var measure in table.Measures)
+                if (lineageUnsupported)
                 {
                     Visit(measure.LineageTag, () => measure.LineageTag = null);
                 }
 
-                foreach (var hierarchy in table.Hierarchies)
+                if (sourceUnsupported)
+                {
+                    Visit(measure.SourceLineageTag, () => measure.SourceLineageTag = null);
+                }
+            }
+
+            foreach (var hierarchy in table.Hierarchies)
+            {
+                if (lineageUnsupported)
                 {
                     Visit(hierarchy.LineageTag, () => hierarchy.LineageTag = null);
-                    foreach (var level in hierarchy.Levels)
+                }
+
+                if (sourceUnsupported)
+                {
+                    Visit(hierarchy.SourceLineageTag, () => hierarchy.SourceLineageTag = null);
+                }
+
+                foreach (var level in hierarchy.Levels)
+                {
+                    if (lineageUnsupported)
                     {
                         Visit(level.LineageTag, () => level.LineageTag = null);
+                    }
+
+                    if (sourceUnsupported)
+                    {
+                        Visit(level.SourceLineageTag, () => level.SourceLineageTag = null);
                     }
                 }
             }
