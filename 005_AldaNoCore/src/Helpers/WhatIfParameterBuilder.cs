@@ -64,6 +64,8 @@ public static class WhatIfParameterBuilder
         // with it.
         if (increment <= 0m)
             throw new ArgumentException("Increment must be greater than zero.", nameof(increment));
+        if (dataType == NumericDataType.WholeNumber && decimal.Truncate(increment) <= 0m)
+            throw new ArgumentException("Increment must be at least one for a whole-number parameter.", nameof(increment));
         // The name is resolved before the table is built, so the partition and the measure
         // expression both carry the final, suffixed name.
         string tableName = UniqueTableName(model, name);
@@ -114,7 +116,7 @@ public static class WhatIfParameterBuilder
         Measure measure = new()
         {
             Name = measureName,
-            Expression = $"SELECTEDVALUE('{tableName}'[Parameter])",
+            Expression = $"SELECTEDVALUE('{tableName.Replace("'", "''")}'[Parameter])",
             FormatString = format
         };
         table.Measures.Add(measure);

@@ -58,6 +58,7 @@ public class NewParameterDialog : ComponentBase
     private string? RangeError =>
         _maximum < _minimum ? "Maximum must be greater than or equal to Minimum."
         : _increment <= 0 ? "Increment must be greater than zero."
+        : _dataType == WhatIfParameterBuilder.NumericDataType.WholeNumber && decimal.Truncate(_increment) <= 0 ? "Increment must be at least one for a whole-number parameter."
         : null;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
