@@ -156,10 +156,10 @@ public class AuthService : IAuthService
 
     /// <summary>
     /// Per-account cache key: the home-account id when known, otherwise the
-    /// tenant, the UPN, or "default" for the null account.
+    /// tenant and the UPN together, or "default" for the null account.
     /// </summary>
     private static string AccountKey(AuthAccountRef? account)
-        => account?.HomeAccountId ?? account?.TenantId ?? account?.Upn ?? "default";
+        => account == null ? "default" : account.HomeAccountId ?? $"{account.TenantId}/{account.Upn}";
 
     /// <summary>
     /// Resolves a PBI-audience XMLA token. These tokens are acquired with the
@@ -314,12 +314,13 @@ public class AuthService : IAuthService
     internal static IIdentityClientAccount? MatchAccount(IEnumerable<IIdentityClientAccount> accounts, AuthAccountRef account)
     {
         // The home-account id is tried first. If it finds nothing, the tenant/UPN match below
-        // still runs, so a stale id can still resolve by username.
+        // still runs when a UPN is given, so a stale id can still resolve by username.
         if (!string.IsNullOrEmpty(account.HomeAccountId))
         {
             var byHome = accounts.FirstOrDefault(a =>
                 string.Equals(a.HomeAccountId?.Identifier, account.HomeAccountId, StringComparison.OrdinalIgnoreCase));
             if (byHome != null) return byHome;
+            if (string.IsNullOrEmpty(account.Upn)) return null;
         }
 
         // A reference with no usable field returns null, never the first cached account.
