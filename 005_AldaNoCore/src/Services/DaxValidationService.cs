@@ -436,7 +436,9 @@ public class DaxValidationService
                         column);
                 }
                 else if (table.Columns.Find(columnName) == null
-                    && !model.Model.Tables.Any(t => t.Measures.Find(columnName) != null))
+                    && !model.Model.Tables.Any(t => t.Measures.Find(columnName) != null)
+                    && (match.Groups["table"].Success
+                        || !model.Model.Tables.Any(t => t.Columns.Find(columnName) != null)))
                 {
                     var (line, column) = GetLineAndColumn(expression, match.Index);
                     yield return new ValidationIssue(
