@@ -152,11 +152,13 @@ public partial class DeploymentService : IDeploymentService
 
             try
             {
-                await SendAuthenticatedAsync(
+                var updateResponse = await SendAuthenticatedAsync(
                     HttpMethod.Post,
                     $"/workspaces/{request.WorkspaceId}/semanticModels/{request.TargetModelId}/updateDefinition",
                     ct,
                     updateRequest);
+                if (updateResponse.StatusCode == HttpStatusCode.Accepted)
+                    await WaitForLongRunningOperationAsync(updateResponse, ct);
             }
             catch (Exception ex) when (IsDataDeletionRefusal(ex) && request.AllowDataLossClear)
             {
@@ -166,13 +168,15 @@ public partial class DeploymentService : IDeploymentService
                 // Only the one refusal is handled: if the retried update fails again, its
                 // exception propagates to the caller and is not caught here.
                 await ClearModelDataAsync(request.WorkspaceId, request.TargetModelId.Value, ct);
-                await SendAuthenticatedAsync(
+                var retryResponse = await SendAuthenticatedAsync(
                     HttpMethod.Post,
                     $"/workspaces/{request.WorkspaceId}/semanticModels/{request.TargetModelId}/updateDefinition",
                     ct,
                     updateRequest);
+                if (retryResponse.StatusCode == HttpStatusCode.Accepted)
+                    await WaitForLongRunningOperationAsync(retryResponse, ct);
             }
-            // The update path returns the target ID it was given; the update response is not read.
+            // The update path returns the target ID it was given, once a long-running update has finished.
             return request.TargetModelId.Value;
         }
         else
