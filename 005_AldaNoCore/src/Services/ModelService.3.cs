@@ -51,7 +51,7 @@ public partial class ModelService : IModelService
                     {
                         Name = parsedLevel.Name,
                         Ordinal = parsedLevel.Ordinal,
-                        Column = columnName != null
+                        Column = columnName != null && liveTable.Columns.ContainsName(columnName)
                             ? liveTable.Columns[columnName]
                             : null
                     };
