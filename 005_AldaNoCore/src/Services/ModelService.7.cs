@@ -78,8 +78,8 @@ public partial class ModelService : IModelService
     Task<OpenModelState> IModelService.OpenBimAsync(string filePath) => OpenBimFileAsync(filePath);
     Task IModelService.SaveAsync(OpenModelState model) => SaveModelAsync(model);
     // Converting on disk is the same job under two names; ConvertFormatAsync does what the convert prompt
-    // describes in the project's model-folder layout, while ConvertModelOnDiskAsync (which stays) loses its
-    // output before moving it.
+    // describes in the project's model-folder layout, while ConvertModelOnDiskAsync (which stays) moves a TMDL
+    // folder's .bim onto the folder's own path.
     Task<string> IModelService.ConvertModelOnDiskAsync(string sourcePath, ModelFormat sourceFormat, string? displayName) =>
         ConvertFormatAsync(sourcePath, sourceFormat, displayName);
 

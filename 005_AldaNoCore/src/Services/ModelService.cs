@@ -429,11 +429,9 @@ public partial class ModelService : IModelService
             }
 
             // Commit: destination first, then the source is removed.
-            DeleteConvertInFlight(destInFlight);
-            // ReferenceEquals compares string references, not text; destInFlight is always built
-            // by concatenation, so this is true only when it is the very same instance as
-            // destination, otherwise the File.Move branch runs.
-            if (ReferenceEquals(destInFlight, destination))
+            // A destination separate from the source is published without replacing; an in-place
+            // destination takes the File.Move branch.
+            if (!string.Equals(destination, sourcePath, StringComparison.Ordinal))
             {
                 // A destination that appeared meanwhile must not be clobbered:
                 // retry once from the latest state, then surface the race.
