@@ -721,9 +721,9 @@ public class PbixImportService : IPbixImportService
     {
         1 => ModelPermission.None,
         2 => ModelPermission.Read,
-        4 => ModelPermission.ReadRefresh,
-        8 => ModelPermission.Refresh,
-        16 => ModelPermission.Administrator,
+        3 => ModelPermission.ReadRefresh,
+        4 => ModelPermission.Refresh,
+        5 => ModelPermission.Administrator,
         _ => ModelPermission.Read,
     };
 }
