@@ -71,17 +71,28 @@ public partial class ProcessingService : IProcessingService
                 // no tables.
                 var tableNames = deployModel.Model?.Tables.Select(t => t.Name).ToList() ?? new List<string>();
 
-                await ProcessTablesAsync(
-                    deployedName,
-                    tableNames,
-                    connection,
-                    ProcessingMode.Full,
-                    new Progress<ProcessingProgress>(p =>
-                        progress?.Report(new DeploymentProgress(
-                            DeploymentPhase.Refreshing,
-                            70 + (int)(p.PercentComplete * 0.25),
-                            p.CurrentStep))),
-                    ct);
+                try
+                {
+                    await ProcessTablesAsync(
+                        deployedName,
+                        tableNames,
+                        connection,
+                        ProcessingMode.Full,
+                        new Progress<ProcessingProgress>(p =>
+                            progress?.Report(new DeploymentProgress(
+                                DeploymentPhase.Refreshing,
+                                70 + (int)(p.PercentComplete * 0.25),
+                                p.CurrentStep))),
+                        ct);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Processing failed after publishing {Name}", deployedName);
+                    var refreshMsg = $"Published '{deployedName}' but processing failed: {GetFriendlyFabricError(ex)}";
+                    progress?.Report(new DeploymentProgress(DeploymentPhase.Failed, 100, refreshMsg));
+                    return new DeploymentResult(false, null, "Processing failed",
+                        new[] { refreshMsg }, sw.Elapsed);
+                }
             }
 
             progress?.Report(new DeploymentProgress(DeploymentPhase.Complete, 100, "Publish complete"));
