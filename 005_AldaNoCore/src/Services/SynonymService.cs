@@ -95,9 +95,8 @@ public class SynonymService
             if (replaceExisting && replacedObjects.Add(target))
             {
                 var existingSynonyms = SynonymHelper.GetSynonyms(target);
-                // Existing synonyms are kept when the incoming one is already among them
-                // (case-insensitive), so replace mode only clears objects whose list would change.
-                if (existingSynonyms.Count > 0 && !existingSynonyms.Contains(synonym, StringComparer.OrdinalIgnoreCase))
+                // Existing synonyms are cleared once per object, so only the imported ones remain.
+                if (existingSynonyms.Count > 0)
                 {
                     // Clear and re-add
                     SynonymHelper.SetSynonyms(target, []);
