@@ -125,7 +125,7 @@ public static class TmdlParser
             }
 
             // Bare isHidden keyword
-            if (trimmed.Equals("isHidden", StringComparison.OrdinalIgnoreCase))
+            if (trimmed.TrimEnd().Equals("isHidden", StringComparison.OrdinalIgnoreCase))
             {
                 properties["ishidden"] = "true";
                 i++;
@@ -133,7 +133,7 @@ public static class TmdlParser
             }
 
             // isKey on its own line (inside a column block)
-            if (trimmed.Equals("isKey", StringComparison.OrdinalIgnoreCase))
+            if (trimmed.TrimEnd().Equals("isKey", StringComparison.OrdinalIgnoreCase))
             {
                 properties["iskey"] = "true";
                 i++;
@@ -213,13 +213,19 @@ public static class TmdlParser
     private static bool IsPropertyLine(string trimmedLine)
     {
         if (string.IsNullOrWhiteSpace(trimmedLine)) return false;
+        trimmedLine = trimmedLine.TrimEnd();
 
         // Bare keywords that are properties themselves
         if (trimmedLine.Equals("isHidden", StringComparison.OrdinalIgnoreCase)) return true;
+        // Annotations and extended properties follow the expression too, and their values may hold a colon
+        if (trimmedLine.StartsWith("annotation ", StringComparison.OrdinalIgnoreCase)
+            || trimmedLine.StartsWith("extendedProperty ", StringComparison.OrdinalIgnoreCase)) return true;
 
         // Key: value pattern (e.g., "displayFolder: Value", "engineVersion: 8.89.2")
-        // Must contain a colon but not be a comment line
-        return trimmedLine.Contains(':') && !trimmedLine.StartsWith("//");
+        // Must contain a colon preceded by a plain identifier key, and not be a comment line
+        var colonIdx = trimmedLine.IndexOf(':');
+        return colonIdx > 0 && !trimmedLine.StartsWith("//")
+            && trimmedLine[..colonIdx].TrimEnd().All(c => char.IsLetterOrDigit(c) || c == '_');
     }
 
     /// <summary>
