@@ -444,7 +444,7 @@ public class App : ComponentBase, IDisposable
             var tableNames = modelTables.Select(t => t.Name).ToList();
             // One row per table: its name and its row count (0 when the count fails).
             var unionExpr = string.Join(", ", tableNames.Select(name => $"ROW(\"T\", \"{EscapeDaxStringLiteral(name)}\", \"R\", IFERROR(COUNTROWS('{EscapeDaxTableName(name)}'), 0))"));
-            var query = "EVALUATE UNION(" + unionExpr + ")";
+            var query = tableNames.Count == 1 ? "EVALUATE " + unionExpr : "EVALUATE UNION(" + unionExpr + ")";
             var result = await ProcessingService.ExecuteDaxAsync(deployedModelName, query, workspace);
 
             if (result.IsSuccess && !result.IsScalar && result.Rows != null)
