@@ -91,9 +91,9 @@ namespace AldaNo.UI.Components.Diagram
 #line hidden
 #nullable disable
             ));
-            // Only the local flag changes when the drawer closes itself. IsOpenChanged and
-            // OnCancelled are raised only by Close, Save and DeleteRelationship.
-            __builder.AddComponentParameter(6, "OpenChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<System.Boolean>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Boolean>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _isOpen = __value, 
+            // When the drawer closes itself, Close runs, so IsOpenChanged and OnCancelled are
+            // raised the same way as for the Cancel button.
+            __builder.AddComponentParameter(6, "OpenChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<System.Boolean>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Boolean>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, async __value => { if (__value) _isOpen = true; else await Close(); }, 
 #nullable restore
 #line 7 "D:\TabularEditor.Format.new\src\AldaNo.UI\AldaNo.UI\Components\Diagram\RelationshipEditor.razor"
                    _isOpen
