@@ -196,7 +196,7 @@ public static class ModelDiagramMapper
             kind == DiagramMenuKind.Table ? item.Table! : item.Name!, x, y)
         {
             AvailableHierarchies = [.. table.Hierarchies
-                .Where(h => hierarchyColumns.Any(c => h.Levels.All(l => l.Name != c)))
+                .Where(h => hierarchyColumns.Any(c => h.Levels.All(l => l.Name != c && l.Column?.Name != c)))
                 .Select(h => h.Name)],
             HierarchyColumnCount = Math.Max(1, hierarchyColumns.Count),
             FieldCount = Math.Max(1, fields.Count),
