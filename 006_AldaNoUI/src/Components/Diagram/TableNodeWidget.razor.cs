@@ -359,8 +359,17 @@ public partial class TableNodeWidget : IDisposable
             return;
         }
 
-        // Unlike columns and hierarchies, measure names are not checked for clashes before the
-        // rename.
+        // A clash with another measure, or with a column or hierarchy of this table, keeps the old
+        // name and shows a warning.
+        var dupError = AldaNo.Core.Helpers.MeasureNameValidator.Validate(
+            session!.TomModel.Model, table!, newName, measure);
+        if (dupError != null)
+        {
+            Notifications.Add(dupError, MudBlazor.Severity.Warning);
+            StateHasChanged();
+            return;
+        }
+
         measure.Name = newName;
         SessionService.MarkDirty(session!.Id);
 
