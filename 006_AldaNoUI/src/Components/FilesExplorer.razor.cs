@@ -1604,6 +1604,16 @@ public class FilesExplorer : ComponentBase, IDisposable
         // does nothing.
         if (project?.ModelFolder == null || !Directory.Exists(project.ModelFolder)) return;
 
+        // A project whose model folder is the solution folder itself is not deleted from here.
+        var solutionDir = _solution != null ? Path.GetDirectoryName(_solution.Path) : null;
+        if (!string.IsNullOrEmpty(solutionDir) &&
+            Path.GetFullPath(solutionDir).TrimEnd(Path.DirectorySeparatorChar)
+                .Equals(Path.GetFullPath(project.ModelFolder).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+        {
+            Notifications.Add($"'{project.Name}' lives in the solution folder itself, so its folder can't be deleted.", Severity.Warning);
+            return;
+        }
+
         var confirmed = await DialogService.ShowMessageBoxAsync(
             "Delete Model",
             $"Delete \"{project.Name}\"? This permanently removes the model's files from your system. This can't be undone.",
@@ -1721,6 +1731,7 @@ public class FilesExplorer : ComponentBase, IDisposable
         var filePath = await NativeDialogService.ShowFilePickerAsync("Select Solution File", "*.sln;*.slnx");
         if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath))
         {
+            UIState.SolutionPath = filePath;
             LoadSolution(filePath);
         }
     }
