@@ -50,6 +50,8 @@ public partial class CalculatedTableEditor : ComponentBase
         {
             _loadedTable = Table;
             LoadFromTable();
+            if (_viewMode == "TMDL")
+                DiscardTmdl();
         }
     }
 

@@ -522,6 +522,8 @@ public class ColumnEditor : ComponentBase
         {
             _loadedColumn = Column;
             LoadFromColumn();
+            if (_viewMode == "TMDL")
+                DiscardTmdl();
         }
     }
 

@@ -47,6 +47,8 @@ public partial class HierarchyEditor : ComponentBase
         {
             _loadedHierarchy = Hierarchy;
             LoadFromHierarchy();
+            if (_viewMode == "TMDL")
+                DiscardTmdl();
         }
     }
 

@@ -115,6 +115,8 @@ public partial class MeasureEditor : ComponentBase, IDisposable
         {
             _loadedMeasure = Measure;
             LoadFromMeasure();
+            if (_viewMode == "TMDL")
+                DiscardTmdl();
         }
     }
 

@@ -51,6 +51,8 @@ public partial class TableEditor : ComponentBase
         {
             _loadedTable = Table;
             LoadFromTable();
+            if (_viewMode == "TMDL")
+                DiscardTmdl();
         }
     }
 
