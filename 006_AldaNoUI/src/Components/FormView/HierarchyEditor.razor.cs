@@ -66,7 +66,8 @@ public partial class HierarchyEditor : ComponentBase
             {
                 Name = l.Name,
                 SourceColumnName = l.Column?.Name ?? "",
-                Description = l.Description ?? ""
+                Description = l.Description ?? "",
+                Source = l
             })
             .ToList();
     }
@@ -235,13 +236,12 @@ public partial class HierarchyEditor : ComponentBase
 
             if (sourceColumn != null)
             {
-                var level = new Level
-                {
-                    Name = editModel.Name,
-                    Ordinal = i,
-                    Column = sourceColumn,
-                    Description = string.IsNullOrWhiteSpace(editModel.Description) ? null : editModel.Description
-                };
+                var level = editModel.Source ?? new Level();
+                level.Name = editModel.Name;
+                level.Ordinal = i;
+                level.Column = sourceColumn;
+                level.Description = string.IsNullOrWhiteSpace(editModel.Description) ? null : editModel.Description;
+                editModel.Source = level;
                 Hierarchy.Levels.Add(level);
             }
         }
@@ -283,6 +283,7 @@ public partial class HierarchyEditor : ComponentBase
         public string Name { get; set; } = "";
         public string SourceColumnName { get; set; } = "";
         public string Description { get; set; } = "";
+        public Level? Source { get; set; }
     }
 
     // === TMDL ===
