@@ -219,6 +219,7 @@ public partial class PartitionEditor : ComponentBase
 
     private async Task ApplyTmdl()
     {
+        var previousName = Partition.Name;
         var result = ModelService.ApplyTmdlToObject(Partition, _tmdlContent);
 
         // On error, the text and dirty flag are kept so the user can correct it.
@@ -237,6 +238,9 @@ public partial class PartitionEditor : ComponentBase
         // Applied TMDL may change the name or the source, so the form fields are rebuilt from the
         // partition.
         LoadFromPartition();
+        // A renamed partition moves the name-keyed active object path along with it.
+        if (Partition.Name != previousName && SessionService.ActiveModel != null)
+            SessionService.ActiveModel.ActiveObjectPath = $"Tables/{Table.Name}/Partitions/{Partition.Name}";
         await SaveToDisk();
     }
 
