@@ -89,8 +89,10 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
     {
         // Reentrancy guard: a second compute while one is awaiting (environment load, schema
         // validation) is dropped, not queued, so a debounced refresh arriving mid-compute is lost.
+        // A source switch mid-compute is picked up by the running compute once it finishes.
         if (_isComputing) return;
         _isComputing = true;
+        var source = _source;
         _error = null;
         StateHasChanged();
 
@@ -127,6 +129,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
                 _error = $"Connecting to {env.WorkspaceUrl}…";
                 StateHasChanged();
                 tom = await TabularModelHandler.LoadFromTargetAsync(env, _source);
+                if (_source != source) return;
                 label = $"{DatasetResolver.ResolveCatalog(env)}  ({_source})";
                 _error = null;
             }
@@ -150,6 +153,11 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
                 _error = "Validating source schema…";
                 StateHasChanged();
                 _sourceValidation = await RunSourceSchemaValidationAsync(model!, default);
+                if (_source != source)
+                {
+                    _stats = null; _report = null; _sourceValidation = null;
+                    return;
+                }
                 _error = null;
             }
 
@@ -191,6 +199,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
         finally
         {
             _isComputing = false;
+            if (_source != source) await ComputeAsync(manual: true);
         }
     }
 
