@@ -367,7 +367,10 @@ public class ModelProcessingSettings : ComponentBase
             var matchingPreset = _presetWorkspaces.FirstOrDefault(p =>
                 p.ServerUrl == existingConfig.ServerUrl &&
                 p.WorkspaceType == existingConfig.WorkspaceType &&
-                p.AuthType == existingConfig.AuthType);
+                p.AuthType == existingConfig.AuthType &&
+                p.TenantId == existingConfig.TenantId &&
+                p.ClientId == existingConfig.ClientId &&
+                p.CredentialKey == existingConfig.CredentialKey);
 
             if (matchingPreset != null)
             {
