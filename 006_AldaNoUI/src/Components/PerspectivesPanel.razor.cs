@@ -40,6 +40,8 @@ public partial class PerspectivesPanel : ComponentBase, IDisposable
     private readonly HashSet<(string Table, string Measure)> _selectedMeasures = new();
     private readonly HashSet<(string Table, string Hierarchy)> _selectedHierarchies = new();
     private List<TableNode> _tableNodes = new();
+    // Set by the checkboxes and cleared by a load or a save, so a session change keeps unsaved choices.
+    private bool _selectionChanged;
 
     private string? _renamingTabName;
     private string _renameText = "";
@@ -68,6 +70,7 @@ public partial class PerspectivesPanel : ComponentBase, IDisposable
 
     private void LoadPerspectives()
     {
+        var previous = ActivePerspective;
         var model = SessionService.ActiveModel?.TomModel?.Model;
         if (model == null)
         {
@@ -106,7 +109,7 @@ public partial class PerspectivesPanel : ComponentBase, IDisposable
         if (_activeTabName != null && _perspectives!.Find(_activeTabName) == null)
             _activeTabName = _perspectives.Count > 0 ? _perspectives[0].Name : null;
 
-        if (ActivePerspective != null)
+        if (ActivePerspective != null && (!ReferenceEquals(ActivePerspective, previous) || !_selectionChanged))
             LoadPerspectiveState(ActivePerspective);
     }
 
@@ -122,6 +125,7 @@ public partial class PerspectivesPanel : ComponentBase, IDisposable
         _selectedColumns.Clear();
         _selectedMeasures.Clear();
         _selectedHierarchies.Clear();
+        _selectionChanged = false;
 
         foreach (var pt in perspective.PerspectiveTables)
         {
@@ -357,6 +361,7 @@ public partial class PerspectivesPanel : ComponentBase, IDisposable
             _selectedHierarchies);
 
         ModelService.UpdatePerspective(tomModel, ActivePerspective, selection);
+        _selectionChanged = false;
         SessionService.MarkDirty(SessionService.ActiveModel!.Id);
         Notifications.Add("Perspective saved", Severity.Success);
     }
@@ -416,6 +421,7 @@ public partial class PerspectivesPanel : ComponentBase, IDisposable
     {
         var table = _tableNodes.FirstOrDefault(t => t.Name == tableName);
         if (table == null) return;
+        _selectionChanged = true;
 
         if (isChecked)
         {
@@ -504,6 +510,7 @@ public partial class PerspectivesPanel : ComponentBase, IDisposable
 
     private void UpdateTableSelection(string tableName)
     {
+        _selectionChanged = true;
         var hasAnyObject = _selectedColumns.Any(c => c.Table == tableName) ||
                           _selectedMeasures.Any(m => m.Table == tableName) ||
                           _selectedHierarchies.Any(h => h.Table == tableName);
@@ -516,6 +523,7 @@ public partial class PerspectivesPanel : ComponentBase, IDisposable
 
     private void SelectAll()
     {
+        _selectionChanged = true;
         foreach (var table in _tableNodes)
         {
             _selectedTables.Add(table.Name);
@@ -527,6 +535,7 @@ public partial class PerspectivesPanel : ComponentBase, IDisposable
 
     private void DeselectAll()
     {
+        _selectionChanged = true;
         _selectedTables.Clear();
         _selectedColumns.Clear();
         _selectedMeasures.Clear();
