@@ -24,6 +24,8 @@ public partial class GridViewLayout : ComponentBase, IDisposable
     private DataPreviewPanel? _dataPreviewPanel;
     private string? _previewTableName;
     private string? _lastRestoredPath;
+    // A preview asked for before the first-render restore runs is kept, not replaced by the selection.
+    private bool _previewShown;
 
     /// <summary>
     /// "Not processed" hint in the header bar: shown when the table being previewed has no
@@ -54,7 +56,7 @@ public partial class GridViewLayout : ComponentBase, IDisposable
         {
             // Restore preview from saved ActiveObjectPath if one was persisted, after a short delay.
             await Task.Delay(100);
-            await RestorePreviewAsync();
+            if (!_previewShown) await RestorePreviewAsync();
         }
     }
 
@@ -118,6 +120,7 @@ public partial class GridViewLayout : ComponentBase, IDisposable
     {
         // Set first so the header shows the new table even when the panel reference is still null.
         _previewTableName = tableName;
+        _previewShown = true;
 
         if (_dataPreviewPanel != null)
         {

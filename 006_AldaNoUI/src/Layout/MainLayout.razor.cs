@@ -1494,14 +1494,17 @@ public class MainLayout : LayoutComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Switches to Data mode first so the grid is the current view. If the grid has never rendered,
-    /// the reference is null and no preview is requested.
+    /// Switches to Data mode first and lets the grid render, so the preview goes to the grid now on
+    /// screen.
     /// </summary>
     private async Task OnPreviewTable(string tableName)
     {
         if (UIState.ExplorerViewMode != ExplorerViewMode.Data)
         {
             UIState.SetExplorerViewMode(ExplorerViewMode.Data);
+            _gridViewLayout = null;
+            StateHasChanged();
+            await Task.Yield();
         }
 
         if (_gridViewLayout != null)
@@ -1518,6 +1521,9 @@ public class MainLayout : LayoutComponentBase, IDisposable
         if (UIState.ExplorerViewMode != ExplorerViewMode.Data)
         {
             UIState.SetExplorerViewMode(ExplorerViewMode.Data);
+            _gridViewLayout = null;
+            StateHasChanged();
+            await Task.Yield();
         }
 
         if (_gridViewLayout != null)
