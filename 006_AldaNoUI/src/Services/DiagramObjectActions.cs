@@ -87,6 +87,7 @@ public class DiagramObjectActions
         if (added.Count == 0)
             return added;
 
+        var saveFailed = false;
         try
         {
             // Without a backing file the model can't be saved, so it is only marked dirty; after a
@@ -103,12 +104,15 @@ public class DiagramObjectActions
         {
             _debugLog.LogError(LogCategory, $"Add to hierarchy save failed: {ex.Message}", ex.ToString());
             _notifications.Add($"Save failed: {ex.Message}", Severity.Error);
+            _session.MarkDirty(model.Id);
+            saveFailed = true;
         }
-        // The selection is cleared and the success message shown even when the save failed,
-        // because the levels stay added in memory.
+        // The selection is cleared even when the save failed, because the levels stay added in
+        // memory; the success message is shown only when the save did not fail.
         _fieldSelection.Clear();
         _session.NotifySessionChanged();
-        _notifications.Add($"Added {added.Count} column{(added.Count == 1 ? "" : "s")} to '{hierarchyName}'", Severity.Success);
+        if (!saveFailed)
+            _notifications.Add($"Added {added.Count} column{(added.Count == 1 ? "" : "s")} to '{hierarchyName}'", Severity.Success);
         return added;
     }
 
@@ -375,6 +379,8 @@ public class DiagramObjectActions
         {
             _debugLog.LogError(LogCategory, $"Hide/Show save failed: {ex.Message}", ex.ToString());
             _notifications.Add($"Save failed: {ex.Message}", Severity.Error);
+            // The hidden state stays changed in memory, so the model is left marked unsaved.
+            if (_session.ActiveModel is { } model) _session.MarkDirty(model.Id);
         }
     }
 
