@@ -58,7 +58,8 @@ public class ProjectLauncher
             Directory.CreateDirectory(npr.FolderPath);
             // Any .sln or .slnx in the new folder becomes the primary path, so an existing project
             // keyed on that solution is switched to rather than created.
-            await OpenOrCreateAsync(npr.Name, npr.FolderPath, FindSolution(npr.FolderPath));
+            // Nothing was opened when the prompt was cancelled or opening failed.
+            if (!await OpenOrCreateAsync(npr.Name, npr.FolderPath, FindSolution(npr.FolderPath))) return;
             var created = _projects.ActiveProject;
             // OpenOrCreateAsync may switch to a matched project with its stored name, so the
             // dialog's name is applied afterwards when it differs.
@@ -132,7 +133,8 @@ public class ProjectLauncher
                 name = chosen;
             }
 
-            await OpenOrCreateAsync(name, clone.Path, FindSolution(clone.Path));
+            // Nothing was opened when the prompt was cancelled or opening failed.
+            if (!await OpenOrCreateAsync(name, clone.Path, FindSolution(clone.Path))) return;
 
             // Save the PAT the user entered for this clone for the active project
             // (OpenOrCreateAsync matched or created it).
@@ -153,9 +155,9 @@ public class ProjectLauncher
     /// <summary>
     /// Matches an existing project by the folder/solution path; switches to it if found,
     /// otherwise creates a new one (with a confirm-leave prompt for unsaved changes on the
-    /// current project before opening).
+    /// current project before opening). Returns false when the prompt is cancelled or opening fails.
     /// </summary>
-    public async Task OpenOrCreateAsync(string name, string folderPath, string? solutionPath)
+    public async Task<bool> OpenOrCreateAsync(string name, string folderPath, string? solutionPath)
     {
         try
         {
@@ -170,9 +172,9 @@ public class ProjectLauncher
                     if (_projects.ActiveProject?.Id == existing.Id)
                     {
                         _uiState.ShowActivity(ActivityType.Model);
-                        return;
+                        return true;
                     }
-                    if (!await ConfirmLeaveCurrentProjectAsync()) return;
+                    if (!await ConfirmLeaveCurrentProjectAsync()) return false;
                     // If stored data for the match is missing, fall through and create a fresh
                     // project for the same path.
                     var projectData = await _projects.LoadProjectByIdAsync(existing.Id);
@@ -181,23 +183,25 @@ public class ProjectLauncher
                         await _projects.RestoreProjectAsync(projectData);
                         _uiState.ShowActivity(ActivityType.Model);
                         _notifications.Add($"Switched to project: {projectData.Name}", Severity.Success);
-                        return;
+                        return true;
                     }
                 }
             }
 
             // Prompt sits after the lookup so reselecting the active project never asks about
             // unsaved changes.
-            if (!await ConfirmLeaveCurrentProjectAsync()) return;
+            if (!await ConfirmLeaveCurrentProjectAsync()) return false;
             var project = await _projects.CreateProjectAsync(name, folderPath, solutionPath);
             await _projects.RestoreProjectAsync(project);
             _uiState.ShowActivity(ActivityType.Model);
             _notifications.Add($"Opened project: {project.Name}", Severity.Success);
+            return true;
         }
         catch (Exception ex)
         {
             _debugLog.LogError("ProjectLauncher", $"Failed to open project: {ex.Message}", ex.ToString());
             _notifications.Add($"Failed to open project: {ex.Message}", Severity.Error);
+            return false;
         }
     }
 
