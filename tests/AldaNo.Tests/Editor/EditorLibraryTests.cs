@@ -48,6 +48,20 @@ public class EditorLibraryTests
     }
 
     [Fact]
+    public void A_range_a_colon_in_a_measure_name_and_an_expression_definition_are_split()
+    {
+        Assert.Equal(["1", "..", "10"], MLexer.Tokenize("1..10").Select(t => t.Text));
+
+        var measure = TmdlLexer.Tokenize("table Sales\n\tmeasure 'Ratio: A' = SUM(Sales[Amount])\n");
+        Assert.Contains(measure, t => t.Type == TokenType.TmdlObjectType && t.Text == "measure");
+        Assert.Contains(measure, t => t.Type == TokenType.DaxFunction && t.Text == "SUM");
+
+        var expression = TmdlLexer.Tokenize("expression Server = \"localhost\"\n");
+        Assert.Contains(expression, t => t.Type == TokenType.TmdlObjectName && t.Text == "Server");
+        Assert.Contains(expression, t => t.Type == TokenType.TmdlEquals);
+    }
+
+    [Fact]
     public void Dax_string_keeps_an_escaped_quote_and_a_comment_keeps_its_bracket()
     {
         var tokens = DaxLexer.Tokenize("\"a\"\"b\" & \"c\" // ) [");
@@ -65,6 +79,8 @@ public class EditorLibraryTests
 
         var columns = CompletionEngine.GetCompletions("'Sales'[", 8, EditorMode.Dax, EmbeddedLanguage.None, context);
         Assert.Contains(columns, c => c.Label == "Amount");
+        // A lone quote before the bracket names no table.
+        Assert.NotNull(CompletionEngine.GetCompletions("'[", 2, EditorMode.Dax, EmbeddedLanguage.None, context));
 
         var functions = CompletionEngine.GetCompletions("CALCULA", 7, EditorMode.Dax, EmbeddedLanguage.None, context);
         Assert.Contains(functions, c => c.Label == "CALCULATE");
