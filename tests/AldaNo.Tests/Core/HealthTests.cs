@@ -1,5 +1,7 @@
 using AldaNo.Core.Models;
 using AldaNo.Core.Services;
+using Microsoft.AnalysisServices.Tabular;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AldaNo.Tests.Core;
 
@@ -25,5 +27,17 @@ public sealed class HealthTests : IDisposable
         Assert.Contains(report.Findings, f => f.RuleId == "ERR001");
         Assert.InRange(report.ModelQualityScore, 0, 1);
         Assert.DoesNotContain(withoutMnt001.Findings, f => f.RuleId == "MNT001");
+    }
+
+    [Fact]
+    public async Task AnUnqualifiedColumnOfAnIteratedTableIsKnownAndAMissingOneIsNot()
+    {
+        var db = (await _host.Models.OpenTmdlFolderAsync(_host.CopySample().Tmdl)).TomModel!;
+        db.Model.Tables["Product"].Measures.Add(new Measure { Name = "Iterated", Expression = "SUMX(Sales, [Amount])" });
+        db.Model.Tables["Product"].Measures.Add(new Measure { Name = "Broken", Expression = "SUMX(Sales, [Nope])" });
+
+        var result = new DaxValidationService(NullLogger<DaxValidationService>.Instance).ValidateModel(db);
+
+        Assert.Contains("Broken", Assert.Single(result.Issues, i => i.Code == "DAX007").ObjectPath);
     }
 }

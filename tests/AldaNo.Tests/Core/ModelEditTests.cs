@@ -90,6 +90,19 @@ public sealed class ModelEditTests : IDisposable
     }
 
     [Fact]
+    public async Task WhatIfParameterQuotesItsNameInTheMeasureAndRefusesAFractionalWholeNumberStep()
+    {
+        var tom = (await OpenTmdl()).TomModel!.Model;
+
+        Assert.Throws<ArgumentException>(() =>
+            WhatIfParameterBuilder.Create(tom, "Step", 0, 10, 0.5m, WhatIfParameterBuilder.NumericDataType.WholeNumber));
+        var created = WhatIfParameterBuilder.Create(tom, "Bob's Rate", 0, 10, 1, WhatIfParameterBuilder.NumericDataType.WholeNumber);
+
+        Assert.Equal("SELECTEDVALUE('Bob''s Rate'[Parameter])", created.Measure.Expression);
+        Assert.Null(tom.Tables.Find("Step"));
+    }
+
+    [Fact]
     public async Task RoleFilterPerspectiveTranslationAndCalculationItemSurviveSave()
     {
         var model = await OpenTmdl();
