@@ -1,27 +1,23 @@
+using AldaNo.Core.Connectors;
+
 namespace AldaNo.Core.Services.Interfaces;
 
 /// <summary>
-/// Represents a column in a Fabric Lakehouse table.
+/// Enumerates Lakehouses inside a Fabric workspace and explores their
+/// tables and columns.
 /// </summary>
-/// <param name="Name">The column name.</param>
-/// <param name="DataType">The data type in Fabric/Delta format.</param>
-/// <param name="IsNullable">Whether the column allows null values.</param>
-public record FabricLakehouseColumn(
-    string Name,
-    string DataType,
-    bool IsNullable);
+public interface IFabricLakehouseService
+{
+    /// <summary>
+    /// Lists every Lakehouse item in a workspace.
+    /// </summary>
+    Task<IReadOnlyList<FabricLakehouse>> ListLakehousesAsync(Guid workspaceId, CancellationToken ct = default);
 
-/// <summary>
-/// Represents a Fabric Lakehouse in a workspace.
-/// </summary>
-/// <param name="Id">The unique identifier of the lakehouse.</param>
-/// <param name="DisplayName">The display name of the lakehouse.</param>
-/// <param name="WorkspaceId">The workspace ID that contains this lakehouse.</param>
-/// <param name="DefaultSchema">The default schema name (typically "dbo").</param>
-/// <param name="SqlEndpoint">The SQL analytics endpoint connection string.</param>
-public record FabricLakehouse(
-    Guid Id,
-    string DisplayName,
-    Guid WorkspaceId,
-    string DefaultSchema,
-    string SqlEndpoint);
+    /// <summary>Lists the tables in a Lakehouse.</summary>
+    Task<IReadOnlyList<FabricLakehouseTable>> ListTablesAsync(Guid workspaceId, Guid lakehouseId, CancellationToken ct = default);
+
+    /// <summary>
+    /// Lists the columns for one table.
+    /// </summary>
+    Task<IReadOnlyList<FabricLakehouseColumn>> ListColumnsAsync(FabricLakehouse lakehouse, string schema, string table, CancellationToken ct = default);
+}
