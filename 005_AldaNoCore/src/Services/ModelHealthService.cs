@@ -184,7 +184,7 @@ public class ModelHealthService
         // ---- Per-table static compute -------------------------------------
         var tableStats = new List<TableStats>();
         // This tallies hidden columns that some measure references through ContainsColumnRef.
-        var unusedInactiveHiddenCols = 0;
+        var hiddenReferencedColumns = 0;
         foreach (var t in tables)
         {
             var isDate = IsDateTable(t);
@@ -198,10 +198,10 @@ public class ModelHealthService
                 // table; it's kept out of every count.
                 if (c.Type == Tom.ColumnType.RowNumber) continue;
                 // Hidden columns that some measure references.
-                var unusedInactiveHidden = c.IsHidden && allMeasures.Any(x =>
+                var hiddenAndReferenced = c.IsHidden && allMeasures.Any(x =>
                     !string.IsNullOrEmpty(x.Measure.Expression)
                     && ContainsColumnRef(x.Measure.Expression, t.Name, c.Name));
-                if (unusedInactiveHidden) unusedInactiveHiddenCols++;
+                if (hiddenAndReferenced) hiddenReferencedColumns++;
 
                 fields.Add(new FieldStats(
                     FieldName: c.Name,
@@ -211,7 +211,7 @@ public class ModelHealthService
                     HasFormatString: FormatStringHelper.ToTomFormatString(c.FormatString) != null,
                     DataType: c.DataType.ToString(),
                     DisplayFolder: string.IsNullOrWhiteSpace(c.DisplayFolder) ? null : c.DisplayFolder,
-                    IsUsedInFilterCondition: unusedInactiveHidden,
+                    IsUsedInFilterCondition: hiddenAndReferenced,
                     HasAmbiguousName: !c.IsHidden && genericHits.Contains(c.Name, StringComparer.OrdinalIgnoreCase)));
             }
 
@@ -438,7 +438,7 @@ public class ModelHealthService
             dimensionCandidates.Count,
             grainMismatch.Count,
             genericHits.Count,
-            unusedInactiveHiddenCols,
+            hiddenReferencedColumns,
             isolated,
             dimensionCandidates,
             grainMismatch,
