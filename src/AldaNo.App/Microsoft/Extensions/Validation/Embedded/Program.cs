@@ -83,7 +83,7 @@ class Program
         dialogService.Initialize(app.MainWindow);
 
         // Authenticate through the window-aware web UI and use its redirect URI.
-        var webUi = new PhotoninoAuthWebUi(app.MainWindow, app.Services.GetRequiredService<DebugLogService>());
+        var webUi = new PhotinoAuthWebUi(app.MainWindow, app.Services.GetRequiredService<DebugLogService>());
         // The cast assumes the registered IAuthService is the concrete AuthService; any other
         // implementation throws here.
         var authService = (AuthService)app.Services.GetRequiredService<AldaNo.Core.Services.Interfaces.IAuthService>();

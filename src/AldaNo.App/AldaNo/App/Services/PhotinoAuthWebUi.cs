@@ -18,7 +18,7 @@ namespace AldaNo.App.Services;
 /// (response_mode=form_post on the XMLA path); <see cref="LoopbackRedirect"/> turns either into the
 /// URI MSAL reads.
 /// </summary>
-public sealed class PhotoninoAuthWebUi : ICustomWebUi
+public sealed class PhotinoAuthWebUi : ICustomWebUi
 {
     private const string DoneHtml =
         "<!DOCTYPE html><html><body style=\"font-family:sans-serif\"><p>Sign-in finished. You can close this window.</p></body></html>";
@@ -26,7 +26,7 @@ public sealed class PhotoninoAuthWebUi : ICustomWebUi
     private readonly PhotinoWindow _window;
     private readonly DebugLogService _debugLog;
 
-    public PhotoninoAuthWebUi(PhotinoWindow window, DebugLogService debugLog)
+    public PhotinoAuthWebUi(PhotinoWindow window, DebugLogService debugLog)
     {
         _window = window;
         _debugLog = debugLog;
