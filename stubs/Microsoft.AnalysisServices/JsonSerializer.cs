@@ -193,19 +193,19 @@ public static class JsonSerializer
     /// <summary>Queues the resolution of the references <paramref name="obj"/> holds by name.</summary>
     private static void Refer(MetadataObject obj, JsonObject json, Model model, List<Action> later)
     {
-        string N(string key) => Str(json[key]) ?? "";
+        string RefName(string key) => Str(json[key]) ?? "";
         switch (obj)
         {
             case Column c when json["sortByColumn"] is not null:
-                var sortBy = N("sortByColumn");
+                var sortBy = RefName("sortByColumn");
                 later.Add(() => c.SortByColumn = c.Table?.Columns.Find(sortBy));
                 break;
             case Level l:
-                var levelColumn = N("column");
+                var levelColumn = RefName("column");
                 later.Add(() => l.Column = (l.Parent as Hierarchy)?.Table?.Columns.Find(levelColumn));
                 break;
             case SingleColumnRelationship r:
-                var (fromTable, fromColumn, toTable, toColumn) = (N("fromTable"), N("fromColumn"), N("toTable"), N("toColumn"));
+                var (fromTable, fromColumn, toTable, toColumn) = (RefName("fromTable"), RefName("fromColumn"), RefName("toTable"), RefName("toColumn"));
                 later.Add(() =>
                 {
                     r.FromColumn = model.Tables.Find(fromTable)?.Columns.Find(fromColumn);
@@ -213,11 +213,11 @@ public static class JsonSerializer
                 });
                 break;
             case EntityPartitionSource e when json["expressionSource"] is not null:
-                var expression = N("expressionSource");
+                var expression = RefName("expressionSource");
                 later.Add(() => e.ExpressionSource = model.Expressions.Find(expression));
                 break;
             case QueryPartitionSource q when json["dataSource"] is not null:
-                var dataSource = N("dataSource");
+                var dataSource = RefName("dataSource");
                 later.Add(() => q.DataSource = model.DataSources.Find(dataSource));
                 break;
             // Parents queue before their children, so a perspective table or table permission is resolved first.

@@ -94,9 +94,9 @@ public static class HoverEngine
         // also leaves table null.
         for (var i = index - 1; i >= 0; i--)
         {
-            var t = tokens[i].Type;
-            if (t is TokenType.Whitespace or TokenType.Newline) continue;
-            if (tokens[i].Type != TokenType.DaxTableRef) break;
+            var type = tokens[i].Type;
+            if (type is TokenType.Whitespace or TokenType.Newline) continue;
+            if (type != TokenType.DaxTableRef) break;
             table = ResolveTableName(StripQuotes(tokens[i].Text), context);
             break;
         }

@@ -253,8 +253,8 @@ public static class TmdlLexer
                             col++;
                         }
                         var eqIdx = line[indentLen..].IndexOf('=');
-                        var eqColPos = lineStart + indentLen + eqIdx;
-                        tokens.Add(new Token(TokenType.TmdlEmbeddedMMarker, "= m", eqColPos, lineNum, col));
+                        var eqCharPos = lineStart + indentLen + eqIdx;
+                        tokens.Add(new Token(TokenType.TmdlEmbeddedMMarker, "= m", eqCharPos, lineNum, col));
 
                         embedded = EmbeddedLanguage.M;
                         embeddedIndent = indentLen;
@@ -299,8 +299,8 @@ public static class TmdlLexer
                         }
 
                         var eqIdx = line[indentLen..].IndexOf('=');
-                        var eqColPos = lineStart + indentLen + eqIdx;
-                        tokens.Add(new Token(TokenType.TmdlEmbeddedDaxMarker, "=", eqColPos, lineNum, col));
+                        var eqCharPos = lineStart + indentLen + eqIdx;
+                        tokens.Add(new Token(TokenType.TmdlEmbeddedDaxMarker, "=", eqCharPos, lineNum, col));
 
                         // DAX on the same line as '=' is lexed now, and continuation lines are
                         // collected into the block opened below.
@@ -366,13 +366,13 @@ public static class TmdlLexer
                         }
 
                         var eqIdx = line[indentLen..].IndexOf('=');
-                        var eqColPos = lineStart + indentLen + eqIdx;
-                        tokens.Add(new Token(TokenType.TmdlEquals, "=", eqColPos, lineNum, col));
+                        var eqCharPos = lineStart + indentLen + eqIdx;
+                        tokens.Add(new Token(TokenType.TmdlEquals, "=", eqCharPos, lineNum, col));
 
                         if (afterEq.Length > 0)
                         {
-                            tokens.Add(new Token(TokenType.Whitespace, " ", eqColPos + 1, lineNum, col + 1));
-                            tokens.Add(new Token(TokenType.TmdlPropertyValue, afterEq, eqColPos + 2, lineNum, col + 2));
+                            tokens.Add(new Token(TokenType.Whitespace, " ", eqCharPos + 1, lineNum, col + 1));
+                            tokens.Add(new Token(TokenType.TmdlPropertyValue, afterEq, eqCharPos + 2, lineNum, col + 2));
                         }
                     }
                 }
