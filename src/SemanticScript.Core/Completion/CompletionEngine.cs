@@ -88,7 +88,7 @@ public static class CompletionEngine
             {
                 var activeTable = ctx.GetActiveTableName();
                 var localCols = activeTable is null
-                    ? Array.Empty<string>() as IReadOnlyList<string>
+                    ? Array.Empty<string>()
                     : ctx.GetColumnNames(activeTable);
 
                 // Only the active table's columns are offered if it has any. Otherwise columns of

@@ -42,7 +42,7 @@ public static class TmdlFormatter
         // With NormalizeCase off, every token is emitted verbatim.
         if (!options.NormalizeCase) return token.Text;
 
-        string normalized = token.Type switch
+        return token.Type switch
         {
             TokenType.TmdlObjectType => token.Text.ToLowerInvariant(),
             TokenType.TmdlBoolean => token.Text.ToLowerInvariant(),
@@ -53,7 +53,6 @@ public static class TmdlFormatter
             TokenType.MMetaKeyword => token.Text.ToLowerInvariant(),
             _ => token.Text,
         };
-        return normalized;
     }
 
     private static string TrimTrailingWhitespace(string text)
