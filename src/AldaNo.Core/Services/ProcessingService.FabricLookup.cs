@@ -23,7 +23,7 @@ public partial class ProcessingService : IProcessingService
     /// Parses the Fabric model name, or otherwise resolves workspace and model IDs via the Fabric REST API.
     /// Throws if the workspace or the model cannot be found.
     /// </summary>
-    private async Task<(Guid WorkspaceId, Guid ModelId)> ResolveWorkspaceAndModelIidsAsync(
+    private async Task<(Guid WorkspaceId, Guid ModelId)> ResolveWorkspaceAndModelIdsAsync(
         ProcessWorkspaceConfig config, string deployedModelName, CancellationToken ct)
     {
         // A name that already carries the identifiers skips both REST calls; only when parsing

@@ -146,7 +146,7 @@ public partial class ProcessingService : IProcessingService
         try
         {
             var found = IsFabricUrl(config.ServerUrl)
-                ? await ResolveWorkspaceAndModelIidsAsync(config, deployedModelName, ct) != default
+                ? await ResolveWorkspaceAndModelIdsAsync(config, deployedModelName, ct) != default
                 : await RunXmlaAsync(config, connectionString => FindDatabase(connectionString, deployedModelName) != null, ct);
             return new ModelPingResult(found, stopwatch.ElapsedMilliseconds,
                 found ? null : $"Model '{deployedModelName}' was not found on {config.ServerUrl}.");
@@ -172,7 +172,7 @@ public partial class ProcessingService : IProcessingService
     {
         if (IsFabricUrl(config.ServerUrl))
         {
-            var (workspaceId, modelId) = await ResolveWorkspaceAndModelIidsAsync(config, deployedModelName, ct);
+            var (workspaceId, modelId) = await ResolveWorkspaceAndModelIdsAsync(config, deployedModelName, ct);
             (await SendFabricRequestAsync(HttpMethod.Delete, $"/workspaces/{workspaceId}/semanticModels/{modelId}", ct)).EnsureSuccessStatusCode();
         }
         else
