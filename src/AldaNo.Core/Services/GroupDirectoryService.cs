@@ -68,9 +68,9 @@ public class GroupDirectoryService : IGroupDirectoryService
             {
                 foreach (var item in value.EnumerateArray())
                 {
-                    var id = item.TryGetProperty("id", out var id1) ? id1.GetString() : null;
-                    var name = item.TryGetProperty("displayName", out var dn) ? dn.GetString() : null;
-                    var mail = item.TryGetProperty("mail", out var mail1) ? mail1.GetString() : null;
+                    var id = item.TryGetProperty("id", out var idEl) ? idEl.GetString() : null;
+                    var name = item.TryGetProperty("displayName", out var nameEl) ? nameEl.GetString() : null;
+                    var mail = item.TryGetProperty("mail", out var mailEl) ? mailEl.GetString() : null;
                     // Groups lacking an id or display name are dropped, since the picker needs
                     // both; mail may stay null.
                     if (!string.IsNullOrEmpty(id) && !string.IsNullOrEmpty(name))

@@ -578,7 +578,7 @@ public class ImportService : IImportService
 
                 if (status is "Failed" or "failed")
                 {
-                    var error = root.TryGetProperty("error", out var e1) ? e1.GetRawText() : "no details";
+                    var error = root.TryGetProperty("error", out var errorEl) ? errorEl.GetRawText() : "no details";
                     throw new InvalidOperationException($"Fabric getDefinition operation failed: {error}");
                 }
                 // Still running — loop again

@@ -105,9 +105,9 @@ public class OntologyXlsxService
         {
             // A dangling subject or object id exports as a blank cell, and Parse skips such rows
             // on re-import.
-            ws.AddCell(pr, 1, entitiesById.TryGetValue(q.Subject, out var s) ? s.Label : "");
+            ws.AddCell(pr, 1, entitiesById.TryGetValue(q.Subject, out var subjectEntity) ? subjectEntity.Label : "");
             ws.AddCell(pr, 2, q.Label);
-            ws.AddCell(pr, 3, entitiesById.TryGetValue(q.Object, out var o2) ? o2.Label : "");
+            ws.AddCell(pr, 3, entitiesById.TryGetValue(q.Object, out var objectEntity) ? objectEntity.Label : "");
             ws.AddCell(pr, 4, q.NeedsReview ? "Y" : "");
             pr++;
         }
@@ -190,7 +190,7 @@ public class OntologyXlsxService
     public OntologyImportResult ApplyImport(OntologyDocument doc, OntologyImportPreview preview)
     {
         var data = preview.Data;
-        int ne = 0, ue = 0, alias = 0, nb = 0, ub = 0;
+        int entitiesCreated = 0, entitiesUpdated = 0, alias = 0, bindingsAdded = 0, bindingsUpdated = 0;
 
         // Models are only added, never removed, and the comparison ignores case.
         foreach (var m in data.MemberModels)
@@ -208,9 +208,9 @@ public class OntologyXlsxService
                 // Label takes the sheet's casing only for new entities. Existing entities are
                 // matched ignoring case and keep their own label.
                 ent = new OntologyEntity { Id = OntologyIds.NewEntityId(er.Name), Label = er.Name };
-                doc.Entities.Add(ent); ne++;
+                doc.Entities.Add(ent); entitiesCreated++;
             }
-            else ue++;
+            else entitiesUpdated++;
             // Blank cells leave existing values alone. Synonyms that are present replace the whole
             // list rather than merging, so aliases are appended after it.
             if (!string.IsNullOrWhiteSpace(er.Definition)) ent.Definition = er.Definition;
@@ -255,7 +255,7 @@ public class OntologyXlsxService
                 : ent.Bindings.FirstOrDefault(x => !x.IsExternal
                     && string.Equals(x.Model ?? "", br.Model ?? "", System.StringComparison.OrdinalIgnoreCase)
                     && string.Equals(x.Table ?? "", br.Table ?? "", System.StringComparison.OrdinalIgnoreCase));
-            if (b == null) { b = new OntologyBinding(); ent.Bindings.Add(b); nb++; } else ub++;
+            if (b == null) { b = new OntologyBinding(); ent.Bindings.Add(b); bindingsAdded++; } else bindingsUpdated++;
 
             // Clearing the fields of the other shape means a binding that switches between
             // external and model-backed keeps no stale values from its previous shape.
@@ -278,7 +278,7 @@ public class OntologyXlsxService
             b.NeedsReview = IsYes(br.NeedsReview);
         }
 
-        var nr = 0;
+        var predicatesAdded = 0;
         foreach (var rr in data.Relationships)
         {
             var subj = Find(rr.Subject, doc);
@@ -291,12 +291,12 @@ public class OntologyXlsxService
             // Matches are counted nowhere; only the flag is refreshed.
             var pred = doc.Predicates.FirstOrDefault(p => p.Subject == subj.Id && p.Object == obj.Id
                 && string.Equals(p.Label, verb, System.StringComparison.OrdinalIgnoreCase));
-            if (pred == null) { pred = new OntologyPredicate { Subject = subj.Id, Label = verb, Object = obj.Id }; doc.Predicates.Add(pred); nr++; }
+            if (pred == null) { pred = new OntologyPredicate { Subject = subj.Id, Label = verb, Object = obj.Id }; doc.Predicates.Add(pred); predicatesAdded++; }
             // Import is authoritative for the flag.
             pred.NeedsReview = IsYes(rr.NeedsReview);
         }
 
-        return new OntologyImportResult(ne, ue, alias, nb, ub, preview.Warnings, nr);
+        return new OntologyImportResult(entitiesCreated, entitiesUpdated, alias, bindingsAdded, bindingsUpdated, preview.Warnings, predicatesAdded);
     }
 
     private static OntologyEntity? Find(string name, OntologyDocument doc) =>

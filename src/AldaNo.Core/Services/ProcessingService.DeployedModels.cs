@@ -489,7 +489,7 @@ public partial class ProcessingService : IProcessingService
         }
         else
         {
-            var body2 = await response.Content.ReadAsStringAsync(ct);
+            var responseBody = await response.Content.ReadAsStringAsync(ct);
             foreach (var tableName in tableNames.Where(t => !string.IsNullOrWhiteSpace(t)).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 UpdateTableProcessingStep(
@@ -497,7 +497,7 @@ public partial class ProcessingService : IProcessingService
                     processingSteps,
                     $"Fabric refresh ({fabricMode})",
                     ProcessingStepStatus.Error,
-                    $"{response.StatusCode}: {Truncate(body2, 500)}");
+                    $"{response.StatusCode}: {Truncate(responseBody, 500)}");
             }
         }
 
