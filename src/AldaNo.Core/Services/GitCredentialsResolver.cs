@@ -143,8 +143,7 @@ public class GitCredentialsResolver
             {
                 // Uri.Host drops any user@ prefix. A malformed URL makes the constructor throw,
                 // and the catch below turns that into null.
-                var uri = new Uri(remoteUrl);
-                return uri.Host;
+                return new Uri(remoteUrl).Host;
             }
 
             // SCP-style SSH: git@github.com:org/repo.git
@@ -159,8 +158,7 @@ public class GitCredentialsResolver
             // ssh:// scheme
             if (remoteUrl.StartsWith("ssh://"))
             {
-                var uri = new Uri(remoteUrl);
-                return uri.Host;
+                return new Uri(remoteUrl).Host;
             }
         }
         catch

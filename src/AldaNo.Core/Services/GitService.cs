@@ -861,8 +861,7 @@ public class GitService : IGitService
         try
         {
             using var repo = OpenRepo(repoPath);
-            var remote = repo.Network.Remotes[remoteName];
-            return remote?.Url;
+            return repo.Network.Remotes[remoteName]?.Url;
         }
         catch (Exception ex) when (ex is not GitOperationException)
         {
@@ -877,8 +876,7 @@ public class GitService : IGitService
         try
         {
             using var repo = OpenRepo(repoPath);
-            var diff = repo.Diff.Compare<Patch>(new[] { relativePath });
-            return diff.Content;
+            return repo.Diff.Compare<Patch>(new[] { relativePath }).Content;
         }
         catch (Exception ex) when (ex is not GitOperationException)
         {

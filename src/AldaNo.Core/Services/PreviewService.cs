@@ -170,8 +170,7 @@ public class PreviewService
 
     private static string? GetPartitionConnectorType(Partition partition)
     {
-        var annotation = partition.Annotations.Find("SME_ConnectorType");
-        return annotation?.Value;
+        return partition.Annotations.Find("SME_ConnectorType")?.Value;
     }
 
     private ConnectorConfig BuildConnectorConfig(Partition partition, string connectorType)

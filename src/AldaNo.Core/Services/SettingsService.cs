@@ -170,14 +170,12 @@ public class SettingsService : ISettingsService
 
     private static string GetSettingsFilePath()
     {
-        var appDataPath = GetConfigRootPath();
-        return Path.Combine(appDataPath, AppDataFolderName, "settings.json");
+        return Path.Combine(GetConfigRootPath(), AppDataFolderName, "settings.json");
     }
 
     private static string GetLegacySettingsFilePath()
     {
-        var appDataPath = GetConfigRootPath();
-        return Path.Combine(appDataPath, LegacyAppDataFolderName, "settings.json");
+        return Path.Combine(GetConfigRootPath(), LegacyAppDataFolderName, "settings.json");
     }
 
     private static string GetConfigRootPath()

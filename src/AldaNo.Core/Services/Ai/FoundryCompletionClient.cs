@@ -54,8 +54,7 @@ public class FoundryCompletionClient : IAiCompletionClient
 
     private string? GetApiKey()
     {
-        var creds = _credentialService.GetCredential("ai:azure-foundry-key");
-        return creds?.Secret;
+        return _credentialService.GetCredential("ai:azure-foundry-key")?.Secret;
     }
 
     private string ResolveModel(string? feature)
