@@ -14,8 +14,8 @@ public static class ModelSchemaComparer
 
         // Names are keyed case-insensitively, so "Sales" and "sales" count as the same table;
         // ToDictionary throws if one model holds two names that differ only by case.
-        var localTables = local.Tables.Cast<Table>().ToDictionary(t => t.Name, StringComparer.OrdinalIgnoreCase);
-        var envTables = environment.Tables.Cast<Table>().ToDictionary(t => t.Name, StringComparer.OrdinalIgnoreCase);
+        var localTables = local.Tables.ToDictionary(t => t.Name, StringComparer.OrdinalIgnoreCase);
+        var envTables = environment.Tables.ToDictionary(t => t.Name, StringComparer.OrdinalIgnoreCase);
 
         foreach (var table in localTables.Values.Where(t => !envTables.ContainsKey(t.Name)))
             drift.Add(new SchemaDriftItem("Table", table.Name, DriftDirection.LocalOnly));
@@ -33,12 +33,12 @@ public static class ModelSchemaComparer
             // RowNumber columns are excluded because the engine adds them itself, and including
             // them would report spurious drift.
             CompareNames(drift, "Column", name,
-                localTable.Columns.Cast<Column>().Where(c => c.Type != ColumnType.RowNumber).Select(c => c.Name),
-                envTable.Columns.Cast<Column>().Where(c => c.Type != ColumnType.RowNumber).Select(c => c.Name));
+                localTable.Columns.Where(c => c.Type != ColumnType.RowNumber).Select(c => c.Name),
+                envTable.Columns.Where(c => c.Type != ColumnType.RowNumber).Select(c => c.Name));
 
             CompareNames(drift, "Measure", name,
-                localTable.Measures.Cast<Measure>().Select(m => m.Name),
-                envTable.Measures.Cast<Measure>().Select(m => m.Name));
+                localTable.Measures.Select(m => m.Name),
+                envTable.Measures.Select(m => m.Name));
         }
 
         return drift;

@@ -584,11 +584,11 @@ You convert an AI model-review reply into strict JSON and nothing else. Given th
 
     private static void RunTomRules(Microsoft.AnalysisServices.Tabular.Model m, List<BpaFinding> findings)
     {
-        var tables = m.Tables.Cast<Table>().ToList();
+        var tables = m.Tables.ToList();
         var rels = m.Relationships.OfType<SingleColumnRelationship>().ToList();
         // Every non-empty measure expression, for the column-reference scan of PERF001.
         var allExpressions = tables
-            .SelectMany(t => t.Measures.Cast<Measure>())
+            .SelectMany(t => t.Measures)
             .Where(me => !string.IsNullOrEmpty(me.Expression))
             .Select(me => me.Expression!)
             .ToList();
@@ -607,7 +607,7 @@ You convert an AI model-review reply into strict JSON and nothing else. Given th
                     tableHasCalcExpressions.Add((me, me.Expression!));
             foreach (CalculatedColumn cc in t.Columns.OfType<CalculatedColumn>().Where(cc => !string.IsNullOrEmpty(cc.Expression)))
                 tableHasCalcExpressions.Add((null, cc.Expression!));
-            foreach (Partition p in t.Partitions.Cast<Partition>())
+            foreach (Partition p in t.Partitions)
                 if (p.Source is CalculatedPartitionSource cps && !string.IsNullOrEmpty(cps.Expression))
                     tableHasCalcExpressions.Add((null, cps.Expression!));
         }
@@ -620,10 +620,10 @@ You convert an AI model-review reply into strict JSON and nothing else. Given th
             // measures, and hierarchies must be unique across a table. The refresh log
             // saw these only as a publish rejection ("create failed for table because
             // a column/hierarchy/partition with the same Name property already exists").
-            var memberCollisions = t.Columns.Cast<Column>().Where(c => c.Type != ColumnType.RowNumber)
+            var memberCollisions = t.Columns.Where(c => c.Type != ColumnType.RowNumber)
                 .Select(c => (c.Name, Kind: "column"))
-                .Concat(t.Measures.Cast<Measure>().Select(me => (me.Name, Kind: "measure")))
-                .Concat(t.Hierarchies.Cast<Hierarchy>().Select(h => (h.Name, Kind: "hierarchy")))
+                .Concat(t.Measures.Select(me => (me.Name, Kind: "measure")))
+                .Concat(t.Hierarchies.Select(h => (h.Name, Kind: "hierarchy")))
                 .GroupBy(o => o.Name, StringComparer.OrdinalIgnoreCase)
                 .Where(g => g.Count() > 1);
             foreach (var dup in memberCollisions)
@@ -644,7 +644,7 @@ You convert an AI model-review reply into strict JSON and nothing else. Given th
                     $"Table '{t.Name}' has no description.", "Table", objP,
                     recommendation: "Describe what one row of this table represents.");
 
-            foreach (Column c in t.Columns.Cast<Column>().Where(c => c.Type != ColumnType.RowNumber))
+            foreach (Column c in t.Columns.Where(c => c.Type != ColumnType.RowNumber))
             {
                 string? cObj = "Tables/" + t.Name + "/Columns/" + c.Name;
 
@@ -652,7 +652,7 @@ You convert an AI model-review reply into strict JSON and nothing else. Given th
                 // no measure, no sort-by. Description isn't consulted.
                 if (c.IsHidden && !rels.Any(r => r.FromColumn == c || r.ToColumn == c)
                   && !allExpressions.Any(e => ModelHealthService.ContainsColumnRef(e, t.Name, c.Name))
-                  && !t.Columns.Cast<Column>().Any(o => o.SortByColumn == c))
+                  && !t.Columns.Any(o => o.SortByColumn == c))
                     add("PERF001", BpaCategory.Performance, BpaSeverity.Suggestion, "Unnecessary columns imported",
                         $"Hidden column '{t.Name}'[{c.Name}] is not used by any measure, relationship, or sort.", "Column", cObj,
                         recommendation: "Remove it from the model to reduce size and refresh time.");
@@ -711,7 +711,7 @@ You convert an AI model-review reply into strict JSON and nothing else. Given th
                         recommendation: "Rename to a friendly display name, unless the underscore is required by an external mapping.");
             }
 
-            foreach (Measure me in t.Measures.Cast<Measure>())
+            foreach (Measure me in t.Measures)
             {
                 string? meObj = "Tables/" + t.Name + "/Measures/" + me.Name;
                 string expr = me.Expression ?? "";
@@ -794,7 +794,7 @@ You convert an AI model-review reply into strict JSON and nothing else. Given th
         foreach (var t in tables)
         {
             bool hasRel = rels.Any(r => r.FromTable == t || r.ToTable == t);
-            bool hasCalc = t.Partitions.Cast<Partition>().Any(p => p.Source is CalculatedPartitionSource);
+            bool hasCalc = t.Partitions.Any(p => p.Source is CalculatedPartitionSource);
             // Calculated tables, date tables and single-table models are exempt, so a lone table
             // or a disconnected calendar is not reported as orphaned.
             if (!hasRel && !hasCalc && !ModelHealthService.IsDateTable(t) && tables.Count > 1)
@@ -804,7 +804,7 @@ You convert an AI model-review reply into strict JSON and nothing else. Given th
         }
 
         // FMT003 — naming convention consistency
-        var allMeasureNames = tables.SelectMany(t => t.Measures.Cast<Measure>()).Select(me => me.Name).ToList();
+        var allMeasureNames = tables.SelectMany(t => t.Measures).Select(me => me.Name).ToList();
         if (allMeasureNames.Count >= 2)
         {
             int spaces = allMeasureNames.Count(n => n.Contains(' '));
@@ -944,7 +944,7 @@ Example of a valid reply: {"findings":[{"name":"Unclear column name","detail":"'
             sb.Append(t.IsHidden ? "table(hidden) " : "table ").Append(t.Name);
             if (!string.IsNullOrWhiteSpace(t.Description)) sb.Append(" — ").Append(Truncate(t.Description, 120));
             sb.AppendLine();
-            foreach (Column c in t.Columns.Cast<Column>().Where(c => c.Type != ColumnType.RowNumber))
+            foreach (Column c in t.Columns.Where(c => c.Type != ColumnType.RowNumber))
             {
                 // RowNumber columns are left out of the prompt, as in ERR007. The data type is
                 // written using the enum name.
@@ -953,7 +953,7 @@ Example of a valid reply: {"findings":[{"name":"Unclear column name","detail":"'
                 if (!string.IsNullOrWhiteSpace(c.Description)) sb.Append(" — ").Append(Truncate(c.Description, 120));
                 sb.AppendLine();
             }
-            foreach (Measure me in t.Measures.Cast<Measure>())
+            foreach (Measure me in t.Measures)
             {
                 // Expressions are cut to 200 characters and descriptions to 120 to bound prompt
                 // size. Truncate adds one ellipsis character on top of the limit.

@@ -139,11 +139,11 @@ public class ModelHealthService
         IReadOnlyList<(OntologyInfo Info, OntologyDocument Document)> ontologies,
         IReadOnlyList<SchemaDriftItem>? drift = null)
     {
-        var tables = m.Tables.Cast<Tom.Table>().ToList();
+        var tables = m.Tables.ToList();
         // Only single-column relationships are kept, so every analysis below ignores any other
         // relationship kind.
         var relationships = m.Relationships.OfType<Tom.SingleColumnRelationship>().ToList();
-        var allMeasures = tables.SelectMany(t => t.Measures.Cast<Tom.Measure>().Select(me => (Table: t, Measure: me))).ToList();
+        var allMeasures = tables.SelectMany(t => t.Measures.Select(me => (Table: t, Measure: me))).ToList();
 
         // ---- Objects with at least one linguistic synonym -----------------
         var synonymObjects = LinguisticSynonyms.GetObjectsWithSynonyms(m);
@@ -152,7 +152,7 @@ public class ModelHealthService
         // Visible columns only.
         var visibleColumnNameTables = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         foreach (var t in tables)
-            foreach (var c in t.Columns.Cast<Tom.Column>())
+            foreach (var c in t.Columns)
             {
                 // RowNumber columns and hidden columns are left out of the index, so a generic
                 // name repeated only on hidden columns never counts as a hit.
@@ -192,7 +192,7 @@ public class ModelHealthService
 
             // Measures are added after the columns, so within each table's field list the columns
             // come first.
-            foreach (var c in t.Columns.Cast<Tom.Column>())
+            foreach (var c in t.Columns)
             {
                 // RowNumber = the auto-added system key present on every
                 // table; it's kept out of every count.
@@ -215,7 +215,7 @@ public class ModelHealthService
                     HasAmbiguousName: !c.IsHidden && genericHits.Contains(c.Name, StringComparer.OrdinalIgnoreCase)));
             }
 
-            foreach (var me in t.Measures.Cast<Tom.Measure>())
+            foreach (var me in t.Measures)
             {
                 fields.Add(new FieldStats(
                     FieldName: me.Name,
@@ -374,7 +374,7 @@ public class ModelHealthService
         var numericColsWithAgg = 0;
         foreach (var t in tables)
         {
-            foreach (var c in t.Columns.Cast<Tom.Column>().Where(c => !c.IsHidden && c.Type != Tom.ColumnType.RowNumber))
+            foreach (var c in t.Columns.Where(c => !c.IsHidden && c.Type != Tom.ColumnType.RowNumber))
             {
                 // Only Int64, Decimal and Double count as numeric, so currency and other types are
                 // left out.
@@ -459,7 +459,7 @@ public class ModelHealthService
         // A table can have multiple partitions with different modes — any
         // DirectLake partition makes the whole table DirectLake; otherwise
         // the first partition's explicit mode wins, else the model default.
-        var modes = t.Partitions.Cast<Tom.Partition>().Select(p => p.Mode).ToList();
+        var modes = t.Partitions.Select(p => p.Mode).ToList();
         // DirectLake is checked before looking at the first partition, so one DirectLake partition
         // anywhere in the list decides the mode even when an earlier partition carries another
         // explicit mode.
