@@ -37,7 +37,7 @@ public partial class ModelService : IModelService
     public Task<OpenModelState> CreateNewModelAsync(
         string displayName,
         ModelFormat format,
-        int compatibilityLevel = 1600,
+        int compatibilityLevel = ModelOptions.RecommendedCompatibilityLevel,
         string? culture = null)
     {
         _logger.LogInformation("Creating new model: {DisplayName}, Format: {Format}, Level: {Level}",

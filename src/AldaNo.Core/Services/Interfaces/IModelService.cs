@@ -15,7 +15,7 @@ public interface IModelService
     event Action<OpenModelState>? ModelSaved;
 
     /// <summary>Creates a fresh model and writes its first save to disk.</summary>
-    Task<OpenModelState> CreateNewModelAsync(string displayName, ModelFormat format, int compatibilityLevel = 1600, string? culture = null);
+    Task<OpenModelState> CreateNewModelAsync(string displayName, ModelFormat format, int compatibilityLevel = Helpers.ModelOptions.RecommendedCompatibilityLevel, string? culture = null);
     /// <summary>
     /// Loads a single .bim file.
     /// </summary>
