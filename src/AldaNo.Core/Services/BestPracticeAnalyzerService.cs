@@ -9,7 +9,7 @@ using AldaNo.Core.Services.Interfaces;
 namespace AldaNo.Core.Services;
 
 /// <summary>
-/// Best-practice-analyzer engine (issue #12): stats-driven rules, TOM rules,
+/// Best-practice-analyzer engine: stats-driven rules, TOM rules,
 /// optional AI-suggested checks, and safe auto-fixes.
 ///
 /// Rule catalog (id — name — category):
@@ -53,10 +53,10 @@ namespace AldaNo.Core.Services;
 ///   STR002 Measure on dimension table
 ///   STR003 Fact table grain mismatch
 ///   STR004 Unused inactive relationship
-///   STR005 Ambiguous column name (#4)
+///   STR005 Ambiguous column name
 ///   STR006 Hidden column used in filter condition (DAX-aware)
 /// [AI Readiness]
-///   AIR001 Multiple date tables undocumented in ontology (#27)
+///   AIR001 Multiple date tables undocumented in ontology
 ///   AIR002 Complex measure with no description
 ///   AIR003 Date table with no USERELATIONSHIP references
 /// </summary>
@@ -238,7 +238,7 @@ You convert an AI model-review reply into strict JSON and nothing else. Given th
         };
     }
 
-    // ---------- Source schema match (#22) ----------
+    // ---------- Source schema match ----------
 
     /// <summary>
     /// 0..1 schema-health, shared by the whole-model and per-table AI scores; same formula at
@@ -1106,8 +1106,8 @@ Example of a valid reply: {"findings":[{"name":"Unclear column name","detail":"'
     }
 
     /// <summary>
-    /// The "With the fix, we'll" line shown in Model Health's pre-apply confirmation dialog
-    /// (#97) — names what the real auto-fix about to be applied actually does, specific to
+    /// The "With the fix, we'll" line shown in Model Health's pre-apply confirmation dialog.
+    /// It names what the real auto-fix about to be applied actually does, specific to
     /// the ORIGINAL finding's rule (not a generic placeholder string).
     /// </summary>
     public string DescribeFix(BpaFinding finding) => finding.RuleId switch

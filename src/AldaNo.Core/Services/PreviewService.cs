@@ -6,7 +6,7 @@ using AldaNo.Core.Models;
 namespace AldaNo.Core.Services;
 
 /// <summary>
-/// Coordinates table/column preview via connectors (ADR-001).
+/// Coordinates table/column preview via connectors.
 /// Preview reads partition annotations, hydrates credentials, and executes
 /// the matching connector — returning a DataPreviewResult.
 /// </summary>
@@ -50,7 +50,7 @@ public class PreviewService
             return DataPreviewResult.Error($"Table '{tableName}' not found");
         }
 
-        // Check for calculated table — DAX evaluation not implemented locally (Phase 2 gap)
+        // Check for calculated table — DAX evaluation not implemented locally
         if (table.Partitions.Count == 1 && table.Partitions[0].Source is CalculatedPartitionSource)
         {
             // The DAX expression is not passed in, because this path always returns the
@@ -98,7 +98,7 @@ public class PreviewService
 
     /// <summary>
     /// Preview a calculated table by evaluating its DAX expression.
-    /// Local DAX evaluation is not supported in ADR-001 Phase 2.
+    /// Local DAX evaluation is not supported; this always returns an error.
     /// </summary>
     public Task<DataPreviewResult> PreviewCalculatedTableAsync(
         string daxExpression, OpenModelState model)

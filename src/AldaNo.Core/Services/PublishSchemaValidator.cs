@@ -5,11 +5,11 @@ using AldaNo.Core.Helpers;
 namespace AldaNo.Core.Services;
 
 /// <summary>
-/// The full publish-time schema check (design §17.1): walks every model table, resolves the
+/// The full publish-time schema check: walks every model table, resolves the
 /// physical source it actually reads from, pulls that source's CURRENT columns live via the
 /// connector, and diffs against what the table declares.
 ///
-/// Roadmap #18 has two explicit safety properties, both load-bearing:
+/// The check has two explicit safety properties, both load-bearing:
 ///   * <b>No writes.</b> Nothing here — or anywhere on a validation path — ever touches the model,
 ///     a connection, or anything downstream. The result is only ever returned to the caller.
 ///   * <b>Never wrongly blocks a solid refresh path.</b> Any inability to inspect a source at all
@@ -59,7 +59,7 @@ public static class PublishSchemaValidator
 
             // Prefer the definition's OWN OneLake named reference — the same derivation
             // ModelImportService uses. Going through DataSourceFormat's index instead would key
-            // this lookup to a different lane in a mixed model (#174).
+            // this lookup to a different lane in a mixed model.
             var sourceName = partition!.Source is EntityPartitionSource ds && ds.ExpressionSource is not null
                 && OneLakeSource.IsOneLakeExpression(definition)
                 ? ds.ExpressionSource.Name

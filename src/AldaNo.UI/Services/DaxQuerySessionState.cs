@@ -83,7 +83,7 @@ public class DaxQuerySessionState
     /// <summary>A model was opened or switched to: discover its targets and pick the best default.</summary>
     /// <param name="preferTargetLabel">
     /// A target label to select once its targets resolve, taking precedence over the automatic choice.
-    /// The DAX Query tab uses it to restore the target a model was last worked against (#632) — left empty
+    /// The DAX Query tab uses it to restore the target a model was last worked against. Left empty
     /// (or naming a target this model no longer has) selection falls back to the prioritised default.
     /// </param>
     /// <param name="preferTargetKind">
@@ -123,7 +123,7 @@ public class DaxQuerySessionState
         // the chip through its own Changed calls.
         _ = ProbeSelectedTargetAsync();
 
-        // Auto-deploy when the model is open this session (issue #655). Fire-and-forget.
+        // Auto-deploy when the model is open this session. Fire-and-forget.
         if (openModel is not null)
         {
             // Only models open this session are auto-deployed; a model read only from disk never

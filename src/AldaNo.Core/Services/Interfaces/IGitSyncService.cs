@@ -14,15 +14,15 @@ public sealed record ModelFileDiff(
 /// </summary>
 public interface IGitSyncService
 {
-    /// <summary>Step 1 — load all Fabric workspaces with Git connected.</summary>
+    /// <summary>Loads all Fabric workspaces with Git connected.</summary>
     Task<IReadOnlyList<Fabric.FabricWorkspace>> GetGitConnectedWorkspacesAsync();
 
-    /// <summary>Step 2 — load semantic models in the chosen workspace.</summary>
+    /// <summary>Loads semantic models in the chosen workspace.</summary>
     Task<IReadOnlyList<FabricSemanticModel>> GetSemanticModelsAsync(string workspaceId);
 
     /// <summary>
-    /// Steps 3-4 — pull fresh TMDL from Fabric, compare with the current local connection,
-    /// and return the structured diff. Local and remote are NOT written to disk yet.
+    /// Pulls fresh TMDL from Fabric, compares it with the current local connection,
+    /// and returns the structured diff. Local and remote are NOT written to disk yet.
     /// </summary>
     Task<IReadOnlyList<ModelFileDiff>> ComparePushAsync(string semanticModelId, string workspaceId);
 
@@ -34,7 +34,7 @@ public interface IGitSyncService
     Task<IReadOnlyList<ModelFileDiff>> ComparePullAsync(string semanticModelId, string workspaceId);
 
     /// <summary>
-    /// Step 6 (push only) — write changed files to disk then call Fabric commitToGit.
+    /// Writes changed files to disk, then calls Fabric commitToGit.
     /// Only files that differ between local and remote are committed.
     /// </summary>
     Task PushToGitAsync(
