@@ -16,12 +16,3 @@ public class NewProjectResult
 	public string? TenantDomain { get; set; }
 	public string? TenantId { get; set; }
 }
-
-/// <summary>
-/// Values the save-as dialog returns; Format defaults to a folder layout.
-/// </summary>
-public class SaveAsResult
-{
-	public string Path { get; set; } = "";
-	public ModelFormat Format { get; set; } = ModelFormat.Folder;
-}
