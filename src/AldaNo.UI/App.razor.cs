@@ -114,57 +114,57 @@ public class App : ComponentBase, IDisposable
     private System.Threading.CancellationTokenSource? _licensingRefreshCts;
     private AldaNo.Core.Helpers.CoalescingSaver? _sessionSaver;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-    __builder.OpenElement(0, "div");
+    builder.OpenElement(0, "div");
     // In touch density the class string starts with a space, for example " theme-dark".
-    __builder.AddAttribute(1, "class", (ThemeService.IsTouchDensity ? null : "density-standard") + " " + (ThemeService.IsDarkTheme ? "theme-dark" : "theme-light"));
+    builder.AddAttribute(1, "class", (ThemeService.IsTouchDensity ? null : "density-standard") + " " + (ThemeService.IsDarkTheme ? "theme-dark" : "theme-light"));
     // The editors read the chosen font size and, unless "Default", the monospace font family from these variables.
-    __builder.AddAttribute(2, "style", $"display: contents; --sse-font-size: {ThemeService.FontSize}px" + (ThemeService.FontFamily == "Default" ? null : $"; --sse-font-family: \"{ThemeService.FontFamily}\", monospace"));
-    __builder.OpenComponent<MudBlazor.MudThemeProvider>(3);
+    builder.AddAttribute(2, "style", $"display: contents; --sse-font-size: {ThemeService.FontSize}px" + (ThemeService.FontFamily == "Default" ? null : $"; --sse-font-family: \"{ThemeService.FontFamily}\", monospace"));
+    builder.OpenComponent<MudBlazor.MudThemeProvider>(3);
     // Both themes are static and shared by every render. Which one is passed changes with density;
     // AccentedTheme gives it the accent colour.
-    __builder.AddComponentParameter(4, "Theme", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.MudTheme>(AccentedTheme()));
-    __builder.AddComponentParameter(5, "IsDarkMode", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(ThemeService.IsDarkTheme));
-    __builder.CloseComponent();
-    __builder.AddMarkupContent(6, "\r\n    ");
-    __builder.OpenComponent<MudBlazor.MudPopoverProvider>(7);
-    __builder.CloseComponent();
-    __builder.AddMarkupContent(8, "\r\n    ");
-    __builder.OpenComponent<MudBlazor.MudDialogProvider>(9);
-    __builder.CloseComponent();
-    __builder.AddMarkupContent(10, "\r\n\r\n    ");
-    __builder.OpenComponent<ManifestFixPrompt>(11);
-    __builder.CloseComponent();
-    __builder.AddMarkupContent(12, "\r\n\r\n    ");
-    __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.Router>(13);
+    builder.AddComponentParameter(4, "Theme", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.MudTheme>(AccentedTheme()));
+    builder.AddComponentParameter(5, "IsDarkMode", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(ThemeService.IsDarkTheme));
+    builder.CloseComponent();
+    builder.AddMarkupContent(6, "\r\n    ");
+    builder.OpenComponent<MudBlazor.MudPopoverProvider>(7);
+    builder.CloseComponent();
+    builder.AddMarkupContent(8, "\r\n    ");
+    builder.OpenComponent<MudBlazor.MudDialogProvider>(9);
+    builder.CloseComponent();
+    builder.AddMarkupContent(10, "\r\n\r\n    ");
+    builder.OpenComponent<ManifestFixPrompt>(11);
+    builder.CloseComponent();
+    builder.AddMarkupContent(12, "\r\n\r\n    ");
+    builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.Router>(13);
     // Routes are discovered from the assembly containing MainLayout.
-    __builder.AddComponentParameter(14, "AppAssembly", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Reflection.Assembly>(typeof(Layout.MainLayout).Assembly));
-    __builder.AddAttribute(15, "Found", (Microsoft.AspNetCore.Components.RenderFragment<Microsoft.AspNetCore.Components.RouteData>)((routeData) => (__builder2) => {
-        __builder2.OpenComponent<Microsoft.AspNetCore.Components.RouteView>(16);
-        __builder2.AddComponentParameter(17, "RouteData", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.RouteData>(routeData));
-        __builder2.AddComponentParameter(18, "DefaultLayout", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Type>(typeof(Layout.MainLayout)));
-        __builder2.CloseComponent();
+    builder.AddComponentParameter(14, "AppAssembly", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Reflection.Assembly>(typeof(Layout.MainLayout).Assembly));
+    builder.AddAttribute(15, "Found", (Microsoft.AspNetCore.Components.RenderFragment<Microsoft.AspNetCore.Components.RouteData>)((routeData) => (content) => {
+        content.OpenComponent<Microsoft.AspNetCore.Components.RouteView>(16);
+        content.AddComponentParameter(17, "RouteData", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.RouteData>(routeData));
+        content.AddComponentParameter(18, "DefaultLayout", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Type>(typeof(Layout.MainLayout)));
+        content.CloseComponent();
     }
     ));
-    __builder.AddAttribute(19, "NotFound", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
-        __builder2.OpenComponent<Microsoft.AspNetCore.Components.LayoutView>(20);
-        __builder2.AddComponentParameter(21, "Layout", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Type>(typeof(Layout.MainLayout)));
-        __builder2.AddAttribute(22, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-            __builder3.OpenComponent<MudBlazor.MudText>(23);
-            __builder3.AddComponentParameter(24, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.h6));
-            __builder3.AddAttribute(25, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
-                __builder4.AddContent(26, "Page not found");
+    builder.AddAttribute(19, "NotFound", (Microsoft.AspNetCore.Components.RenderFragment)((content) => {
+        content.OpenComponent<Microsoft.AspNetCore.Components.LayoutView>(20);
+        content.AddComponentParameter(21, "Layout", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Type>(typeof(Layout.MainLayout)));
+        content.AddAttribute(22, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((childContent) => {
+            childContent.OpenComponent<MudBlazor.MudText>(23);
+            childContent.AddComponentParameter(24, "Typo", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.h6));
+            childContent.AddAttribute(25, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((text) => {
+                text.AddContent(26, "Page not found");
             }
             ));
-            __builder3.CloseComponent();
+            childContent.CloseComponent();
         }
         ));
-        __builder2.CloseComponent();
+        content.CloseComponent();
     }
     ));
-    __builder.CloseComponent();
-    __builder.CloseElement();
+    builder.CloseComponent();
+    builder.CloseElement();
     }
 
     protected override async Task OnInitializedAsync()

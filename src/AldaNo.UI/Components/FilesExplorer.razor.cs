@@ -1127,12 +1127,11 @@ public class FilesExplorer : ComponentBase, IDisposable
                     _ => Icons.Material.Filled.InsertDriveFile
                 };
 
-                var fileNode = file;
                 builder.OpenElement(24, "div");
                 builder.AddAttribute(25, "class", "file-node");
                 builder.AddAttribute(26, "style", $"padding-left: {(depth + 1) * 16}px");
-                builder.AddAttribute(27, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenFileNode(fileNode)));
-                builder.AddAttribute(28, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, e => ShowFileContextMenu(e, fileNode)));
+                builder.AddAttribute(27, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenFileNode(file)));
+                builder.AddAttribute(28, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, e => ShowFileContextMenu(e, file)));
                 builder.AddEventPreventDefaultAttribute(29, "oncontextmenu", true);
                 builder.AddMarkupContent(30, "<div class=\"expand-icon\"></div>");
                 AddIcon(builder, 31, icon, "node-icon");

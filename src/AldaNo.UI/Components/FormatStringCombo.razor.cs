@@ -249,8 +249,7 @@ namespace AldaNo.UI.Components
         {
             get
             {
-                var dt = DataType;
-                return dt == "Date" || dt == "DateTime";
+                return DataType == "Date" || DataType == "DateTime";
             }
         }
 

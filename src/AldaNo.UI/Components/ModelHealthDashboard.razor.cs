@@ -481,7 +481,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
 
     private IEnumerable<TableStats> VisibleTableStats()
     {
-        var all = _stats?.Tables ?? (IReadOnlyList<TableStats>)Array.Empty<TableStats>();
+        var all = _stats?.Tables ?? Array.Empty<TableStats>();
         var filtered = _showHiddenTables ? all : all.Where(t => !t.IsHidden);
         // Worst score first → easy to triage.
         return filtered.OrderBy(t => TableScore(t) ?? 2.0);
@@ -495,7 +495,7 @@ public partial class ModelHealthDashboard : ComponentBase, IDisposable
 
     private IEnumerable<BpaFinding> FilteredFindings()
     {
-        IEnumerable<BpaFinding> items = _report?.Findings ?? (IReadOnlyList<BpaFinding>)Array.Empty<BpaFinding>();
+        IEnumerable<BpaFinding> items = _report?.Findings ?? Array.Empty<BpaFinding>();
         if (_findingSeverity != "All") items = items.Where(x => x.Severity.ToString() == _findingSeverity);
         if (_findingCategory != "All") items = items.Where(x => x.Category.ToString() == _findingCategory);
         if (!string.IsNullOrWhiteSpace(_findingSearch))

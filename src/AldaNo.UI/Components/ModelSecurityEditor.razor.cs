@@ -33,25 +33,25 @@ public class ModelSecurityEditor : ComponentBase
     /// </summary>
     [Parameter] public string Identifier { get; set; } = "";
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         var model = SessionService.ActiveModel;
         // Without an active model there are no assignments to look up.
         if (model is null)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "editor-placeholder");
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "editor-placeholder");
 
-            __builder.OpenComponent<MudText>(2);
-            __builder.AddComponentParameter(3, "Typo", Typo.h6);
-            __builder.AddComponentParameter(4, "Color", Color.Secondary);
-            __builder.AddAttribute(5, "ChildContent", (RenderFragment)((__builder2) =>
+            builder.OpenComponent<MudText>(2);
+            builder.AddComponentParameter(3, "Typo", Typo.h6);
+            builder.AddComponentParameter(4, "Color", Color.Secondary);
+            builder.AddAttribute(5, "ChildContent", (RenderFragment)((content) =>
             {
-                __builder2.AddContent(6, "No model selected");
+                content.AddContent(6, "No model selected");
             }));
-            __builder.CloseComponent();
+            builder.CloseComponent();
 
-            __builder.CloseElement();
+            builder.CloseElement();
             return;
         }
 
@@ -64,19 +64,19 @@ public class ModelSecurityEditor : ComponentBase
         if (assignment is null)
         {
             // The grant may have been removed; show a notice instead of the editor.
-            __builder.OpenElement(7, "div");
-            __builder.AddAttribute(8, "class", "pa-3");
+            builder.OpenElement(7, "div");
+            builder.AddAttribute(8, "class", "pa-3");
 
-            __builder.OpenComponent<MudText>(9);
-            __builder.AddComponentParameter(10, "Typo", Typo.body2);
-            __builder.AddComponentParameter(11, "Color", Color.Secondary);
-            __builder.AddAttribute(12, "ChildContent", (RenderFragment)((__builder2) =>
+            builder.OpenComponent<MudText>(9);
+            builder.AddComponentParameter(10, "Typo", Typo.body2);
+            builder.AddComponentParameter(11, "Color", Color.Secondary);
+            builder.AddAttribute(12, "ChildContent", (RenderFragment)((content) =>
             {
-                __builder2.AddContent(13, "This grant no longer exists.");
+                content.AddContent(13, "This grant no longer exists.");
             }));
-            __builder.CloseComponent();
+            builder.CloseComponent();
 
-            __builder.CloseElement();
+            builder.CloseElement();
             return;
         }
 
@@ -85,115 +85,115 @@ public class ModelSecurityEditor : ComponentBase
         var environments = EnvironmentService.GetEnvironments(model)?.Profiles
                            ?? new List<EnvironmentProfile>();
 
-        __builder.OpenElement(14, "div");
-        __builder.AddAttribute(15, "class", "model-security-editor pa-3");
+        builder.OpenElement(14, "div");
+        builder.AddAttribute(15, "class", "model-security-editor pa-3");
 
-        __builder.OpenElement(16, "div");
-        __builder.AddAttribute(17, "class", "d-flex align-center gap-2 mb-1");
+        builder.OpenElement(16, "div");
+        builder.AddAttribute(17, "class", "d-flex align-center gap-2 mb-1");
 
-        __builder.OpenComponent<MudIcon>(18);
+        builder.OpenComponent<MudIcon>(18);
         // Identity principals get one icon and every other principal type gets the other.
-        __builder.AddComponentParameter(19, "Icon", (object)(assignment.PrincipalType == ModelSecurityPrincipalType.Identity
+        builder.AddComponentParameter(19, "Icon", assignment.PrincipalType == ModelSecurityPrincipalType.Identity
                     ? "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M16 11c1.66 0 2.99-1.34 2.99-3S17.66 5 16 5c-1.66 0-3 1.34-3 3s1.34 3 3 3zm-8 0c1.66 0 2.99-1.34 2.99-3S9.66 5 8 5C6.34 5 5 6.34 5 8s1.34 3 3 3zm0 2c-2.33 0-7 1.17-7 3.5V19h14v-2.5c0-2.33-4.67-3.5-7-3.5zm8 0c-.29 0-.62.02-.97.05 1.16.84 1.97 1.970 1.97 3.45V19h6v-2.5c0-2.33-4.67-3.5-7-3.5z\"/>".Replace("1.970", "1.97")
-                    : "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 12c2.21 0 4-1.79 4-4s-1.79-4-4-4-4 1.79-4 4 1.79 4 4 4zm0 2c-2.67 0-8 1.34-8 4v2h16v-2c0-2.66-5.33-4-8-4z\"/>"));
-        __builder.CloseComponent();
+                    : "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 12c2.21 0 4-1.79 4-4s-1.79-4-4-4-4 1.79-4 4 1.79 4 4 4zm0 2c-2.67 0-8 1.34-8 4v2h16v-2c0-2.66-5.33-4-8-4z\"/>");
+        builder.CloseComponent();
 
-        __builder.AddMarkupContent(20, "\r\n                ");
+        builder.AddMarkupContent(20, "\r\n                ");
 
-        __builder.OpenComponent<MudText>(21);
-        __builder.AddComponentParameter(22, "Typo", Typo.h6);
-        __builder.AddComponentParameter(23, "Style", "word-break: break-all;");
-        __builder.AddAttribute(24, "ChildContent", (RenderFragment)((__builder2) =>
+        builder.OpenComponent<MudText>(21);
+        builder.AddComponentParameter(22, "Typo", Typo.h6);
+        builder.AddComponentParameter(23, "Style", "word-break: break-all;");
+        builder.AddAttribute(24, "ChildContent", (RenderFragment)((content) =>
         {
-            __builder2.AddContent(25, assignment.Identifier);
+            content.AddContent(25, assignment.Identifier);
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
 
-        __builder.AddMarkupContent(26, "\r\n                ");
+        builder.AddMarkupContent(26, "\r\n                ");
 
-        __builder.OpenComponent<MudChip<string>>(27);
-        __builder.AddComponentParameter(28, "Size", (Size?)Size.Small);
-        __builder.AddComponentParameter(29, "Variant", (Variant?)Variant.Text);
-        __builder.AddComponentParameter(30, "Color", (Color?)Color.Default);
-        __builder.AddAttribute(31, "ChildContent", (RenderFragment)((__builder2) =>
+        builder.OpenComponent<MudChip<string>>(27);
+        builder.AddComponentParameter(28, "Size", (Size?)Size.Small);
+        builder.AddComponentParameter(29, "Variant", (Variant?)Variant.Text);
+        builder.AddComponentParameter(30, "Color", (Color?)Color.Default);
+        builder.AddAttribute(31, "ChildContent", (RenderFragment)((content) =>
         {
-            __builder2.AddContent(32, assignment.PrincipalType);
+            content.AddContent(32, assignment.PrincipalType);
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
 
-        __builder.CloseElement();
+        builder.CloseElement();
 
-        __builder.AddMarkupContent(33, "\r\n            ");
+        builder.AddMarkupContent(33, "\r\n            ");
 
-        __builder.OpenComponent<MudText>(34);
-        __builder.AddComponentParameter(35, "Typo", Typo.body2);
-        __builder.AddComponentParameter(36, "Color", Color.Secondary);
-        __builder.AddComponentParameter(37, "Class", "mb-3");
-        __builder.AddAttribute(38, "ChildContent", (RenderFragment)((__builder2) =>
+        builder.OpenComponent<MudText>(34);
+        builder.AddComponentParameter(35, "Typo", Typo.body2);
+        builder.AddComponentParameter(36, "Color", Color.Secondary);
+        builder.AddComponentParameter(37, "Class", "mb-3");
+        builder.AddAttribute(38, "ChildContent", (RenderFragment)((content) =>
         {
-            __builder2.AddMarkupContent(39, "\r\n                Grant the ");
-            __builder2.AddMarkupContent(40, "<b>Build</b> permission on the published dataset, per environment. Applied on publish to Fabric / Power BI.\r\n            ");
+            content.AddMarkupContent(39, "\r\n                Grant the ");
+            content.AddMarkupContent(40, "<b>Build</b> permission on the published dataset, per environment. Applied on publish to Fabric / Power BI.\r\n            ");
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
 
         // With no environments there is nothing to grant against, so no table is drawn.
         if (environments.Count == 0)
         {
-            __builder.OpenComponent<MudAlert>(41);
-            __builder.AddComponentParameter(42, "Severity", Severity.Info);
-            __builder.AddComponentParameter(43, "Dense", (object)(true));
-            __builder.AddAttribute(44, "ChildContent", (RenderFragment)((__builder2) =>
+            builder.OpenComponent<MudAlert>(41);
+            builder.AddComponentParameter(42, "Severity", Severity.Info);
+            builder.AddComponentParameter(43, "Dense", true);
+            builder.AddAttribute(44, "ChildContent", (RenderFragment)((content) =>
             {
-                __builder2.AddMarkupContent(45, "\r\n                    Set up an environment first — environments define where these permissions apply.\r\n                ");
+                content.AddMarkupContent(45, "\r\n                    Set up an environment first — environments define where these permissions apply.\r\n                ");
             }));
-            __builder.CloseComponent();
+            builder.CloseComponent();
         }
         else
         {
-            __builder.OpenComponent<MudSimpleTable>(46);
-            __builder.AddComponentParameter(47, "Dense", (object)(true));
-            __builder.AddComponentParameter(48, "Hover", (object)(true));
-            __builder.AddComponentParameter(49, "Bordered", (object)(true));
-            __builder.AddComponentParameter(50, "Style", "max-width: 420px;");
-            __builder.AddAttribute(51, "ChildContent", (RenderFragment)((__builder2) =>
+            builder.OpenComponent<MudSimpleTable>(46);
+            builder.AddComponentParameter(47, "Dense", true);
+            builder.AddComponentParameter(48, "Hover", true);
+            builder.AddComponentParameter(49, "Bordered", true);
+            builder.AddComponentParameter(50, "Style", "max-width: 420px;");
+            builder.AddAttribute(51, "ChildContent", (RenderFragment)((content) =>
             {
-                __builder2.AddMarkupContent(52, "<thead><tr><th>Environment</th>\r\n                            <th style=\"text-align: center; width: 90px;\">Build</th></tr></thead>\r\n                    ");
-                __builder2.OpenElement(53, "tbody");
+                content.AddMarkupContent(52, "<thead><tr><th>Environment</th>\r\n                            <th style=\"text-align: center; width: 90px;\">Build</th></tr></thead>\r\n                    ");
+                content.OpenElement(53, "tbody");
 
                 foreach (var env in environments)
                 {
-                    __builder2.OpenElement(54, "tr");
+                    content.OpenElement(54, "tr");
 
-                    __builder2.OpenElement(55, "td");
-                    __builder2.AddContent(56, env.Name);
-                    __builder2.CloseElement();
+                    content.OpenElement(55, "td");
+                    content.AddContent(56, env.Name);
+                    content.CloseElement();
 
-                    __builder2.AddMarkupContent(57, "\r\n                                ");
+                    content.AddMarkupContent(57, "\r\n                                ");
 
-                    __builder2.OpenElement(58, "td");
-                    __builder2.AddAttribute(59, "style", "text-align: center;");
-                    __builder2.OpenComponent<MudCheckBox<bool>>(60);
-                    __builder2.AddComponentParameter(61, "Dense", (object)(true));
+                    content.OpenElement(58, "td");
+                    content.AddAttribute(59, "style", "text-align: center;");
+                    content.OpenComponent<MudCheckBox<bool>>(60);
+                    content.AddComponentParameter(61, "Dense", true);
                     // The checked state is read back from the assignment on every render, not held
                     // locally. A failed SetPermission therefore shows the stored value again on
                     // the next render.
-                    __builder2.AddComponentParameter(62, "Value", (object)(HasBuild(assignment, env.Id)));
+                    content.AddComponentParameter(62, "Value", HasBuild(assignment, env.Id));
                     // The lambda captures this row's env.Id and the assignment found in this
                     // render. Each checkbox therefore writes to its own environment. A foreach
                     // variable is fresh per iteration.
-                    __builder2.AddComponentParameter(63, "ValueChanged", (object)(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, (bool v) => ToggleBuildAsync(assignment, env.Id, v))));
-                    __builder2.CloseComponent();
-                    __builder2.CloseElement();
+                    content.AddComponentParameter(63, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, (bool v) => ToggleBuildAsync(assignment, env.Id, v)));
+                    content.CloseComponent();
+                    content.CloseElement();
 
-                    __builder2.CloseElement();
+                    content.CloseElement();
                 }
 
-                __builder2.CloseElement();
+                content.CloseElement();
             }));
-            __builder.CloseComponent();
+            builder.CloseComponent();
         }
 
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>

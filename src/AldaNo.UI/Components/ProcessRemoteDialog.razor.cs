@@ -1,21 +1,23 @@
 using MudBlazor;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using SC = AldaNo.Core;
+using AldaNo.Core.Models;
+using AldaNo.Core.Services;
+using AldaNo.Core.Services.Interfaces;
 
 namespace AldaNo.UI.Components;
 
 public partial class ProcessRemoteDialog
 {
-    [Inject] private SC.Services.ModelSessionService SessionService { get; set; } = null!;
-    [Inject] private SC.Services.Interfaces.IEnvironmentService EnvironmentService { get; set; } = null!;
+    [Inject] private ModelSessionService SessionService { get; set; } = null!;
+    [Inject] private IEnvironmentService EnvironmentService { get; set; } = null!;
     [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = null!;
 
-    private List<SC.Models.EnvironmentProfile> _environments = new();
+    private List<EnvironmentProfile> _environments = new();
     private Guid? _selectedEnvironmentId;
     private Guid? _activeEnvironmentId;
-    private SC.Models.EnvironmentProfile? _selectedEnvironment;
-    private SC.Models.ProcessingMode _selectedMode = SC.Models.ProcessingMode.Full;
+    private EnvironmentProfile? _selectedEnvironment;
+    private ProcessingMode _selectedMode = ProcessingMode.Full;
 
     protected override void OnInitialized()
     {
@@ -39,7 +41,7 @@ public partial class ProcessRemoteDialog
         }
     }
 
-    private void SelectEnvironment(SC.Models.EnvironmentProfile env)
+    private void SelectEnvironment(EnvironmentProfile env)
     {
         if (!HasPublishedModel(env)) return;
         _selectedEnvironmentId = env.Id;
@@ -49,13 +51,13 @@ public partial class ProcessRemoteDialog
     /// <summary>
     /// An environment can only be processed once the model has been published to it.
     /// </summary>
-    private static bool HasPublishedModel(SC.Models.EnvironmentProfile env) =>
+    private static bool HasPublishedModel(EnvironmentProfile env) =>
         env.PublishTarget != null && !string.IsNullOrWhiteSpace(env.PublishTarget.TargetDatabaseName);
 
     /// <summary>
     /// The model name used when processing on the remote: the name the model was published under.
     /// </summary>
-    private string RemoteModelName(SC.Models.EnvironmentProfile env) =>
+    private string RemoteModelName(EnvironmentProfile env) =>
         env.PublishTarget?.TargetDatabaseName ?? SessionService.ActiveModel?.TomModel?.Model?.Name ?? "";
 
     private static string GetColorClass(string color) => color switch
@@ -81,5 +83,5 @@ public partial class ProcessRemoteDialog
     /// <summary>
     /// The environment and processing mode to run against.
     /// </summary>
-    public record ProcessRemoteRequest(Guid EnvironmentId, SC.Models.ProcessingMode Mode);
+    public record ProcessRemoteRequest(Guid EnvironmentId, ProcessingMode Mode);
 }

@@ -327,7 +327,7 @@ public class PublishDialog : ComponentBase
             builder.CloseComponent();
             builder.OpenComponent<MudText>(114);
             builder.AddComponentParameter(115, "Typo", Typo.body2);
-            builder.AddAttribute(116, "ChildContent", (RenderFragment)(text => text.AddContent(117, (object)_selectedEnvironment!.PublishTarget!.AuthType)));
+            builder.AddAttribute(116, "ChildContent", (RenderFragment)(text => text.AddContent(117, _selectedEnvironment!.PublishTarget!.AuthType)));
             builder.CloseComponent();
             builder.CloseElement();
 

@@ -74,7 +74,7 @@ public class RenameModelDialog : ComponentBase
                 EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
             content.AddComponentParameter(24, "Value", _name);
             content.AddComponentParameter(25, "ValueChanged",
-                EventCallback.Factory.Create<string>(this, (Action<string>)(value => _name = value)));
+                EventCallback.Factory.Create<string>(this, value => _name = value));
             content.CloseComponent();
         }));
         builder.AddAttribute(26, "DialogActions", (RenderFragment)(actions =>

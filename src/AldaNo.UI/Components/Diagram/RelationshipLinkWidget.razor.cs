@@ -82,7 +82,7 @@ public class RelationshipLinkWidget : ComponentBase, IDisposable
         Link.Changed -= OnLinkChanged;
     }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
         var sourcePoint = GetSourcePoint();
         var targetPoint = GetTargetPoint();
@@ -97,100 +97,100 @@ public class RelationshipLinkWidget : ComponentBase, IDisposable
             // The sequence numbers must stay fixed literals, unique within this method, because
             // the renderer diffs by them. The Single arrow uses 30–33 and the Both arrows use
             // 34–42, so changing direction replaces the arrows instead of patching them.
-            __builder.OpenElement(0, "g");
+            builder.OpenElement(0, "g");
             // The relationship-link, inactive and selected classes are what the style rules below
             // key on for colour, dashing and hover width.
-            __builder.AddAttribute(1, "class", $"relationship-link {(Link.IsActive ? "" : "inactive")} {(Link.Selected ? "selected" : "")}");
-            __builder.AddAttribute(2, "onmouseenter", EventCallback.Factory.Create<MouseEventArgs>(this, OnMouseEnter));
-            __builder.AddAttribute(3, "onmouseleave", EventCallback.Factory.Create<MouseEventArgs>(this, OnMouseLeave));
+            builder.AddAttribute(1, "class", $"relationship-link {(Link.IsActive ? "" : "inactive")} {(Link.Selected ? "selected" : "")}");
+            builder.AddAttribute(2, "onmouseenter", EventCallback.Factory.Create<MouseEventArgs>(this, OnMouseEnter));
+            builder.AddAttribute(3, "onmouseleave", EventCallback.Factory.Create<MouseEventArgs>(this, OnMouseLeave));
             
             // Visible link path
-            __builder.OpenElement(4, "path");
-            __builder.AddAttribute(5, "d", pathData);
-            __builder.AddAttribute(6, "class", "link-path");
-            __builder.AddAttribute(7, "stroke-width", "2");
-            __builder.AddAttribute(8, "fill", "none");
-            __builder.CloseElement();
+            builder.OpenElement(4, "path");
+            builder.AddAttribute(5, "d", pathData);
+            builder.AddAttribute(6, "class", "link-path");
+            builder.AddAttribute(7, "stroke-width", "2");
+            builder.AddAttribute(8, "fill", "none");
+            builder.CloseElement();
             
-            __builder.AddMarkupContent(9, "\r\n\r\n            ");
+            builder.AddMarkupContent(9, "\r\n\r\n            ");
             
             // Widening path for easier interaction
-            __builder.OpenElement(10, "path");
-            __builder.AddAttribute(11, "d", pathData);
-            __builder.AddAttribute(12, "class", "link-hitbox");
+            builder.OpenElement(10, "path");
+            builder.AddAttribute(11, "d", pathData);
+            builder.AddAttribute(12, "class", "link-hitbox");
             // This transparent 12px stroke is painted after the visible path, so it lies on top
             // and receives the clicks along the whole line.
-            __builder.AddAttribute(13, "stroke-width", "12");
-            __builder.AddAttribute(14, "fill", "none");
-            __builder.AddAttribute(15, "stroke", "transparent");
-            __builder.AddAttribute(16, "style", "cursor: pointer;");
-            __builder.AddAttribute(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnLinkClick));
-            __builder.CloseElement();
+            builder.AddAttribute(13, "stroke-width", "12");
+            builder.AddAttribute(14, "fill", "none");
+            builder.AddAttribute(15, "stroke", "transparent");
+            builder.AddAttribute(16, "style", "cursor: pointer;");
+            builder.AddAttribute(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnLinkClick));
+            builder.CloseElement();
 
-            __builder.AddMarkupContent(18, "\r\n\r\n            ");
+            builder.AddMarkupContent(18, "\r\n\r\n            ");
 
             // Cardinality at source
-            __builder.OpenElement(19, "text");
-            __builder.AddAttribute(20, "x", sourcePoint.X + GetCardinalityOffset(sourcePoint, targetPoint, true).dx);
-            __builder.AddAttribute(21, "y", sourcePoint.Y + GetCardinalityOffset(sourcePoint, targetPoint, true).dy);
-            __builder.AddAttribute(22, "class", "cardinality-text");
-            __builder.AddContent(23, GetCardinalitySymbol(Link.FromCardinality));
-            __builder.CloseElement();
+            builder.OpenElement(19, "text");
+            builder.AddAttribute(20, "x", sourcePoint.X + GetCardinalityOffset(sourcePoint, targetPoint, true).dx);
+            builder.AddAttribute(21, "y", sourcePoint.Y + GetCardinalityOffset(sourcePoint, targetPoint, true).dy);
+            builder.AddAttribute(22, "class", "cardinality-text");
+            builder.AddContent(23, GetCardinalitySymbol(Link.FromCardinality));
+            builder.CloseElement();
 
-            __builder.AddMarkupContent(24, "\r\n\r\n            ");
+            builder.AddMarkupContent(24, "\r\n\r\n            ");
 
             // Cardinality at target
-            __builder.OpenElement(25, "text");
-            __builder.AddAttribute(26, "x", targetPoint.X + GetCardinalityOffset(sourcePoint, targetPoint, false).dx);
-            __builder.AddAttribute(27, "y", targetPoint.Y + GetCardinalityOffset(sourcePoint, targetPoint, false).dy);
-            __builder.AddAttribute(28, "class", "cardinality-text");
-            __builder.AddContent(29, GetCardinalitySymbol(Link.ToCardinality));
-            __builder.CloseElement();
+            builder.OpenElement(25, "text");
+            builder.AddAttribute(26, "x", targetPoint.X + GetCardinalityOffset(sourcePoint, targetPoint, false).dx);
+            builder.AddAttribute(27, "y", targetPoint.Y + GetCardinalityOffset(sourcePoint, targetPoint, false).dy);
+            builder.AddAttribute(28, "class", "cardinality-text");
+            builder.AddContent(29, GetCardinalitySymbol(Link.ToCardinality));
+            builder.CloseElement();
 
             // Cross-filter direction arrows
             if (Link.CrossFilterDirection == CrossFilterDirection.Single)
             {
                 // Arrow at midpoint pointing towards target
                 var angle = GetAngle(sourcePoint, targetPoint);
-                __builder.OpenElement(30, "polygon");
+                builder.OpenElement(30, "polygon");
                 // Before rotation, this triangle points along +x. Rotating by the source-to-target
                 // angle therefore aims it at the target.
-                __builder.AddAttribute(31, "points", "-6,-4 6,0 -6,4");
-                __builder.AddAttribute(32, "transform", $"translate({midPoint.X}, {midPoint.Y}) rotate({angle})");
-                __builder.AddAttribute(33, "class", "direction-arrow");
-                __builder.CloseElement();
+                builder.AddAttribute(31, "points", "-6,-4 6,0 -6,4");
+                builder.AddAttribute(32, "transform", $"translate({midPoint.X}, {midPoint.Y}) rotate({angle})");
+                builder.AddAttribute(33, "class", "direction-arrow");
+                builder.CloseElement();
             }
             else // Both
             {
                 var angle = GetAngle(sourcePoint, targetPoint);
                 // Arrow before the midpoint pointing towards target
-                __builder.OpenElement(34, "polygon");
-                __builder.AddAttribute(35, "points", "-4,-4 4,0 -4,4");
+                builder.OpenElement(34, "polygon");
+                builder.AddAttribute(35, "points", "-4,-4 4,0 -4,4");
                 // The transform rotates the polygon first and then translates it. That makes the
                 // ±8 a screen-horizontal shift whatever the angle is.
-                __builder.AddAttribute(36, "transform", $"translate({midPoint.X - 8}, {midPoint.Y}) rotate({angle})");
-                __builder.AddAttribute(37, "class", "direction-arrow");
-                __builder.CloseElement();
+                builder.AddAttribute(36, "transform", $"translate({midPoint.X - 8}, {midPoint.Y}) rotate({angle})");
+                builder.AddAttribute(37, "class", "direction-arrow");
+                builder.CloseElement();
                 
-                __builder.AddMarkupContent(38, "\r\n                ");
+                builder.AddMarkupContent(38, "\r\n                ");
                 
                 // Arrow after the midpoint pointing towards source
-                __builder.OpenElement(39, "polygon");
+                builder.OpenElement(39, "polygon");
                 // This triangle is mirrored to point along -x, so after the same rotation it aims
                 // back at the source.
-                __builder.AddAttribute(40, "points", "4,-4 -4,0 4,4");
-                __builder.AddAttribute(41, "transform", $"translate({midPoint.X + 8}, {midPoint.Y}) rotate({angle})");
-                __builder.AddAttribute(42, "class", "direction-arrow");
-                __builder.CloseElement();
+                builder.AddAttribute(40, "points", "4,-4 -4,0 4,4");
+                builder.AddAttribute(41, "transform", $"translate({midPoint.X + 8}, {midPoint.Y}) rotate({angle})");
+                builder.AddAttribute(42, "class", "direction-arrow");
+                builder.CloseElement();
             }
 
-            __builder.CloseElement();
+            builder.CloseElement();
         }
 
         // The style block is written on every render, even when the link itself isn't drawn. The
         // cardinality labels have pointer-events off so that they never block hover or click on
         // the group.
-        __builder.AddMarkupContent(43, "<style>\r\n    .relationship-link .link-path {\r\n        stroke: var(--mud-palette-primary);\r\n        transition: stroke 0.2s, stroke-width 0.2s;\r\n        stroke-linejoin: round;\r\n        stroke-linecap: round;\r\n    }\r\n\r\n    .relationship-link.inactive .link-path {\r\n        stroke: var(--mud-palette-text-disabled);\r\n        stroke-dasharray: 5, 5;\r\n    }\r\n\r\n    .relationship-link.selected .link-path {\r\n        stroke: var(--mud-palette-warning);\r\n        stroke-width: 3;\r\n    }\r\n\r\n    .relationship-link:hover .link-path {\r\n        stroke: var(--mud-palette-primary-lighten);\r\n        stroke-width: 3;\r\n    }\r\n\r\n    .relationship-link .cardinality-text {\r\n        fill: var(--mud-palette-text-primary);\r\n        font-size: 12px;\r\n        font-weight: bold;\r\n        text-anchor: middle;\r\n        dominant-baseline: middle;\r\n        pointer-events: none;\r\n    }\r\n\r\n    .relationship-link .direction-arrow {\r\n        fill: var(--mud-palette-primary);\r\n    }\r\n\r\n    .relationship-link.inactive .direction-arrow {\r\n        fill: var(--mud-palette-text-disabled);\r\n    }\r\n\r\n    .relationship-link.selected .direction-arrow {\r\n        fill: var(--mud-palette-warning);\r\n    }\r\n</style>");
+        builder.AddMarkupContent(43, "<style>\r\n    .relationship-link .link-path {\r\n        stroke: var(--mud-palette-primary);\r\n        transition: stroke 0.2s, stroke-width 0.2s;\r\n        stroke-linejoin: round;\r\n        stroke-linecap: round;\r\n    }\r\n\r\n    .relationship-link.inactive .link-path {\r\n        stroke: var(--mud-palette-text-disabled);\r\n        stroke-dasharray: 5, 5;\r\n    }\r\n\r\n    .relationship-link.selected .link-path {\r\n        stroke: var(--mud-palette-warning);\r\n        stroke-width: 3;\r\n    }\r\n\r\n    .relationship-link:hover .link-path {\r\n        stroke: var(--mud-palette-primary-lighten);\r\n        stroke-width: 3;\r\n    }\r\n\r\n    .relationship-link .cardinality-text {\r\n        fill: var(--mud-palette-text-primary);\r\n        font-size: 12px;\r\n        font-weight: bold;\r\n        text-anchor: middle;\r\n        dominant-baseline: middle;\r\n        pointer-events: none;\r\n    }\r\n\r\n    .relationship-link .direction-arrow {\r\n        fill: var(--mud-palette-primary);\r\n    }\r\n\r\n    .relationship-link.inactive .direction-arrow {\r\n        fill: var(--mud-palette-text-disabled);\r\n    }\r\n\r\n    .relationship-link.selected .direction-arrow {\r\n        fill: var(--mud-palette-warning);\r\n    }\r\n</style>");
     }
 
     #region Private Methods

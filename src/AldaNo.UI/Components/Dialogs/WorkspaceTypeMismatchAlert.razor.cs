@@ -24,7 +24,7 @@ public class WorkspaceTypeMismatchAlert : ComponentBase
     /// <summary>Fires with the type the URL actually points at.</summary>
     [Parameter] public EventCallback<WorkspaceType> OnSwitch { get; set; }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
         // Mismatch returns null when the URL's type agrees with Type, and in that case the
         // component renders nothing at all. The pattern only binds a non-null value, so expected
@@ -33,13 +33,13 @@ public class WorkspaceTypeMismatchAlert : ComponentBase
         {
             // Sequence numbers must stay fixed per source position so the renderer can diff the
             // output. Don't renumber them or compute them at runtime.
-            __builder.OpenComponent<MudAlert>(0);
-            __builder.AddComponentParameter(1, "Severity", Severity.Warning);
-            __builder.AddComponentParameter(2, "Dense", true);
-            __builder.AddComponentParameter(3, "Class", "mt-3");
+            builder.OpenComponent<MudAlert>(0);
+            builder.AddComponentParameter(1, "Severity", Severity.Warning);
+            builder.AddComponentParameter(2, "Dense", true);
+            builder.AddComponentParameter(3, "Class", "mt-3");
             // The child fragment captures expected from this render. A click therefore switches to
             // the type computed when the alert was last drawn, not to a value read again from Url.
-            __builder.AddAttribute(4, "ChildContent", (RenderFragment)(alert =>
+            builder.AddAttribute(4, "ChildContent", (RenderFragment)(alert =>
             {
                 alert.OpenElement(5, "div");
                 alert.AddAttribute(6, "class", "d-flex align-center justify-space-between gap-3");
@@ -65,7 +65,7 @@ public class WorkspaceTypeMismatchAlert : ComponentBase
 
                 alert.CloseElement();
             }));
-            __builder.CloseComponent();
+            builder.CloseComponent();
         }
     }
 }
