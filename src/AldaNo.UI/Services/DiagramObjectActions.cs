@@ -304,13 +304,13 @@ public class DiagramObjectActions
     public async Task<string?> DuplicateTableAsync(string tableName)
     {
         var model = _session.ActiveModel;
-        var db = model?.TomModel?.Model;
-        if (db == null || string.IsNullOrEmpty(tableName)) return null;
-        var table = db.Tables.Find(tableName);
+        var tomModel = model?.TomModel?.Model;
+        if (tomModel == null || string.IsNullOrEmpty(tableName)) return null;
+        var table = tomModel.Tables.Find(tableName);
         if (table == null) return null;
         try
         {
-            var parameters = new DialogParameters { ["SourceTableName"] = table.Name, ["Model"] = db };
+            var parameters = new DialogParameters { ["SourceTableName"] = table.Name, ["Model"] = tomModel };
             var dialog = await _dialogs.ShowAsync<DuplicateTableDialog>("Duplicate Table As", parameters,
                 new DialogOptions { CloseOnEscapeKey = true });
             var result = await dialog.Result;
@@ -318,7 +318,7 @@ public class DiagramObjectActions
             // and return null.
             if (result == null || result.Canceled || result.Data is not string newName) return null;
 
-            var newTable = TableDuplicator.Duplicate(db, table, newName);
+            var newTable = TableDuplicator.Duplicate(tomModel, table, newName);
             _session.MarkDirty(model!.Id);
             // The message repeats that measures and relationships are not copied so users know the
             // copy is only the table structure.

@@ -312,9 +312,9 @@ public partial class TableNodeWidget : IDisposable
         column.Name = newName;
         SessionService.MarkDirty(session.Id);
 
-        var cInfo = Node.Columns.FindIndex(c => c.Name == oldName);
-        if (cInfo >= 0)
-            Node.Columns[cInfo] = Node.Columns[cInfo] with { Name = newName };
+        var columnIndex = Node.Columns.FindIndex(c => c.Name == oldName);
+        if (columnIndex >= 0)
+            Node.Columns[columnIndex] = Node.Columns[columnIndex] with { Name = newName };
 
         Diagram?.Refresh();
         StateHasChanged();
@@ -373,9 +373,9 @@ public partial class TableNodeWidget : IDisposable
         measure.Name = newName;
         SessionService.MarkDirty(session!.Id);
 
-        var mInfo = Node.Measures.FindIndex(m => m.Name == oldName);
-        if (mInfo >= 0)
-            Node.Measures[mInfo] = Node.Measures[mInfo] with { Name = newName };
+        var measureIndex = Node.Measures.FindIndex(m => m.Name == oldName);
+        if (measureIndex >= 0)
+            Node.Measures[measureIndex] = Node.Measures[measureIndex] with { Name = newName };
 
         Diagram?.Refresh();
         StateHasChanged();

@@ -275,10 +275,9 @@ public partial class CalculatedTableEditor : ComponentBase
             MaxWidth = MaxWidth.ExtraLarge,
             FullWidth = true
         };
-        var ttmdlParams = new DialogParameters<TmdlViewerDialog>();
-        ttmdlParams.Add(x => x.Title, "TMDL — " + Table.Name);
-        ttmdlParams.Add(x => x.Value, _tmdlContent);
-        var parameters = ttmdlParams;
+        var parameters = new DialogParameters<TmdlViewerDialog>();
+        parameters.Add(x => x.Title, "TMDL — " + Table.Name);
+        parameters.Add(x => x.Value, _tmdlContent);
 
         var dialog = await DialogService.ShowAsync<TmdlViewerDialog>("TMDL Editor", parameters, options);
         var result = await dialog.Result;
