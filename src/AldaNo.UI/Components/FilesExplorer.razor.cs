@@ -41,7 +41,7 @@ public class FilesExplorer : ComponentBase, IDisposable
     private FolderNode? _contextFolderTarget;
     private ProjectInfo? _contextProjectTarget;
 
-    // Git file state (MD-57). Relative path (forward slashes) → state, for badges on BIMs/TMDLs.
+    // Git file state. Relative path (forward slashes) → state, for badges on BIMs/TMDLs.
     private Dictionary<string, GitFileState> _gitStatus = new();
 
     // Repo root resolved from the loaded project; null when not inside a git repo
@@ -764,7 +764,7 @@ public class FilesExplorer : ComponentBase, IDisposable
     private async Task LoadFileTreeAsync()
     {
         // A project.smp/.tmdl backed project shows its declared models directly — no folder scan,
-        // no .sln parsing (the project link is filesystem-canonical, ADR-MD-002).
+        // no .sln parsing (the project link is filesystem-canonical).
         if (await TryLoadManifestModelsAsync())
         {
             StateHasChanged();
@@ -1481,7 +1481,7 @@ public class FilesExplorer : ComponentBase, IDisposable
 
         var projectFolder = ProjectService.ActiveProject?.FolderPath;
 
-        // Referential-integrity guard (MD-54): warn before orphaning ontology bindings.
+        // Referential-integrity guard: warn before orphaning ontology bindings.
         var warning = OntologyBindingWarning(projectFolder, model);
         // The binding check runs before confirmation so its warning appears in the dialog. It is
         // appended only when there is one.
@@ -1640,7 +1640,7 @@ public class FilesExplorer : ComponentBase, IDisposable
             // The whole model folder is removed, including any non-model files inside it.
             Directory.Delete(project.ModelFolder, recursive: true);
 
-            // Keep a manifest-backed project model in sync (ADR-MD-002 / MD-47.8).
+            // Keep a manifest-backed project model in sync.
             await ProjectService.RemoveModelFromManifestAsync(
                 ProjectService.ActiveProject?.FolderPath, project.ModelOpenPath ?? project.ModelFolder);
 
@@ -2022,7 +2022,7 @@ public class FilesExplorer : ComponentBase, IDisposable
         public string? ModelFolder { get; set; }
     }
 
-    // One declared model in the .smp manifest (ADR-MD-002) — rendered without a solution or a scan.
+    // One declared model in the .smp manifest, rendered without a solution or a scan.
     private class ManifestModelNode
     {
         public string Name { get; set; } = "";

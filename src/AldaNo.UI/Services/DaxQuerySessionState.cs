@@ -89,7 +89,7 @@ public class DaxQuerySessionState
     /// <param name="preferTargetKind">
     /// When <paramref name="preferTargetLabel"/> is blank — e.g. the model is shared or imported and has no
     /// remembered workspace target — select the first target of this kind instead (Desktop over Server), so
-    /// the workspace opens where there's actually something to query (#807 §2). A stale label still wins.
+    /// the workspace opens where there's actually something to query. A stale label still wins.
     /// </param>
     public async Task SelectModelAsync(string openPath, string displayName, bool isTmdl, string? preferTargetLabel = null, DaxTargetKind? preferTargetKind = null)
     {
@@ -141,7 +141,7 @@ public class DaxQuerySessionState
     }
 
     /// <summary>
-    /// Check that the selected target still answers (#807 §1). Only local Desktop targets are probed;
+    /// Check that the selected target still answers. Only local Desktop targets are probed;
     /// every other target stays Unknown. Cancelled the moment the selection moves on, so a slow link
     /// can't paint a stale result onto the new target's chip.
     /// </summary>

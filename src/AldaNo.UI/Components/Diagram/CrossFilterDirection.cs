@@ -1,2 +1,2 @@
-// The diagram link reads the cross-filter direction of the diagram contracts (part 007).
+// The diagram link reads the cross-filter direction of the diagram contracts (BelveFen.ModelDiagram.Blazor).
 global using CrossFilterDirection = BelveFen.ModelDiagram.Blazor.CrossFilter;

@@ -1,2 +1,2 @@
-// The diagram link reads the cardinality of the diagram contracts (part 007).
+// The diagram link reads the cardinality of the diagram contracts (BelveFen.ModelDiagram.Blazor).
 global using RelationshipCardinality = BelveFen.ModelDiagram.Blazor.Cardinality;
