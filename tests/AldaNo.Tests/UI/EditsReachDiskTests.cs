@@ -17,7 +17,7 @@ namespace AldaNo.Tests.UI;
 
 /// <summary>
 /// Edits reach the model's files: autosave with the tab open, a new partition's source, and a
-/// refused TMDL edit that leaves the measure as it was. Also the editors' TMDL view and the
+/// refused TMDL edit that leaves the measure as it was. Also the editors' TMDL view, a moved level and the
 /// perspective choices keep what the user sees. The sample TMDL folder is open on the
 /// program's composition.
 /// </summary>
@@ -114,6 +114,27 @@ public sealed class EditsReachDiskTests : WorkspaceContext
 
         cut.WaitForAssertion(() => Assert.Contains("RETURN SUM(Sales[Amount])", measure.Expression));
         Assert.Contains("VAR t = FORMAT(NOW(), \"hh:mm\")", measure.Expression);
+    }
+
+    [Fact]
+    public void A_level_moved_in_the_hierarchy_editor_keeps_its_lineage_tag()
+    {
+        var product = _model.TomModel!.Model.Tables["Product"];
+        var hierarchy = product.Hierarchies["Products"];
+        hierarchy.Levels["Category"].LineageTag = "category-tag";
+        var cut = RenderInApp(b =>
+        {
+            b.OpenComponent<HierarchyEditor>(0);
+            b.AddComponentParameter(1, nameof(HierarchyEditor.Hierarchy), hierarchy);
+            b.AddComponentParameter(2, nameof(HierarchyEditor.Table), product);
+            b.CloseComponent();
+        });
+
+        // The first level's Down button; its Up button is disabled.
+        cut.FindAll(".hierarchy-levels-table button").First(b => !b.HasAttribute("disabled")).Click();
+
+        cut.WaitForAssertion(() => Assert.Equal(["Name", "Category"], hierarchy.Levels.OrderBy(l => l.Ordinal).Select(l => l.Name)));
+        Assert.Equal("category-tag", hierarchy.Levels["Category"].LineageTag);
     }
 
     [Fact]
