@@ -79,7 +79,7 @@ public static class TmdlParser
         while (i < lines.Length)
         {
             var line = lines[i];
-            var trimmed = line.TrimStart();
+            var trimmed = line.Trim();
 
             // Skip empty lines
             if (string.IsNullOrWhiteSpace(trimmed))
@@ -125,7 +125,7 @@ public static class TmdlParser
             }
 
             // Bare isHidden keyword
-            if (trimmed.TrimEnd().Equals("isHidden", StringComparison.OrdinalIgnoreCase))
+            if (trimmed.Equals("isHidden", StringComparison.OrdinalIgnoreCase))
             {
                 properties["ishidden"] = "true";
                 i++;
@@ -133,7 +133,7 @@ public static class TmdlParser
             }
 
             // isKey on its own line (inside a column block)
-            if (trimmed.TrimEnd().Equals("isKey", StringComparison.OrdinalIgnoreCase))
+            if (trimmed.Equals("isKey", StringComparison.OrdinalIgnoreCase))
             {
                 properties["iskey"] = "true";
                 i++;
