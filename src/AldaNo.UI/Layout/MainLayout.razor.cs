@@ -1516,21 +1516,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     /// <summary>
     /// Same steps as OnPreviewTable, for requests from the properties panel.
     /// </summary>
-    private async Task OnPreviewRequested(string tableName)
-    {
-        if (UIState.ExplorerViewMode != ExplorerViewMode.Data)
-        {
-            UIState.SetExplorerViewMode(ExplorerViewMode.Data);
-            _gridViewLayout = null;
-            StateHasChanged();
-            await Task.Yield();
-        }
-
-        if (_gridViewLayout != null)
-        {
-            await _gridViewLayout.ShowPreviewAsync(tableName);
-        }
-    }
+    private Task OnPreviewRequested(string tableName) => OnPreviewTable(tableName);
 
     /// <summary>
     /// The new state is written to settings before SaveAsync. OnStateChanged reads the visibility
