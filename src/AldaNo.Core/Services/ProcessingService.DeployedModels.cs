@@ -352,9 +352,6 @@ public partial class ProcessingService : IProcessingService
                         {
                             // Process the table
                             table.RequestRefresh(MapRefreshType(mode));
-                            // The model-level request is added to the same batch as the table
-                            // request, so each SaveChanges sends both.
-                            model.RequestRefresh(MapRefreshType(mode));
 
                             // Save changes
                             model.SaveChanges();
