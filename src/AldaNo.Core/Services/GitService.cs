@@ -1284,6 +1284,22 @@ public class GitService : IGitService
     }
 
     /// <inheritdoc />
+    public string GetFileInIndex(string repoPath, string relativePath)
+    {
+        try
+        {
+            using var repo = OpenRepo(repoPath);
+            var entry = repo.Index[relativePath];
+            return entry == null ? "" : repo.Lookup<Blob>(entry.Id).GetContentText();
+        }
+        catch (Exception ex) when (ex is not GitOperationException)
+        {
+            _logger.LogWarning(ex, "Failed to get file in index: {Path}", relativePath);
+            return "";
+        }
+    }
+
+    /// <inheritdoc />
     public string GetWorkingTreeContent(string repoPath, string relativePath)
     {
         try

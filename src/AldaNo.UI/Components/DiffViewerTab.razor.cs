@@ -151,7 +151,7 @@ namespace AldaNo.UI.Components
             builder.AddComponentParameter(13, "Color", Color.Secondary);
             builder.AddComponentParameter(14, "Class", "ml-2");
             builder.AddComponentParameter(15, "ChildContent", (RenderFragment)(content =>
-                content.AddContent(0, DiffState.ShowStaged ? "Staged Changes" : "Working Changes")));
+                content.AddContent(0, _showStaged ? "Staged Changes" : "Working Changes")));
             builder.CloseComponent();
 
             builder.CloseElement();
@@ -702,7 +702,9 @@ namespace AldaNo.UI.Components
                 await Task.Run(() =>
                 {
                     _originalContent = GitService.GetFileAtHead(DiffState.RepoPath, DiffState.FilePath);
-                    _modifiedContent = GitService.GetWorkingTreeContent(DiffState.RepoPath, DiffState.FilePath);
+                    _modifiedContent = _showStaged
+                        ? GitService.GetFileInIndex(DiffState.RepoPath, DiffState.FilePath)
+                        : GitService.GetWorkingTreeContent(DiffState.RepoPath, DiffState.FilePath);
 
                     var differ = new Differ();
                     var sideBuilder = new SideBySideDiffBuilder(differ);
@@ -718,7 +720,7 @@ namespace AldaNo.UI.Components
                     var status = GitService.GetStatus(DiffState.RepoPath)
                         .FirstOrDefault(f => f.RelativePath == DiffState.FilePath);
                     _isStaged = status?.IsStaged ?? false;
-                    // A file counts as new when HEAD gives empty content and the working copy does
+                    // A file counts as new when HEAD gives empty content and the compared copy does
                     // not. A file that is empty on both sides is not treated as new.
                     _isNewFile = string.IsNullOrEmpty(_originalContent) && !string.IsNullOrEmpty(_modifiedContent);
                 });

@@ -79,6 +79,26 @@ public sealed class MendsTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void The_staged_diff_shows_the_staged_version_and_the_working_toggle_the_later_edit()
+    {
+        var (git, repo) = (Get<IGitService>(), Path.Combine(_files.Root, "repo"));
+        git.InitRepo(repo);
+        File.WriteAllText(Path.Combine(repo, "notes.txt"), "first\n");
+        git.StageFile(repo, "notes.txt");
+        git.CreateCommit(repo, "Add notes");
+        File.WriteAllText(Path.Combine(repo, "notes.txt"), "staged\n");
+        git.StageFile(repo, "notes.txt");
+        File.WriteAllText(Path.Combine(repo, "notes.txt"), "working\n");
+
+        var cut = Render<DiffViewerTab>(p => p.Add(t => t.DiffState, new DiffViewState { RepoPath = repo, FilePath = "notes.txt", ShowStaged = true }));
+        cut.WaitForAssertion(() => Assert.Contains("staged", cut.Find(".diff-panes").TextContent));
+        Assert.DoesNotContain("working", cut.Find(".diff-panes").TextContent);
+
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Working").Click();
+        cut.WaitForAssertion(() => Assert.Contains("working", cut.Find(".diff-panes").TextContent));
+    }
+
+    [Fact]
     public async Task The_dax_query_names_the_database_the_working_deploy_made_whether_or_not_the_model_is_open()
     {
         var tmdl = _files.CopySample().Tmdl;

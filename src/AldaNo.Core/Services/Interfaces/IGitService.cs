@@ -127,6 +127,10 @@ public interface IGitService
     /// </summary>
     string? GetFileAtHead(string repoPath, string relativePath);
     /// <summary>
+    /// The staged version; empty for a file that is not in the index.
+    /// </summary>
+    string GetFileInIndex(string repoPath, string relativePath);
+    /// <summary>
     /// Null when the file is absent from disk.
     /// </summary>
     string? GetWorkingTreeContent(string repoPath, string relativePath);
