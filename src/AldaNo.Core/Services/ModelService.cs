@@ -462,11 +462,15 @@ public partial class ModelService : IModelService
             }
             else
             {
+                // In place: the source folder makes way for the converted file, which takes its path;
+                // should the move fail, the checked file stays at its in-flight path.
+                Directory.Delete(sourcePath, recursive: true);
                 File.Move(destInFlight, destination, overwrite: true);
+                return destination;
             }
 
-            // The source is removed only after validation passed and the destination was published
-            // or moved; any throw above leaves the source file or folder in place.
+            // The source is removed only after validation passed and the destination was published;
+            // any throw above leaves the source file in place.
             File.Delete(sourcePath);
             return destination;
         }

@@ -83,6 +83,17 @@ public sealed class ModelFileTests : IDisposable
     }
 
     [Fact]
+    public async Task ConvertOnDiskPutsATmdlFolderAsBimInPlaceOfTheFolder()
+    {
+        var tmdl = _host.CopySample().Tmdl;
+        var models = (ModelService)_host.Models;
+
+        Assert.Equal(tmdl, await models.ConvertModelOnDiskAsync(tmdl, ModelFormat.Tmdl, "Sales"));
+        Assert.False(Directory.Exists(tmdl));
+        Assert.Equal(2, (await models.OpenBimFileAsync(tmdl)).TomModel!.Model.Tables.Count);
+    }
+
+    [Fact]
     public async Task NewModelIsCreatedSavedAndReopened()
     {
         var model = await _host.Models.CreateNewModelAsync("Finance", ModelFormat.Tmdl, culture: "de-DE");
